@@ -268,7 +268,7 @@ public sealed partial class Galrilor171 : Form, ISyncTransport171, ISyncMutation
         // Errors from recording conflicts are swallowed, so the list is always re-read, even after
         // a failed reload.
         Button retry = Action41("Muat ulang daftar", async delegate { try { await pair.RecordConflicts(false); } catch { } refresh(); });
-        Button folder = Action41("Buka folder / salinan lama", delegate { return OpenLocal171(false); });
+        Button folder = Action41("Buka folder / salinan lama", delegate { return OpenLocalFolder(false); });
         retry.MinimumSize = Size29(200, 42); folder.MinimumSize = Size29(240, 42);
         utility.Controls.Add(retry, 0, 0); utility.Controls.Add(folder, 1, 0);
         shell.Controls.Add(detail, 0, 6);

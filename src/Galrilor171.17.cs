@@ -136,7 +136,7 @@ public sealed partial class Galrilor171 : Form, ISyncTransport171, ISyncMutation
         finally { tokenLock.Release(); }
     }
 
-    private async Task<HttpResponseMessage> Api(string path, string method, object body, bool auth, byte[] bytes = null, long offset = 0, System.Threading.CancellationToken cancellation = default(System.Threading.CancellationToken))
+    private async Task<HttpResponseMessage> Request(string path, string method, object body, bool auth, byte[] bytes = null, long offset = 0, System.Threading.CancellationToken cancellation = default(System.Threading.CancellationToken))
     {
         if (this.previewMode182) throw new InvalidOperationException("Pratinjau tidak mengakses jaringan.");
         if (this.syncExecuting && this.runningPair77 != null && !this.runningPair77.Enabled) throw new OperationCanceledException("Sinkronisasi dijeda.");

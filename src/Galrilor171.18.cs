@@ -1,9 +1,9 @@
 /*
  * Partial form members that confirm the signed-in session, list the current folder page by page,
- * go up a folder, open the portal and sign out. SessionReady compares the session's workspace and
+ * go up a folder, open the portal and sign out. Session compares the session's workspace and
  * email with the stored values, and on a change it clears per-account state before adopting the
  * new identity and restarting watchers and sync. Refresh follows next_offset across pages and
- * fills nodes181 only once every page has arrived. LogoutCurrent disables syncing and writes a
+ * fills nodes181 only once every page has arrived. Logout disables syncing and writes a
  * stop marker, then hands a server revoke and a local reset to DesktopReliability73.Logout and
  * reports its result.
  */
@@ -23,7 +23,7 @@ using DokanNet;
 using FileAccess = DokanNet.FileAccess;
 
 public sealed partial class Galrilor171 : Form, ISyncTransport171, ISyncMutations99, IRenameTransport182 {
-    async Task SessionReady() {
+    async Task Session() {
         Dictionary<string, object> data = await Api("/api/v1/desktop/session/", "GET", null, true);
         uploadMax73 = DesktopReliability73.UploadLimit(data);
         // This must run before the assignments below overwrite workspace and identity, or it would
@@ -61,7 +61,7 @@ public sealed partial class Galrilor171 : Form, ISyncTransport171, ISyncMutation
         await PublishComputer118(false);
     }
 
-    async Task Refresh() {
+    async Task RefreshFiles() {
         await Session();
         // The old rows are cleared and rendered empty before any request, so rows from the
         // previous folder never stay visible while pages load.
@@ -90,7 +90,7 @@ public sealed partial class Galrilor171 : Form, ISyncTransport171, ISyncMutation
     /// </summary>
     async Task Up() { parent = parents.Count > 0 ? parents.Pop() : null; await RefreshFiles(); }
 
-    async Task OpenWebsite() {
+    async Task OpenWeb() {
         ProcessStartInfo start = new ProcessStartInfo("https://my.galrilor.com/");
         start.UseShellExecute = true;
         Process.Start(start);
@@ -99,7 +99,7 @@ public sealed partial class Galrilor171 : Form, ISyncTransport171, ISyncMutation
         await Task.FromResult(0);
     }
 
-    async Task LogoutCurrent() {
+    async Task Logout() {
         // Report a server failure even though this client still switches to
         // login. The user must be able to distinguish a revoked device from
         // a connection problem.

@@ -59,7 +59,7 @@ public sealed partial class Galrilor171 : Form, ISyncTransport171, ISyncMutation
     /// The semaphore allows at most two Upload calls at once. Release sits in finally, so a failed
     /// upload still frees its slot.
     /// </summary>
-    private async Task UploadSelection() { await Session(); using(OpenFileDialog open=new OpenFileDialog { Multiselect=true, Title="Pilih file untuk diunggah" }) { if(open.ShowDialog()!=DialogResult.OK) return; var slots=new SemaphoreSlim(2,2); await Task.WhenAll(open.FileNames.Select(async path=>{ await slots.WaitAsync(); try { await Upload(path, parent, Path.GetFileName(path), null, false); } finally { slots.Release(); } })); }
+    private async Task UploadSelected() { await Session(); using(OpenFileDialog open=new OpenFileDialog { Multiselect=true, Title="Pilih file untuk diunggah" }) { if(open.ShowDialog()!=DialogResult.OK) return; var slots=new SemaphoreSlim(2,2); await Task.WhenAll(open.FileNames.Select(async path=>{ await slots.WaitAsync(); try { await Upload(path, parent, Path.GetFileName(path), null, false); } finally { slots.Release(); } })); }
       // This runs only if every upload finished without throwing, because WhenAll rethrows.
       await RefreshFiles(); }
 }

@@ -88,14 +88,6 @@ if(!previewMode182)photoTimer182.Start();FormClosed+=delegate{photoTimer182.Disp
 /// </summary>
 private async Task SetupPhotos182(){string selected=Picker87.PickFolder(Handle,"Pilih folder foto yang ingin diselamatkan",photos182.Folder);if(selected==null||SamePath152(selected,photos182.Folder))return;photos182.Folder=selected;photos182.Approved=false;photos182.Cloud=SyncEngine171.Normal(PhotoBackup186.Destination(workspaceName))+"/";SavePhotos182();UpdatePhotos182();await CyclePhotos182();}
 /// <summary>
-/// Passes RunAsync a message mapper that swaps in the network message while the network is held, a
-/// predicate that stays true only while backup may continue, and a progress callback marshalled to
-/// the UI thread through BeginInvoke. A cancelled outcome only refreshes the label and skips the
-/// save. A certificate stop halts the timer and shows a warning. A positive TooLarge count shows
-/// its own warning.
-/// </summary>
-private async Task CyclePhotos182(){var outcome=await PhotoBackup186.RunAsync(client,workspace,workspaceName,Root,photos182,identity,message=>NetworkHeld76()?NetworkGate76.Message(networkGate76.State()):message,()=>photos182.Enabled&&!IsDisposed&&!PhotoTransfersPaused76&&!NetworkHeld76(),()=>this.BeginInvoke(new Action(delegate{SavePhotos182();UpdatePhotos182();})));if(outcome.Cancelled){if(!IsDisposed)UpdatePhotos182();return;}SavePhotos182();UpdatePhotos182();if(outcome.CertificateStop){photoTimer182.Stop();if(!IsDisposed)BeginInvoke(new Action(delegate{MsgBox183.Show(this,"Foto otomatis dihentikan karena sesi keamanan atau sertifikat tidak valid. Login ulang, pastikan waktu sistem benar, lalu tekan Lanjutkan foto.","Pemindaian foto dihentikan",System.Windows.Forms.MessageBoxButtons.OK,System.Windows.Forms.MessageBoxIcon.Warning);}));return;}if(outcome.TooLarge>0 && !IsDisposed)BeginInvoke(new Action(delegate{MsgBox183.Show(this,outcome.TooLarge+" file foto tidak otomatis dibatalkan agar server lama GalriLor tetap aman. Kompres atau pindahkan file tersebut lalu susun ulang folder foto agar batas terbaru dapat dicoba.","Foto belum dapat dibatalkan",System.Windows.Forms.MessageBoxButtons.OK,System.Windows.Forms.MessageBoxIcon.Warning);}));}
-/// <summary>
 /// Uses the in-memory report first. Otherwise it reads sync77-last-&lt;PairId&gt;.json if it is no
 /// larger than 1 MiB, and accepts it only when its PairId matches. The listed I/O, access, argument
 /// and invalid-operation errors give null, which callers treat as no report yet.

@@ -2,9 +2,9 @@
  * Backs up the newest ready version of every workspace file into a new folder, and saves the
  * newest version of one selected file. Both paths go through Download, which streams into a
  * temporary partial file, checks its Hash against the expected checksum, and only then moves it to
- * the target name. Offsite calls Session first and checks the manifest's workspace. It then
+ * the target name. Backup calls Session first and checks the manifest's workspace. It then
  * rewrites the backup manifest after every file, so a run that stops midway still leaves a record.
- * DownloadHighest needs exactly one non-folder list item selected.
+ * DownloadSelected needs exactly one non-folder list item selected.
  */
 using System;
 using System.Collections.Concurrent;
@@ -25,7 +25,7 @@ using System.Web.Script.Serialization;
 using System.Web;
 using System.Windows.Forms;
 public sealed partial class Galrilor171:Form,ISyncTransport171,ISyncMutations99,IRenameTransport182{
-async Task Offsite()
+async Task Backup()
 {
 	await Session();
 	using(FolderBrowserDialog dialog=new FolderBrowserDialog())
@@ -89,7 +89,7 @@ async Task Offsite()
 	}
 
 }
-async Task DownloadHighest()
+async Task DownloadSelected()
 {
 	if(list.SelectedItems.Count!=1)throw new Exception("Pilih satu file.");
 	var f=(Dictionary<string,object> )list.SelectedItems[0].Tag;
@@ -113,7 +113,7 @@ async Task Download(string id,long version,string path,string sha,long size)
 	// Download also refuses a file the user confirmed overwriting in the save dialog.
 	if(File.Exists(path))throw new Exception("File tujuan sudah ada; pilih nama baru.");
 	string temp=path+"."+Guid.NewGuid().ToString("N")+".partial";
-	await DownloadSlot157();
+	await WaitForDownloadSlot157();
 	HttpResponseMessage response;
 	try
 	{

@@ -17,7 +17,7 @@ using System.Threading.Tasks;
 using System.Windows.Forms;
 
 public sealed partial class Galrilor171 : Form, ISyncTransport171, ISyncMutations99, IRenameTransport182 {
-    async Task RestoreBackupToNewFolder() {
+    async Task Restore() {
         await Session();
         using (var dialog = new OpenFileDialog { Filter = "Manifest Galrilor|manifest170.json", Title = "Pilih backup untuk dipulihkan ke folder BARU" }) {
             if (dialog.ShowDialog() != DialogResult.OK) return;
@@ -123,7 +123,7 @@ public sealed partial class Galrilor171 : Form, ISyncTransport171, ISyncMutation
         // Each guard returns quietly, so the tick is a no-op unless there is an eligible pair, no
         // work is running, tokens exist, the scheduled time has come and the network is not held.
         if (!AnyEligible77() || busy || tokens == null || DateTime.UtcNow < nextSync || NetworkHeld76()) return;
-        await Run(Cycle171);
+        await Run(SyncNow171);
     }
 
     async Task OpenPairs77() {

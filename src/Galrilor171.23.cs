@@ -18,7 +18,7 @@ using System.Windows.Forms;
 
 public sealed partial class Galrilor171 : Form, ISyncTransport171, ISyncMutations99, IRenameTransport182
 {
-    private async System.Threading.Tasks.Task BackupAllVersions()
+    private async System.Threading.Tasks.Task BackupAll173()
     {
         await Session();
         using var dialog = new FolderBrowserDialog { Description = "Pilih lokasi backup seluruh versi. Salinan lokal tidak dienkripsi; gunakan drive terenkripsi milik Anda." };
@@ -95,7 +95,7 @@ public sealed partial class Galrilor171 : Form, ISyncTransport171, ISyncMutation
         Note("Backup semua versi: " + m.CopiedVersions + "/" + m.ExpectedVersions + ". " + (m.Complete ? "Checksum salinan cocok; uji pemulihan masih diperlukan." : "BELUM LENGKAP.") + " Lokasi: " + top);
     }
 
-    private async System.Threading.Tasks.Task RestoreAllVersions()
+    private async System.Threading.Tasks.Task RestoreAll173()
     {
         await Session();
         using var dialog = new OpenFileDialog { Filter = "Backup seluruh versi|manifest173.json", Title = "Pulihkan seluruh versi ke folder BARU" };

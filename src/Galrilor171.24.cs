@@ -12,14 +12,13 @@ using System.Threading; using System.Threading.Tasks; using System.Web.Script.Se
 using System.Windows.Forms;
 using System.Net.Http.Headers;
 using DokanNet;
-using DokanNet.Compatibility;
 [assembly: System.Reflection.AssemblyVersion("182.3.66.0")]
 public sealed partial class Galrilor171 : Form, ISyncTransport171, ISyncMutations99, IRenameTransport182 {
 /// <summary>
 /// Any non-GET call invalidates manifestBatch108 before sending, so cached batch data is dropped
 /// even if the write then fails; only GET requests are wrapped for retry.
 /// </summary>
-public async Task<Dictionary<string, object>> Api(string path, string method, object data, bool auth){ if(method != "GET") manifestBatch108.Invalidate(); if(method=="GET") return await Network175.Read(async()=>{using(HttpResponseMessage r=await Request(path,method,data,auth)) return Obj(json.DeserializeObject(await r.Content.ReadAsStringAsync()));},i=>Task.Delay(i),(e,i)=>LogRetry(path,method,e,i)); using(HttpResponseMessage res=await Request(path,method,data,auth)) return Obj(json.DeserializeObject(await res.Content.ReadAsStringAsync()));}
+public async Task<Dictionary<string, object>> Api(string path, string method="GET", object data=null, bool auth=true){ if(method != "GET") manifestBatch108.Invalidate(); if(method=="GET") return await Network175.Read(async()=>{using(HttpResponseMessage r=await Request(path,method,data,auth)) return Obj(json.DeserializeObject(await r.Content.ReadAsStringAsync()));},i=>Task.Delay(i),(e,i)=>LogRetry(path,method,e,i)); using(HttpResponseMessage res=await Request(path,method,data,auth)) return Obj(json.DeserializeObject(await res.Content.ReadAsStringAsync()));}
 /// <summary>
 /// The lambda returns true only to fit Network175.Read's value-returning signature, and each retry
 /// reruns the whole DownloadOnce175.

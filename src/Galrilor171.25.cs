@@ -31,7 +31,7 @@ using DokanOps = DokanNet.DokanOptions;
 
 public sealed partial class Galrilor171 : Form, ISyncTransport171, ISyncMutations99, IRenameTransport182
     {
-        async Task DoResume175()
+        async Task ResumeAll175()
         {
             await Session();
             string directory = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads", "test");

@@ -3,7 +3,7 @@
  * operations the server supports, and sends trash and move requests whose replies must echo every
  * field before they count. RegisterComputerIfNeeded118 runs at most once per five minutes unless
  * forced and posts each eligible pair through RegisterComputerMetadata118, remembering the last
- * accepted state per pair. RefreshFeature99 sets serverSync99, which GoneHome and MoveHome require
+ * accepted state per pair. ReadFeatures99 sets serverSync99, which TrashUnchanged99 and MoveUnchanged99 require
  * before calling the server. QueueUi99 holds one UI action while a sync transfer runs, and Pump99
  * later runs that held action.
  */
@@ -102,7 +102,7 @@ public sealed partial class Galrilor171 : Form, ISyncTransport171, ISyncMutation
         }
         catch (Exception exception) { computerIssue118 = exception.Message; }
     }
-    async Task RefreshFeature99()
+    async Task ReadFeatures99()
     {
         var binding = DriveBinding84;
         if (featureBinding99 == binding && DateTime.UtcNow < featureDue99) return;
@@ -121,7 +121,7 @@ public sealed partial class Galrilor171 : Form, ISyncTransport171, ISyncMutation
         // Server rollback compatibility: keep old clients non-destructive.
         catch (ApiFailure173 exception) { if (exception.Status != 404) throw; featureBinding99 = binding; }
     }
-    async Task GoneHome(SyncItem171 item)
+    async Task ISyncMutations99.TrashUnchanged99(SyncItem171 item)
     {
         if (!serverSync99) throw new IOException("Server belum mendukung sinkronisasi penghapusan.");
         var answer = await Api("/api/v1/desktop/sync99/" + Uri.EscapeDataString(item.Id) + "/", "POST", RevisionBody99(item, "trash", null, null), true);
@@ -129,7 +129,7 @@ public sealed partial class Galrilor171 : Form, ISyncTransport171, ISyncMutation
         // hash unchanged; a null local parent or hash is compared as an empty string.
         if (T(answer, "schema") != "galrilor-sync99-result" || T(answer, "id") != item.Id || T(answer, "state") != "trash" || T(answer, "name") != item.Name || T(answer, "parent") != (item.Parent ?? "") || B(answer, "folder") != item.Folder || N(answer, "version") != item.Version || T(answer, "sha256") != (item.Hash ?? "")) throw new IOException("Penghapusan belum dikonfirmasi oleh server.");
     }
-    async Task<SyncItem171> MoveHome(SyncItem171 item, string parent, string name)
+    async Task<SyncItem171> ISyncMutations99.MoveUnchanged99(SyncItem171 item, string parent, string name)
     {
         if (!serverSync99) throw new IOException("Server belum mendukung pemindahan bersyarat.");
         var answer = await Api("/api/v1/desktop/sync99/" + Uri.EscapeDataString(item.Id) + "/", "POST", RevisionBody99(item, "move", parent, name), true);

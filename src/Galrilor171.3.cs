@@ -143,11 +143,6 @@ new KeyValuePair<string,string>("Video",Environment.GetFolderPath(Environment.Sp
  /// </summary>
  string ComputerId118(){var path=Path.Combine(Root,"computer118-identity.json");SyncEngine171.NoLinks(path);if(!File.Exists(path)){byte[] content=Encoding.UTF8.GetBytes(json.Serialize(new{schema="galrilor-computer118-identity",device=Guid.NewGuid().ToString("D")}));try{using(var file=new FileStream(path,FileMode.CreateNew,FileAccess.Write,FileShare.None)){file.Write(content,0,content.Length);file.Flush(true);}}catch(IOException){if(!File.Exists(path))throw;}}if(new FileInfo(path).Length>4096)throw new IOException("Identitas komputer terlalu besar.");return ComputerIdentity118.Parse(json.Deserialize<Dictionary<string,object>>(File.ReadAllText(path,Encoding.UTF8)));}
  /// <summary>
- /// A registration failure whose message contains "404" falls back to the workspace connect call,
- /// with the workspace name escaped; any other HTTP error is rethrown.
- /// </summary>
- async Task<Dictionary<string,object>> RegisterComputerMetadata118(object body,CancellationToken cancellation){try{return await Json171(SignedJsonRequest171("POST",body,null,null,"system/machines/register"),cancellation).ConfigureAwait(false);}catch(HttpRequestException error){if(error.Message.IndexOf("404",StringComparison.Ordinal)<0)throw;return await Json171(SignedJsonRequest171("POST",body,null,null,"workspaces/"+Uri.EscapeDataString(workspace)+"/connect"),cancellation).ConfigureAwait(false);}}
- /// <summary>
  /// Skipped unless ComputerIdentity118.ShouldPublish allows it, no sync is running and the network
  /// gate allows traffic. Any path starting with two backslashes (UNC) marks the drive as network.
  /// The version is Major.Minor.Build when cloud files are supported, otherwise the full version
@@ -156,38 +151,11 @@ new KeyValuePair<string,string>("Video",Environment.GetFolderPath(Environment.Sp
  /// </summary>
  async Task PublishComputer118(bool force=false){var pair=ConfiguredMirror87();if(!ComputerIdentity118.ShouldPublish(pair,force)||syncExecuting||!NetworkGate76.Allowed())return;var report=CloudFiles160.PlatformReport();var windows=Environment.OSVersion.Version;string version=CloudFiles160.Supported()?windows.Major+"."+windows.Minor+"."+windows.Build:windows.ToString();var body=ComputerIdentity118.RegisterBody(SyncStore171.MachineId(),SyncStore171.MachineName(),Paths171().FirstOrDefault(x=>x.StartsWith("\\\\",StringComparison.Ordinal))==null?"local_drive":"network_drive",CloudFiles160.Supported()?"native_cloud_files":"sync_client",SyncEngine171.Desktop(),Environment.GetEnvironmentVariable("OS")+" "+version+(report.POSIXDeleteMode?" · POSIX delete mode":"")+(report.IntegrityStreams?" · integrity stream":""),true,CloudFiles160.Supported(),id: ComputerId118());await RegisterComputerMetadata118(body,default(CancellationToken)).ConfigureAwait(false);PairStore77.Replace(pairs77,pair,ComputerIdentity118.Published(pair));pairs77.Save(workspace);}
 
- async Task ReadFeatures99() {
-  // Nothing is fetched in preview or without a workspace, so the stored flags file keeps its last
-  // contents.
-  if(previewMode182||workspace==null) return;
-  var data = await Json171(Request171("GET", remote:"system/feature-flags"), default(CancellationToken)).ConfigureAwait(false);
-  // The response is re-serialized and stored as returned, without checking its content here.
-  FeatureFlags99.Store(Path.Combine(Root, "feature-flags-99.json"), json.Serialize(data));
-}
  /// <summary>
  /// A null Parent or Hash is sent as an empty string. new_parent and new_name stay null for a trash
  /// request.
  /// </summary>
  object RevisionBody99(SyncItem171 item,string action,string parent=null,string name=null){return new{action=action,name=item.Name,parent=item.Parent??"",version=item.Version,sha256=item.Hash??"",new_parent=parent,new_name=name};}
- async Task ISyncMutations99.TrashUnchanged99(SyncItem171 item){
-  // Refuses unless the item is not ignored and its local and remote kind and hash still match, so
-  // nothing is sent for an item edited since approval.
-  if(item.Ignored||!SyncEngine171.Equal171(item.LocalKind,item.RemoteKind)||!SyncEngine171.Equal171(item.LocalHash,item.RemoteHash))throw new InvalidOperationException("item changed before approved remove");
-  string path=SyncEngine171.Combine171(parent,item.Name);var response=await Json171(Request171("POST",remote:"drive/file/revision",body:RevisionBody99(item,"trash")),default(CancellationToken)).ConfigureAwait(false);
-  // The server's receipt must confirm a trash of the same path; otherwise the call throws even
-  // though the request was sent.
-  if(!ReceiptMatches182("trash",path,response))throw new InvalidOperationException("remote remove receipt mismatch");
- }
- async Task<SyncItem171> ISyncMutations99.MoveUnchanged99(SyncItem171 item,string parent,string name){
-  // Same unchanged-item check as trash, applied before any rename request is sent.
-  if(item.Ignored||!SyncEngine171.Equal171(item.LocalKind,item.RemoteKind)||!SyncEngine171.Equal171(item.LocalHash,item.RemoteHash))throw new InvalidOperationException("item changed before approved rename");
-  // from and to share the same parent and differ only in name; parent and name are also sent as
-  // the new location.
-  string from=SyncEngine171.Combine171(parent,item.Name),to=SyncEngine171.Combine171(parent,name);var response=await Json171(Request171("POST",remote:"drive/file/revision",body:RevisionBody99(item,"move",parent,name)),default(CancellationToken)).ConfigureAwait(false);
-  // A matching receipt must name both the old and the new path. The returned item is built from
-  // the server response, not from the input item.
-  if(!ReceiptMatches182("move",from,response,to))throw new InvalidOperationException("remote rename receipt mismatch");return PairItem182(response);
- }
  /// <summary>
  /// Updates from pairs not bound to the current identity and workspace are ignored. Repaints are
  /// limited to one per 150 ms unless the phase changes. For example, same-phase updates at 0, 50,

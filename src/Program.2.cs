@@ -29,7 +29,7 @@ public sealed partial class Galrilor171 : Form, ISyncTransport171, ISyncMutation
     /// Downloads one file version to a path that must not exist yet, so an existing file is never
     /// overwritten.
     /// </summary>
-    async Task DownloadExplorerFile82(CloudFile78 file, string destination, CancellationToken stop) {
+    async Task DownloadExplorer82(CloudFile78 file, string destination, CancellationToken stop) {
         CheckCloudBinding78(file);
         RequireBandwidth75();
         stop.ThrowIfCancellationRequested();
@@ -52,19 +52,6 @@ public sealed partial class Galrilor171 : Form, ISyncTransport171, ISyncMutation
         stop.ThrowIfCancellationRequested();
     }
 
-    /// <summary>
-    /// Reuses an existing connection and only attaches the drive when no path is set; otherwise
-    /// builds a new catalog.
-    /// </summary>
-    async Task OpenExplorer82() {
-        await Session();
-        if (explorer82 != null) {
-            if (string.IsNullOrEmpty(drivePath84)) AttachDrive84();
-            RefreshExplorerWindows82();
-            return;
-        }
-        await PrepareExplorerCatalog82();
-    }
 
     async Task PrepareExplorerCatalog82() {
         if (ConfiguredMirror87() != null)

@@ -19,8 +19,7 @@ using System.Collections.Generic;
 using System.Security.Cryptography;
 using System.Threading.Tasks;
 using System.Linq;
-namespace GalriLorWinForms {
-sealed class Galrilor171:Form,ISyncTransport171,ISyncMutations99,IRenameTransport182{
+sealed partial class Galrilor171:Form,ISyncTransport171,ISyncMutations99,IRenameTransport182{
 async Task RegisterComputer87(string local,string name,string pairId,bool drive,bool startup,string existingRemote,bool wholeWorkspace,bool enabled){
 // These local checks run before any network call, so a rejected folder never causes a cloud folder
 // to be created.
@@ -126,4 +125,4 @@ if(!ReviewComputer87(local,computerName,scan,false,out bool startup))return;
 // Passing null for existingRemote means a new cloud folder is always created for a browsed folder.
 await RegisterComputer87(local,computerName,Guid.NewGuid().ToString("N"),false,startup,null,false,true);await RefreshFiles();
 }}
-}}
+}

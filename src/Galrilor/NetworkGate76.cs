@@ -9,8 +9,6 @@
 using System;
 using System.Diagnostics;
 
-namespace Galrilor
-{
     public sealed class NetworkPaused76 : OperationCanceledException
     {
         public readonly string Reason;
@@ -181,4 +179,3 @@ namespace Galrilor
             }
         }
     }
-}

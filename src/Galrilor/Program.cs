@@ -13,8 +13,6 @@ using System.Drawing;
 using System.IO;
 using System.Windows.Forms;
 
-namespace Galrilor
-{
     public sealed partial class Galrilor171 : Form, ISyncTransport171, ISyncMutations99, IRenameTransport182
     {
         /// <summary>
@@ -150,14 +148,14 @@ namespace Galrilor
             // of sitting in a scrolling flow.
             var activityPage=new DesktopPage96("Rincian teknis"){Name="details",BackColor=surface181}; pages181.Pages.Add(activityPage);
             var technical=new TableLayoutPanel{Dock=DockStyle.Fill,ColumnCount=1,RowCount=2}; technical.RowStyles.Add(new RowStyle(SizeType.AutoSize)); technical.RowStyles.Add(new RowStyle(SizeType.Percent,100)); activityPage.Controls.Add(technical);
-            var activityActions=Flow181(); activityActions.Controls.Add(Action181("Ekspor laporan",Export171)); technical.Controls.Add(activityActions,0,0);
+            var activityActions=Flow181(); activityActions.Controls.Add(Action181("Ekspor laporan",ExportSyncReport)); technical.Controls.Add(activityActions,0,0);
             log.Dock=DockStyle.Fill; log.BorderStyle=BorderStyle.FixedSingle; log.BackColor=Color.White; log.ForeColor=muted; log.Font=new Font("Consolas",9F); technical.Controls.Add(log,0,1);
             var settings=Page181("settings","Pengaturan"); settings.Controls.Add(Caption181("Sinkronisasi folder",ink,13F));
-            var settingsActions=Flow181(); settingsActions.Dock=DockStyle.Top; settingsActions.MaximumSize=new Size(850,0); settingsActions.Controls.Add(Action181("Atur sinkronisasi",Setup171)); settingsActions.Controls.Add(Action181("Buka folder lokal",delegate(){return OpenLocal171(false);})); settingsActions.Controls.Add(Action181("Sinkron sekarang",Cycle171));
+            var settingsActions=Flow181(); settingsActions.Dock=DockStyle.Top; settingsActions.MaximumSize=new Size(850,0); settingsActions.Controls.Add(Action181("Atur sinkronisasi",OpenPairs77)); settingsActions.Controls.Add(Action181("Buka folder lokal",delegate(){return OpenLocalFolder(false);})); settingsActions.Controls.Add(Action181("Sinkron sekarang",SyncNow171));
             // The pause button is kept in pauseButton and calls Toggle171 directly instead of
             // going through Action181.
             pauseButton=new DesignButton83{Text="Jeda sinkronisasi"}; StyleButton181(pauseButton,false); pauseButton.Click+=delegate{Toggle171();}; settingsActions.Controls.Add(pauseButton);
-            settingsActions.Controls.Add(Action181("Riwayat lokal",delegate(){return OpenLocal171(true);})); settings.Controls.Add(settingsActions);
+            settingsActions.Controls.Add(Action181("Riwayat lokal",delegate(){return OpenLocalFolder(true);})); settings.Controls.Add(settingsActions);
             settings.Controls.Add(Caption181("Jaringan",ink,13F));
             settings.Controls.Add(Action181("Batas kecepatan unggah / unduh",delegate(){return ShowTask29(delegate(){ShowWindow29("bandwidth",BandwidthView75);});}));
             settings.Controls.Add(Action181("Jeda otomatis jaringan",delegate(){return ShowTask29(delegate(){ShowWindow29("network-pause",NetworkView76);});}));
@@ -257,4 +255,3 @@ namespace Galrilor
             finally { resizingColumns182=false; }
         }
     }
-}

@@ -16,8 +16,6 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 
-namespace Galrilor
-{
     public sealed class StreamConnection160 : IDisposable
     {
         private readonly string root, identity;
@@ -261,4 +259,3 @@ namespace Galrilor
         }
         private static readonly List<StreamConnection160> failedDisconnects = new List<StreamConnection160>();
     }
-}
