@@ -1,6 +1,9 @@
 /*
  * Checks a stored computer identity record, picks a display label for a sync folder, and maps a
  * pair's enabled flag and latest report onto one status text; the three helpers share no state.
+ * ShouldPublish, RegisterBody and Published serve PublishComputer118: an enabled mirror pair is
+ * published once (or again when forced), the body carries the computers118 schema, the device id
+ * and name plus the machine facts, and the published copy is flagged so it is not sent again.
  */
 using System;
 using System.Collections.Generic;
@@ -37,6 +40,15 @@ public static class ComputerIdentity118 {
     // known folder (for example a project folder under OneDrive\Documents).
     string name = Path.GetFileName(full);
     return name.Length > 160 ? name.Substring(0, 160) : name;
+  }
+
+  public static bool ShouldPublish(SyncPair171 pair, bool force) { return pair != null && pair.Enabled && (force || !pair.Published118); }
+
+  public static SyncPair171 Published(SyncPair171 pair) { var copy = pair.Copy159(); copy.Published118 = true; return copy; }
+
+  public static object RegisterBody(string machineId, string machineName, string driveKind, string client, string desktopVersion, string os, bool syncing, bool cloudFiles, string id) {
+    return new { schema = "galrilor-computer118", device = Parse(new Dictionary<string, object> { { "schema", Schema }, { "device", id } }), name = machineName, roots = new object[0],
+      machine = machineId, drive = driveKind, client = client, desktop = desktopVersion, os = os, syncing = syncing, cloud_files = cloudFiles };
   }
 
   public static string Status(bool enabled, SyncReport171 r) {

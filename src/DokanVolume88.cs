@@ -161,7 +161,7 @@ public sealed class DokanVolume88 : IVolume88, IDisposable
                     var raw = new byte[16384];
                     descriptor.GetBinaryForm(raw, 0);
                     o.VolumeSecurityDescriptor = raw;
-                    o.VolumeSecurityDescriptorLength = (uint)descriptor.BinaryLength;
+                    o.VolumeSecurityDescriptorLength = (int)descriptor.BinaryLength;
                 }
             })
             .Build(files);

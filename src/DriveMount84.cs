@@ -118,6 +118,11 @@ public sealed class DriveMount84 {
         host.Unbrand(state);
         NoLinks(index); File.Delete(index);
     }
+    /// <summary>
+    /// True when the recorded letter now also maps somewhere other than the recorded folder, so
+    /// another owner holds it.
+    /// </summary>
+    public bool Occupied() { var state = Read(); if (state == null) return false; var target = NativeTarget(state.Directory); return host.Targets(state.Letter).Any(x => !Same(x, target)); }
     public string Mount(string directory, string binding, string icon) {
         ValidateDirectory(directory);
         if (!Directory.Exists(directory)) throw new IOException("Folder Explorer belum tersedia.");

@@ -24,6 +24,17 @@ public sealed class ExplorerCatalog82
     public List<string> Directories = new List<string>();
     public List<ExplorerEntry82> Files = new List<ExplorerEntry82>();
     public int UnsupportedFiles;
+    /// <summary>
+    /// Where one catalog file's content lives: Temporary is the verified copy in the store (named
+    /// Key-of-the-descriptor plus Kind, the extension), Final the placeholder path under the root,
+    /// Key the expected SHA-256 and Size the expected length.
+    /// </summary>
+    public sealed class CacheEntry { public string Temporary, Final, Key, Kind; public long Size; }
+    /// <summary>
+    /// Two catalogs are the same list when account, workspace and the metadata Key match.
+    /// </summary>
+    public override bool Equals(object other) { var that = other as ExplorerCatalog82; return that != null && that.Account == Account && that.Workspace == Workspace && that.Key == Key; }
+    public override int GetHashCode() { return (Key ?? "").GetHashCode(); }
 
     /// <summary>
     /// Callers handle one exception type for all failed checks, whatever the cause.
@@ -99,7 +110,7 @@ public static ExplorerCatalog82 Build(IEnumerable<SyncItem171> source, string ac
         // are only counted.
         foreach (var it in items) if (it.Folder) catalog.Directories.Add(paths[it.Id]);
         else if (it.State != "ready" || !CloudCache78.CanOpen(it.Name) || it.Size > 512L * 1024 * 1024) catalog.UnsupportedFiles++;
-        else { var cf = new CloudFile78 { Origin = "https://my.galrilor.com", Account = account, Workspace = workspace, Id = it.Id, Name = it.Name, Version = it.Version, Size = it.Size, Sha256 = it.Hash }; CloudCache78.Validate(cf); catalog.Files.Add(new ExplorerEntry82 { RelativePath = paths[it.Id], File = cf }); }
+        else { var cf = new CloudFile78 { Origin = "https://my.galrilor.example", Account = account, Workspace = workspace, Id = it.Id, Name = it.Name, Version = it.Version, Size = it.Size, Sha256 = it.Hash }; CloudCache78.Validate(cf); catalog.Files.Add(new ExplorerEntry82 { RelativePath = paths[it.Id], File = cf }); }
         // Sorting by depth puts every parent before its children. Ordinal ordering makes Key the
         // same for the same content.
         catalog.Directories = catalog.Directories.OrderBy(x => x.Count(c => c == '/')).ThenBy(x => x, StringComparer.Ordinal).ToList();

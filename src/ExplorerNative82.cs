@@ -326,6 +326,45 @@ public static class ExplorerNative82 {
         foreach (string lockedItem in locks.Keys) if (File.Exists(lockedItem)) ExplorerCatalog82.Need((File.GetAttributes(lockedItem) & FileAttributes.ReparsePoint) == 0, "Windows belum melepas seluruh placeholder. Folder dipertahankan untuk diperiksa.");
     }
     /// <summary>
+    /// Roots whose connection is paused while the list is rebuilt; Fetch answers them as busy.
+    /// </summary>
+    static readonly HashSet<string> suspended = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+    static readonly List<Connection> live = new List<Connection>();
+    static bool Suspended(string root) { lock (suspended) return suspended.Contains(Path.GetFullPath(root)); }
+    /// <summary>
+    /// Pauses serving the root; with cancel, fetches already running on it are cancelled too.
+    /// </summary>
+    public static void Suspend(string directory, bool cancel) {
+        lock (suspended) suspended.Add(Path.GetFullPath(directory));
+        if (cancel) { Connection[] open; lock (live) open = live.Where(c => string.Equals(Path.GetFullPath(c.Directory), Path.GetFullPath(directory), StringComparison.OrdinalIgnoreCase)).ToArray(); foreach (Connection c in open) c.CancelPending(); }
+    }
+    public static void Resume(string directory) { lock (suspended) suspended.Remove(Path.GetFullPath(directory)); }
+    public static void Diagnostic(string text) { Trace.WriteLine("explorer82 " + DateTime.UtcNow.ToString("o") + " " + text); }
+    /// <summary>
+    /// Swaps the root over to a new catalog of the same account and workspace: the current connection
+    /// is closed and detached, the old list's own copies (verified against the old catalog) and its
+    /// emptied folders are removed, the new placeholders are created and a new connection serves
+    /// them. work keeps standing for the root, so its members follow the new connection.
+    /// </summary>
+    public static void Replace(Connection work, ExplorerCatalog82 catalog, Func<CloudFile78, CancellationToken, Task<string>> supply, Action<string> note) {
+        Connection current = work.Current; string root = work.Directory;
+        RequirePlatform(root); catalog.Validate(root);
+        ExplorerCatalog82.Need(catalog.Account == current.Catalog.Account && catalog.Workspace == current.Catalog.Workspace, "Daftar Explorer baru bukan untuk akun ini.");
+        current.Dispose(); Detach(root, current.Catalog);
+        foreach (ExplorerEntry82 entry in current.Catalog.Files) {
+            string path = ExplorerCatalog82.LocalPath(root, entry.RelativePath); SafeParents(root, path);
+            if (!File.Exists(path)) continue;
+            using (ExplorerCatalog82.VerifiedSource(path, entry.File, CancellationToken.None)) { }
+            File.SetAttributes(path, File.GetAttributes(path) & ~FileAttributes.ReadOnly); File.Delete(path);
+        }
+        foreach (string folder in current.Catalog.Directories.OrderByDescending(d => d.Count(c => c == '/'))) {
+            string path = ExplorerCatalog82.LocalPath(root, folder);
+            if (Directory.Exists(path) && Directory.GetFileSystemEntries(path).Length == 0) Directory.Delete(path);
+        }
+        Create(root, catalog);
+        work.Adopt(new Connection(root, catalog, supply, note, false));
+    }
+    /// <summary>
     /// A live callback connection for one verified sync root; it must be disposed to disconnect.
     /// </summary>
     public sealed class Connection : IDisposable {
@@ -357,6 +396,32 @@ public static class ExplorerNative82 {
         /// Counters updated only through Interlocked from callback threads.
         /// </summary>
         public int FetchCount, FailureCount, CompletedCount, DeleteDenials, RenameDenials;
+        /// <summary>
+        /// Set by Replace: the connection on the new catalog that this one now stands for.
+        /// </summary>
+        Connection next;
+        /// <summary>
+        /// Names of files whose deletion Explorer asked for (and was refused).
+        /// </summary>
+        readonly HashSet<string> deleting = new HashSet<string>(StringComparer.Ordinal);
+        internal Connection Current { get { Connection c = this; while (c.next != null) c = c.next; return c; } }
+        internal ExplorerCatalog82 Catalog { get { return catalog; } }
+        internal void Adopt(Connection fresh) { lock (gate) next = fresh; }
+        internal void CancelPending() { lock (gate) foreach (Pending item in pending) item.Stop.Cancel(); }
+        public string Directory { get { return root; } }
+        public List<ExplorerEntry82> Files { get { return Current.catalog.Files; } }
+        public bool Closed { get { Connection c = Current; lock (c.gate) return c.stopped; } }
+        public bool IsDeleting(string name) { Connection c = Current; lock (c.gate) return c.deleting.Contains(name); }
+        /// <summary>
+        /// The store entry for the one catalog file with this name: its verified copy lives under
+        /// &lt;explorer folder&gt;\store82 as the cache key plus the extension.
+        /// </summary>
+        public ExplorerCatalog82.CacheEntry Cache(string name) {
+            Connection c = Current; ExplorerEntry82[] matches = c.catalog.Files.Where(e => e.File.Name == name).ToArray();
+            ExplorerCatalog82.Need(matches.Length == 1, "File tidak tunggal pada daftar Explorer: " + name);
+            string kind = Path.GetExtension(name).ToLowerInvariant();
+            return new ExplorerCatalog82.CacheEntry { Temporary = Path.Combine(Path.GetDirectoryName(root), "store82", CloudCache78.Key(matches[0].File) + kind), Final = ExplorerCatalog82.LocalPath(root, matches[0].RelativePath), Key = matches[0].File.Sha256, Kind = kind, Size = matches[0].File.Size };
+        }
         public Connection(string directory, ExplorerCatalog82 plan, Func<CloudFile78, CancellationToken, Task<string>> supply, Action<string> message, bool fixture = false) {
             // Checks the platform and catalog, then the root identity, before any callback is
             // registered.
@@ -383,6 +448,7 @@ public static class ExplorerNative82 {
                 new CallbackRegistration { Type = 11 /*NOTIFY_RENAME*/, Function = Marshal.GetFunctionPointerForDelegate(denyRename) }, new CallbackRegistration { Type = uint.MaxValue } };
             // The fixture flag leaves out one connect flag that normal connections set.
             Hr(CfConnectSyncRoot(root, callbacks, IntPtr.Zero, 0x4 | (uint)(fixture ? 0 : 8), out key), "Koneksi Explorer gagal");
+            lock (live) live.Add(this);
         }
         /// <summary>
         /// Rejects callback info whose native Size is below the 152 bytes this layout expects,
@@ -405,7 +471,7 @@ public static class ExplorerNative82 {
         /// Answers delete and rename notifications with the failure status, so Explorer reports the
         /// operation as refused; a failed answer is only logged.
         /// </summary>
-        void Deny(IntPtr value, uint kind) { try { CallbackInfo info = ReadInfo(value); Execute(info, 0, 0, IntPtr.Zero, unchecked((int)0xC0000001), kind); if (kind == 6) Interlocked.Increment(ref DeleteDenials); else if (kind == 7) Interlocked.Increment(ref RenameDenials); } catch (Exception error) { Log(error); } }
+        void Deny(IntPtr value, uint kind) { try { CallbackInfo info = ReadInfo(value); Execute(info, 0, 0, IntPtr.Zero, unchecked((int)0xC0000001), kind); if (kind == 6) { Interlocked.Increment(ref DeleteDenials); if (entries.TryGetValue(Blob(info.FileIdentity, info.FileLength), out ExplorerEntry82 denied)) lock (gate) deleting.Add(denied.File.Name); } else if (kind == 7) Interlocked.Increment(ref RenameDenials); } catch (Exception error) { Log(error); } }
         /// <summary>
         /// Cancels every pending fetch with the same transfer key under gate; removal and disposal
         /// of a fetch also hold gate, so a disposed token source is never cancelled here.
@@ -437,7 +503,7 @@ public static class ExplorerNative82 {
                 long[] range = ExplorerCatalog82.AlignedRange(info.FileSize, request.Offset, request.Length);
                 // At most 8 fetches run at once; a ninth request fails with a busy message instead
                 // of queueing.
-                bool locked = false; try { Monitor.Enter(gate, ref locked); ExplorerCatalog82.Need(!stopped && pending.Count < 8, "Explorer sibuk. Coba buka file kembali."); item = new Pending { Transfer = info.Transfer }; pending.Add(item); } finally { if (locked) Monitor.Exit(gate); }
+                bool locked = false; try { Monitor.Enter(gate, ref locked); ExplorerCatalog82.Need(!stopped && !Suspended(root) && pending.Count < 8, "Explorer sibuk. Coba buka file kembali."); item = new Pending { Transfer = info.Transfer }; pending.Add(item); } finally { if (locked) Monitor.Exit(gate); }
                 // The loop variables are copied so the background task uses this request's values.
                 Interlocked.Increment(ref FetchCount); var current = item; var copiedInfo = info;
                 Task.Run(async () => { try {
@@ -475,7 +541,7 @@ public static class ExplorerNative82 {
         /// The first call sets stopped, cancels all pending fetches and takes the key under gate;
         /// later calls return immediately.
         /// </summary>
-        public void Dispose() { long closing; bool locked = false; try { Monitor.Enter(gate, ref locked); if (stopped) return; stopped = true; foreach (Pending item in pending) item.Stop.Cancel(); closing = key; key = 0; } finally { if (locked) Monitor.Exit(gate); }
+        public void Dispose() { Connection forward = next; if (forward != null) forward.Dispose(); lock (live) live.Remove(this); long closing; bool locked = false; try { Monitor.Enter(gate, ref locked); if (stopped) return; stopped = true; foreach (Pending item in pending) item.Stop.Cancel(); closing = key; key = 0; } finally { if (locked) Monitor.Exit(gate); }
             // A failed disconnect keeps this object in the static list before throwing, so native
             // code never calls into collected delegates.
             if (closing != 0) { int result = CfDisconnectSyncRoot(closing); if (result < 0) { bool retain = false; try { Monitor.Enter(failedDisconnects, ref retain); failedDisconnects.Add(this); } finally { if (retain) Monitor.Exit(failedDisconnects); } Hr(result, "Putus koneksi Explorer gagal"); } }

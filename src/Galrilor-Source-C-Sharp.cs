@@ -395,7 +395,7 @@ public sealed class HomeCard100 : Panel
         e.Graphics.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
         // Clamped between 2 and one less than the smaller side. AddArc treats it as the ellipse
         // size, so each corner curves with half this radius.
-        int radius = Math.Max(2, Math.Min(32 * DeviceDpi / 96, Math.Min(Width, Height) - 1));
+        int radius = Math.Max(2, Math.Min((int)(32 * e.Graphics.DpiX / 96), Math.Min(Width, Height) - 1));
         using (var path = new System.Drawing.Drawing2D.GraphicsPath())
         using (var border = new SolidBrush(BackColor))
         {

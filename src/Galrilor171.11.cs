@@ -371,7 +371,7 @@ public sealed partial class Galrilor171 : Form, ISyncTransport171, ISyncMutation
         for (int i = 0; i < items.Length; i++) { page.Controls.Add(items[i]); page.Controls.SetChildIndex(items[i], i); }
         SetBackupButtons32(); LiteralCaptions182(page);
         pages181.PageChanged += async (s, e) => { if ((string)s == "backup") await RefreshBackup32("status"); };
-        backupTimer32.Tick += async (s, e) => { if (pages181.Active == "backup" && !backupBusy32) { try { await RefreshBackup32("status"); } catch (Exception error) { Note(error.Message); } } };
+        backupTimer32.Tick += async (s, e) => { if (pages181.ActivePage != null && pages181.ActivePage.Name == "backup" && !backupBusy32) { try { await RefreshBackup32("status"); } catch (Exception error) { Note(error.Message); } } };
         FormClosed += (s, e) => { backupTimer32.Stop(); backupTimer32.Dispose(); };
         if (!previewMode182) backupTimer32.Start();
     }

@@ -325,7 +325,7 @@ public sealed partial class Galrilor171 : Form, ISyncTransport171, ISyncMutation
             if (syncPair == null) return;
             title.Text = "Konflik file";
             List<ConflictRecord41> records = Records41(syncPair); rows.BeginUpdate(); rows.Items.Clear();
-            foreach (ConflictRecord41 r in records) { ListViewItem item = new ListViewItem(LeafName83(r.Original)); item.SubItems.Add(When37(r.DetectedUtc)); item.SubItems.Add(r.Side == 0 ? "Komputer ini" : "GalriLor"); item.Tag = r; rows.Items.Add(item); }
+            foreach (ConflictRecord41 r in records) { ListViewItem item = new ListViewItem(LeafName83(r.Original)); item.SubItems.Add(When137(r.DetectedUtc.ToLocalTime())); item.SubItems.Add(r.Side == 0 ? "Komputer ini" : "GalriLor"); item.Tag = r; rows.Items.Add(item); }
             // With an empty list the dialog shrinks to a small centered form, hides Detail, and
             // still runs selection so both cards show "not found".
             rows.EndUpdate(); if (rows.Items.Count == 0) { lead.Text = "Tidak ada konflik yang menunggu."; notice.Text = "Daftar ini sudah kosong."; details.Visible = false; form.MinimumSize = Minimum186(new Size(720, 360)); form.Size = Size29(680, 336); Center186(form, Px29(680), Px29(336)); selection(); return; }

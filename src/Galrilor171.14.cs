@@ -53,11 +53,15 @@ public sealed partial class Galrilor171 : Form, ISyncTransport171, ISyncMutation
         // the "action29" that make assigned.
         var save=make("save","Simpan salinan ke PC",240);save.Tag="primary29";var reset=make("reset","Kembalikan awal",200);var close=make("close","Tutup",130);footer.Controls.AddRange(new Control[]{save,reset,close});
         var all=new[]{left,right,horizontal,vertical,crop,undo,save,reset,close};
+        // One PhotoEditorSession80 per window: its handlers share the state and the saving flag, and its
+        // UpdateView keeps the title, status and buttons current after every edit.
+        var session=new PhotoEditorSession80{form=form,shell=shell,heading=heading,hint=hint,canvas=canvas,status=status,crop=crop,undo=undo,save=save,reset=reset,all=all,owner=this,state=state,fixture=fixture};session.update=session.UpdateView;session.edit=session.ApplyEdit;
+        left.Click+=session.RotateLeft;right.Click+=session.RotateRight;horizontal.Click+=session.FlipHorizontal;vertical.Click+=session.FlipVertical;crop.Click+=session.CropClicked;undo.Click+=session.UndoClicked;reset.Click+=session.ResetClicked;save.Click+=session.SaveClicked;close.Click+=session.CloseClicked;canvas.SelectionChanged+=session.SelectionChanged;form.KeyDown+=session.EditorKeyDown;form.FormClosing+=session.EditorClosing;form.FormClosed+=session.EditorClosed;shell.Layout+=session.ShellLayout;
         // Enables every button only while not saving. Crop needs a selection at least 1 by 1. Undo
         // needs undo history or any non-zero selection. Reset needs the document to differ from
         // the source, or a selection to exist. Running update once here makes the opening state
         // match, for example crop, undo and reset all disabled on a fresh photo.
-        Action update=()=>{bool b=!saving;left.Enabled=b;right.Enabled=b;horizontal.Enabled=b;vertical.Enabled=b;crop.Enabled=b&&canvas.Selection.Width>=1&&canvas.Selection.Height>=1;undo.Enabled=b&&(state.UndoCount>0||canvas.Selection.Width>0||canvas.Selection.Height>0);save.Enabled=b;reset.Enabled=b&&(!state.Equals(state.Document,state.Source)||canvas.Selection.Width>0||canvas.Selection.Height>0);close.Enabled=b;};update();LiteralCaptions182(form);return form;
+        Action update=()=>{bool b=!saving;left.Enabled=b;right.Enabled=b;horizontal.Enabled=b;vertical.Enabled=b;crop.Enabled=b&&canvas.Selection.Width>=1&&canvas.Selection.Height>=1;undo.Enabled=b&&(state.CanUndo||canvas.Selection.Width>0||canvas.Selection.Height>0);save.Enabled=b;reset.Enabled=b&&(state.CanReset||canvas.Selection.Width>0||canvas.Selection.Height>0);close.Enabled=b;};update();session.UpdateView();LiteralCaptions182(form);return form;
     }
     /// <summary>
     /// Runs a scripted pass over a 640x360 fixture photo, clicking buttons and checking the photo
@@ -142,7 +146,7 @@ public sealed partial class Galrilor171 : Form, ISyncTransport171, ISyncMutation
         BackgroundTransferQueue901.Normal();bool released=false,markedOpening=false;try{var release=TransferControl901.BeginNormal(cancellation);try{await release.WaitAsync(cancellation).ConfigureAwait(false);}catch(Exception exception){BackgroundTransferQueue901.Release(false);if(release.Cancelled)throw new TransferCancelledException463();if(TransferControl901.PreferenceChanged())throw new BackgroundWorkDeferred901();throw new TransferCancelledException463();}
         // Progress is bytes received over total, so 25 of 100 gives 0.25; an unknown total of 0
         // reports 0 rather than dividing by zero.
-        released=true;markedOpening=true;ExplorerNative82.Diagnostic("requested path="+cache.Temporary+"; exists="+File.Exists(cache.Temporary)+"; finalExists="+File.Exists(cache.Final)+"; deleting="+explorer82.IsDeleting(file.Name)+"; canceled="+cancellation.IsCancellationRequested+"; action=download");var temporary=await Task.Run(()=>ExplorerStore82.Download(cache,m=>ApiBytes(HttpMethod.Get,"cloud/files/"+Uri.EscapeDataString(file.Name)+"/download",m),(c,d)=>Progress(d>0?(double)c/d:0),_=>{},cancellation),cancellation).ConfigureAwait(false);return temporary;}
+        released=true;markedOpening=true;ExplorerNative82.Diagnostic("requested path="+cache.Temporary+"; exists="+File.Exists(cache.Temporary)+"; finalExists="+File.Exists(cache.Final)+"; deleting="+explorer82.IsDeleting(file.Name)+"; canceled="+cancellation.IsCancellationRequested+"; action=download");var temporary=await Task.Run(()=>ExplorerStore82.Download(cache,(path,stop)=>DownloadExplorer82(file,path,stop),(c,d)=>Progress(d>0?(double)c/d:0),_=>{},cancellation),cancellation).ConfigureAwait(false);return temporary;}
         finally{if(released)BackgroundTransferQueue901.Release(false);if(markedOpening)TransferControl901.EndOpen(cancellation);}
     }
     /// <summary>
@@ -163,7 +167,7 @@ public sealed partial class Galrilor171 : Form, ISyncTransport171, ISyncMutation
             // resumed and re-attached before the error is thrown, so the old list keeps working.
             if(drive84.Occupied()){explorerAttempt82="";ExplorerNative82.Resume(work.Directory);if(explorer82==work)explorerMessage82="Huruf drive sedang dipakai.";AttachDrive84();throw new IOException("Huruf drive GalriLor sedang dipakai. Lepaskan drive atau pilih huruf lain.");}
             // Fetches the full listing with an empty query and converts it for the mirror.
-            ExplorerCatalog82 catalog=CatalogForMirror89(await ApiJson(HttpMethod.Get,"cloud/files?q=",null,45000));
+            ExplorerCatalog82 catalog=CatalogForMirror89(await ApiJson(HttpMethod.Get,"/api/v1/manifest/",null,45000));
             // A connection swapped during the fetch is resumed and the method returns without
             // changing anything.
             if(explorer82!=work){ExplorerNative82.Resume(work.Directory);return;}
@@ -209,7 +213,7 @@ public sealed partial class Galrilor171 : Form, ISyncTransport171, ISyncMutation
     Form ExplorerView82(){var form=Frame29("File Explorer GalriLor",new Size(860,700),null);var body=Body29(false);form.Controls.Add(body);body.Controls.Add(Label29(driveBlocked91?"GalriLor · mode folder":"Drive GalriLor di This PC",20,true));if(driveBlocked91){body.Controls.Add(Label29("Windows memblokir komponen drive (kode 1275). Aplikasi dan backup folder tetap tersedia. Huruf drive dan kapasitas GalriLor di This PC belum aktif; kuota akun dapat dilihat di aplikasi.",10,true));}body.Controls.Add(Label29("Drive sinkron menerima file baru dan perubahan dari File Explorer, lalu menyinkronkannya ke folder cloud khusus. Salinan lokal tersedia offline. Pilih Backup folder laptop untuk Documents, Desktop, foto, atau folder lainnya.",10.5f,false));
         var state=Label29("",10,true);state.Name="explorer-state82";body.Controls.Add(state);
         var prepare=Button29(driveBlocked91?"Drive belum tersedia (1275)":"Aktifkan drive sinkron",ActivateMirror87,true,true);prepare.Enabled=!driveBlocked91;prepare.Name="explorer-prepare82";body.Controls.Add(prepare);
-        var backup=Button29("Backup folder utama",BackupCommonFolders90,false,true);backup.Name="explorer-backup87";body.Controls.Add(backup);
+        var backup=Button29("Backup folder utama",ChooseComputerFolders90,false,true);backup.Name="explorer-backup87";body.Controls.Add(backup);
         body.Controls.Add(Button29("Pilih folder lain",AddComputerFolder87,false,true));var snapshot=Button29("Buka daftar cloud baca-saja",PrepareExplorer82,false,true);snapshot.Name="explorer-snapshot87";body.Controls.Add(snapshot);var resume=Button29("Hubungkan daftar tersimpan",ResumeExplorer82,false,true);resume.Name="explorer-resume82";body.Controls.Add(resume);var open=Button29("Buka File Explorer",OpenExplorer82,false,true);open.Name="explorer-open82";body.Controls.Add(open);
         var detach=Button29("Lepaskan tampilan Explorer",DetachExplorer82,false,true);detach.Name="explorer-detach82";body.Controls.Add(detach);
         body.Controls.Add(Label29("Mode daftar cloud baca-saja tetap tersedia terpisah. Daftarnya mengikuti saat penyiapan dan perlu disiapkan ulang untuk diperbarui. Mode ini belum mendukung unggahan melalui Explorer. Penghapusan dan pemindahan antar-folder pada drive sinkron belum diteruskan otomatis.",9,false));

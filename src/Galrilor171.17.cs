@@ -48,7 +48,7 @@ public sealed partial class Galrilor171 : Form, ISyncTransport171, ISyncMutation
             var uri = new Uri(T(session, "url"));
             // The returned address is accepted only with https, the one expected host, the default
             // port and this exact path; anything else aborts before a browser opens.
-            if (uri.Scheme != "https" || uri.Host != "auth.cloudfiles.example" || !uri.IsDefaultPort || uri.AbsolutePath != "/auth/") throw new Exception("Alamat persetujuan perangkat tidak valid.");
+            if (Origin == DefaultOrigin85 ? (uri.Scheme != "https" || uri.Host != "auth.cloudfiles.example" || !uri.IsDefaultPort || uri.AbsolutePath != "/auth/") : !LocalApproval85(uri)) throw new Exception("Alamat persetujuan perangkat tidak valid.");
             // Only these three modes add a query, and the builder replaces any query the server
             // returned; other modes keep the address as given.
             if (mode == "google" || mode == "email" || mode == "register-email") { var b = new UriBuilder(uri); b.Query = "mode=" + mode; uri = b.Uri; }
@@ -130,7 +130,7 @@ public sealed partial class Galrilor171 : Form, ISyncTransport171, ISyncMutation
             if (tokens == null) throw new Exception("Klik Masuk melalui browser untuk menghubungkan perangkat.");
             // The refresh runs inside the lock, so callers that queued behind it then read the new
             // token instead of refreshing again.
-            if (expires <= DateTime.UtcNow || File.Exists(RefreshGuardFile173)) await RefreshSession173();
+            if (expires <= DateTime.UtcNow || File.Exists(RefreshGuardFile173)) await RefreshGuardedAsync();
             return T(tokens, "token");
         }
         finally { tokenLock.Release(); }

@@ -132,9 +132,9 @@ async Task Download(string id,long version,string path,string sha,long size)
 	{
 		using(var r=response)
 		using(Stream s=await r.Content.ReadAsStreamAsync())
-		using(var fs=new FileStream(temp,FileMode.CreateNew,FileAccess.Write,FileShare.None))
+		using(var fs=new FileStream(temp,FileMode.CreateNew,System.IO.FileAccess.Write,FileShare.None))
 		{
-			await DownloadStream75.Copy(s,fs,size,downloadPacer75,CancellationToken.None,()=>SetText(status,"Mengunduh"));
+			await DownloadStream75.Copy(s,fs,size,downloadPacer75,CancellationToken.None,()=>SetText(activity181,"Mengunduh"));
 			fs.Flush();
 
 		}

@@ -46,7 +46,7 @@ public sealed partial class Galrilor171 : Form, ISyncTransport171, ISyncMutation
                 var path = Path.Combine(backupFolder, backupFile);
                 // Any missing file, size mismatch or checksum mismatch aborts the whole restore
                 // before anything is created in the cloud.
-                if (!File.Exists(path) || new FileInfo(path).Length != N(version, "size") || await Task.Run(() => H(path)) != T(version, "sha256"))
+                if (!File.Exists(path) || new FileInfo(path).Length != N(version, "size") || await Task.Run(() => Hash(path)) != T(version, "sha256"))
                     throw new Exception("Isi backup tidak lengkap atau checksum berbeda.");
             }
 
@@ -119,7 +119,7 @@ public sealed partial class Galrilor171 : Form, ISyncTransport171, ISyncMutation
         }
     }
 
-    async void AutoSyncTick() {
+    async Task Tick171() {
         // Each guard returns quietly, so the tick is a no-op unless there is an eligible pair, no
         // work is running, tokens exist, the scheduled time has come and the network is not held.
         if (!AnyEligible77() || busy || tokens == null || DateTime.UtcNow < nextSync || NetworkHeld76()) return;
@@ -129,7 +129,7 @@ public sealed partial class Galrilor171 : Form, ISyncTransport171, ISyncMutation
     async Task OpenPairs77() {
         // With no pairs, the add-pair flow runs in place of an empty window.
         if (pairs77.Pairs.Count == 0) {
-            await AddPair77();
+            await AddComputerFolder87();
             return;
         }
         ShowWindow29("pairs", PairsView77);
@@ -166,6 +166,6 @@ public sealed partial class Galrilor171 : Form, ISyncTransport171, ISyncMutation
     }
 
     async Task SyncAllPairs() {
-        await CyclePairs77();
+        await SyncNow171();
     }
 }

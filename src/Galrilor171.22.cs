@@ -56,7 +56,7 @@ public sealed partial class Galrilor171 : Form, ISyncTransport171, ISyncMutation
     int visibleControls=Galrilor171.VisibleControls182(page); string path=current==0?run.destination:Path.Combine(Path.GetDirectoryName(run.destination)??"",Path.GetFileNameWithoutExtension(run.destination)+"-"+width+"-"+pages[index]+".png");
     object columns=null; bool columnsValid=true; bool literals=Galrilor171.LiteralCaptionsValid182(owner.form); if(pages[index]=="files") columns=owner.form.ColumnProof182(out columnsValid);
     using(Bitmap b=new Bitmap(owner.form.Width,owner.form.Height)) {
-     owner.form.DrawToBitmap(b,new Rectangle(0,0,b.Width,b.Height));
+     NativePreview81.Draw(owner.form,b);
      int sidebarInk=Galrilor171.PreviewInk182(b,Galrilor171.PreviewBounds182(owner.form,sidebar)); int pageInk=Galrilor171.PreviewInk182(b,Galrilor171.PreviewBounds182(owner.form,page));
      // The PNG is saved and its record added even when ok is false, so a failing capture still
      // appears in the results before the exception ends the run.
@@ -75,7 +75,7 @@ public sealed partial class Galrilor171 : Form, ISyncTransport171, ISyncMutation
    } catch(Exception error){ run.error=error.GetType().Name+": "+error.Message; owner.form.Close(); }
   }
  }
- async Task RefreshGuardedAsync() { await RefreshGuard173.Run(aou,RefreshReplayable173,aov,aow,aox,aoy,AuthState173); }
+ async Task RefreshGuardedAsync() { await RefreshGuard173.Run(()=>File.Exists(RefreshGuardFile173),RefreshReplayable173,()=>Atomic(RefreshGuardFile173,Encoding.UTF8.GetBytes(DateTime.UtcNow.ToString("o"))),refreshTokens,()=>ClearFile71(RefreshGuardFile173),()=>{tokens=null;ForgetSession164();},AuthState173); }
  /// <summary>
  /// Posts the stored refresh token and hands the whole response to SaveTokens.
  /// </summary>

@@ -48,7 +48,7 @@ public sealed partial class Galrilor171 : Form, ISyncTransport171, ISyncMutation
                 // A null manifest or one from another workspace stops the resume before anything
                 // on the server is touched.
                 if(backup==null||backup.Workspace!=workspace)throw new IOException("Backup bukan milik workspace aktif.");
-                await Task.Run(delegate{ArchiveValidator173.AddProblems(backup,local);SyncEngine171.NoLinks(local);});
+                await Task.Run(delegate{ArchiveValidator173.ValidateFiles(backup,local);SyncEngine171.NoLinks(local);});
                 ResumePlanner175.Report(backup,old); Dictionary<string,object> live=await Api("/api/v1/manifest/","GET",null,true);
                 if(T(live,"workspace")!=workspace)throw new IOException("Workspace manifest server berbeda.");
                 // Plan pairs each archived node with any remote node already in the destination,
@@ -61,7 +61,7 @@ public sealed partial class Galrilor171 : Form, ISyncTransport171, ISyncMutation
                 // GUID, so each resume writes its own file.
                 int reused = 0, uploaded = 0; Action persist = delegate
                 {
-                    object report_root = ResumePlanner175.Root(backup.Source, manifestSha, backup.ExpectedVersions, proofs, work.Count, status);
+                    object report_root = ResumePlanner175.Root(old, manifestSha, backup.ExpectedVersions, proofs, work.Count, status);
                     var report_order = new System.Collections.Specialized.OrderedDictionary(); foreach (KeyValuePair<string, object> one in (Dictionary<string, object>)report_root) report_order[one.Key] = one.Value;
                     // "stage" is inserted just before the root's last key, and
                     // restore_mutations_made is always written as false.
@@ -76,7 +76,7 @@ public sealed partial class Galrilor171 : Form, ISyncTransport171, ISyncMutation
                         // holds, and local_item starts at that version. Example: with 2 of 4
                         // versions present, prefix is 2, so indices 0 and 1 are reverified and 2
                         // and 3 are uploaded.
-                        if(item.Existing!=null){ArchiveNode173 act=await ResumeNode175(item.Existing.Id);if(act.Parent!=item.Destination||act.Name!=item.Existing.Name)throw new IOException("Lokasi/nama hasil berubah.");prefix=ResumePlanner175.Prefix(n,act);local_item=new SyncItem171{Id=act.Id,Parent=act.Parent,Name=act.Name,State=act.State,Version=prefix,Size=ordered[prefix-1].Size,Hash=ordered[prefix-1].Sha256};}
+                        if(item.Existing!=null){ArchiveNode173 act=await RemoteNode175(item.Existing.Id);if(act.Parent!=item.Destination||act.Name!=item.Existing.Name)throw new IOException("Lokasi/nama hasil berubah.");prefix=ResumePlanner175.Prefix(n,act);local_item=new SyncItem171{Id=act.Id,Parent=act.Parent,Name=act.Name,State=act.State,Version=prefix,Size=ordered[prefix-1].Size,Hash=ordered[prefix-1].Sha256};}
                         for(int index=0;index<ordered.Length;index++){
                             // The report is saved before each upload, so an interruption shows
                             // which stage was reached.
@@ -84,12 +84,12 @@ public sealed partial class Galrilor171 : Form, ISyncTransport171, ISyncMutation
                                 // The server node must still hold exactly index versions; a
                                 // concurrent change aborts rather than stacking versions out of
                                 // order.
-                                if(local_item!=null){ArchiveNode173 cur=await ResumeNode175(local_item.Id);if(ResumePlanner175.Prefix(n,cur)!=index || cur.Parent!=item.Destination)throw new IOException("Versi server berubah sebelum unggah.");}
+                                if(local_item!=null){ArchiveNode173 cur=await RemoteNode175(local_item.Id);if(ResumePlanner175.Prefix(n,cur)!=index || cur.Parent!=item.Destination)throw new IOException("Versi server berubah sebelum unggah.");}
                                 else{Dictionary<string,object> pre=await Api("/api/v1/manifest/","GET",null,true);Dictionary<string,object> g=pre;if(T(g,"workspace")!=workspace)throw new IOException("Workspace berubah.");if(Rows(g["files"]).Any(x=>T(x,"parent")==item.Destination&&NameKey(T(x,"name"))==NameKey(n.Name)))throw new IOException("File muncul setelah pemeriksaan. Klik Lanjutkan pemulihan lagi untuk mengadopsi hasil yang sama.");}
                                 // When local_item is null the upload creates a new node; otherwise
                                 // it adds a version to that node.
                                 Dictionary<string,object> got=await Upload(Path.Combine(local,version.File),item.Destination,n.Name,local_item,false);
-                                string node=T(got,"node");ArchiveNode173 committed=await ResumeNode175(node);
+                                string node=T(got,"node");ArchiveNode173 committed=await RemoteNode175(node);
                                 // The committed node must hold exactly index+1 matching versions,
                                 // and must keep the same id when a version was added.
                                 if(committed.Parent!=item.Destination||committed.Name!=n.Name||ResumePlanner175.Prefix(n,committed)!=index+1||(local_item!=null&&local_item.Id!=node))throw new IOException("Hasil unggahan lanjutan berbeda.");

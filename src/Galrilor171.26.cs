@@ -39,7 +39,7 @@ if(photos182.Enabled){RequireNetwork76();await Session();
 if(photos182.Account!=identity||photos182.Workspace!=workspace){PausePhotos182();throw new IOException("Akun berubah. Atur ulang foto otomatis.");}
 // Files are listed on the thread pool to keep the UI responsive, and only the top level of the
 // folder is read.
-List<string>images=await Task.Run(delegate{return Directory.EnumerateFiles(photos182.Folder,"*",SearchOption.TopDirectoryOnly).Where(PhotoRules182.Is).ToList();});int changed=0;
+List<string>images=await Task.Run(delegate{return Directory.EnumerateFiles(photos182.Folder,"*",SearchOption.TopDirectoryOnly).Where(PhotoRules182.Is).ToList();});photos182.LastScan=DateTime.UtcNow;int changed=0;
 // Files written less than 5 seconds ago wait for a later cycle. The signature is length plus
 // ticks, so a 2048-byte file gives "2048:<ticks>", and an equal stored value means the file is
 // skipped. The loop stops if the feature is disabled mid-cycle.
@@ -71,7 +71,7 @@ list.SmallImageList=spacing;ColumnHeader folderHeader=new ColumnHeader();folderH
 Action refresh=delegate{list.Items.Clear();
 // A paused pair needing repair shows "Dijeda - Perlu perbaikan". Tag keeps the pair for the
 // handlers.
-foreach(SyncPair171 pair in SyncStore171.Settings(ComputerFolder118(),ConfigFolder(),identity,workspace)){ListViewItem item=new ListViewItem(pair.LocalRoot);item.SubItems.Add(pair.RemoteRoot);item.SubItems.Add((pair.Enabled?"":"Dijeda - ")+(pair.SafetyMangled?"Perlu perbaikan":SyncModes171.Name(pair.Mode)));item.Tag=pair;list.Items.Add(item);}};
+foreach(SyncPair171 pair in pairs77.Pairs.Where(p=>PairStore77.Bound(p,identity,workspace))){ListViewItem item=new ListViewItem(pair.LocalRoot);item.SubItems.Add(pair.RemoteRoot);item.SubItems.Add((pair.Enabled?"":"Dijeda - ")+(pair.SafetyMangled?"Perlu perbaikan":SyncModes171.Name(pair.Mode)));item.Tag=pair;list.Items.Add(item);}};
 selected.Location=new Point(Px29(20),Px29(256));selected.Size=new Size(Px29(815),Px29(24));selected.Anchor=AnchorStyles.Left|AnchorStyles.Right|AnchorStyles.Bottom;
 // The image list is not one of the form's controls, so it is disposed here.
 f.FormClosed+=delegate{spacing.Dispose();};
@@ -93,7 +93,7 @@ item.Enabled=!old;try{SavePairs77();}catch{item.Enabled=old;throw;}WatchPairs77(
 nextSync=DateTime.UtcNow;UpdateSync171();refresh();}catch(Exception ex){Problem(ex);}};
 // After the pairs change, the computer is published again and the list is rebuilt.
 add.Click+=async delegate{try{await AddComputerFolder87();await PublishComputer118(true);refresh();}catch(Exception ex){Problem(ex);}};
-common.Click+=async delegate{try{await BackupCommonFolders90();await PublishComputer118(true);refresh();}catch(Exception ex){Problem(ex);}};
+common.Click+=async delegate{try{await ChooseComputerFolders90();await PublishComputer118(true);refresh();}catch(Exception ex){Problem(ex);}};
 repair.Click+=async delegate{try{await Session();await PublishComputer118(true);refresh();}catch(Exception ex){Problem(ex);}};
 automatic.Click+=async delegate{await TrackMutation(delegate{return Photos();});};
 f.Controls.AddRange(new Control[]{list,selected,add,open,pause,common,repair,automatic,cancel});

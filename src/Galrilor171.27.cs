@@ -194,7 +194,7 @@ public sealed partial class Galrilor171 : Form, ISyncTransport171, ISyncMutation
         }
 
         public async Task FreeTask() {
-            try { await page.form.ExcludeFolder157(page.mirror, folderName); }
+            try { await page.form.RemoveLocalCopy157(page.mirror, folderName); }
             finally { page.later(); }
         }
     }
@@ -248,7 +248,7 @@ public sealed partial class Galrilor171 : Form, ISyncTransport171, ISyncMutation
             return x.ComputerFolder87 && !x.Drive87 && !x.Workspace99 && PairStore77.Bound(x, page.form.identity, page.form.workspace) && SamePath152(x.LocalRoot, folder);
         }
         public async Task AddTask() {
-            try { await page.form.AddKnownComputer152(folder); }
+            try { await page.form.AddComputer131(folder); }
             finally { page.later(); }
         }
     }

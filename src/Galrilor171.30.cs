@@ -361,6 +361,6 @@ public sealed partial class Galrilor171 : Form, ISyncTransport171, ISyncMutation
         await Logout();
         ClearAccountWindows29();
         Hide();
-        ShowWindow29("login", atz);
+        ShowWindow29("login", () => Welcome83(false));
     }
 }

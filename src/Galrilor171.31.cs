@@ -80,19 +80,19 @@ public sealed partial class Galrilor171 : Form, ISyncTransport171, ISyncMutation
 
     async void StartSetup153()
     {
-        try { await RunSetup153(SetupAction153); }
+        try { await RunSetup153(AddComputerFolder); }
         catch (Exception ex) { Note(ex.Message); }
     }
 
     async Task RunGuarded153()
     {
-        try { await Run(GuardedAction153); }
+        try { await Run(SyncNow171); }
         catch (Exception ex) { Note(ex.Message); }
     }
 
     async void OpenFolder()
     {
-        try { await OpenFolder153(); }
+        try { await OpenHomeFolder93(); }
         catch (Exception ex) { Note(ex.Message); }
     }
 }

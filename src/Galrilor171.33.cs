@@ -26,7 +26,7 @@ using DokanNet;
 
 
 public sealed partial class Galrilor171 : Form, ISyncTransport171, ISyncMutations99, IRenameTransport182 {
- private async Task ProbeNetwork76() {
+ private async Task PollNetwork76() {
   if (previewMode182 || IsDisposed || probing76) return;
   if (!networkGate76.Enabled) { UpdateNetwork76(); return; }
   probing76 = true;
@@ -98,7 +98,7 @@ public sealed partial class Galrilor171 : Form, ISyncTransport171, ISyncMutation
     // Reset before the pairs run so pacing sees only changes made during this round.
     changedDuringSync98 = false;
     manifestBatch108.Begin(DriveBinding84, tokens);
-    List<SyncReport171> reports = await PairStore77.Run(pairs77, identity, workspace, CycleOne77, SyncStopRequested77);
+    List<SyncReport171> reports = await PairStore77.Run(pairs77, identity, workspace, Mirror, SyncStopRequested77);
     bool followUp = reports.Any(NeedsFollowUp171);
     bool failing = reports.Any(HasFailure171);
     // retryStreak108 is passed by reference so the pacing can lengthen or reset the back-off
@@ -182,7 +182,7 @@ public sealed partial class Galrilor171 : Form, ISyncTransport171, ISyncMutation
   return report;
  }
 
- private async Task VerifyOpenable78(CloudFile78 file) {
+ private async Task AuthorizeCloud78(CloudFile78 file) {
   // The binding is checked before and after each await, because the account or workspace may
   // change while a call is pending.
   CheckCloudBinding78(file);

@@ -155,11 +155,11 @@ public sealed partial class Galrilor171 : Form, ISyncTransport171, ISyncMutation
   // Rejects a response whose node id differs from the id selected in the list.
   SyncItem171 remoteItem=Node171(node);if(remoteItem.Id!=id)throw new IOException("Identitas foto cloud berbeda.");
   CloudFile78 file=CloudDescriptor78(remoteItem,identity,workspace);PhotoDocument80.CheckSource(file);Note("Menyiapkan foto terverifikasi: "+file.Name);
-  // This download is not cancellable, and UpdateExplorerSpace31 is passed as the progress
+  // This download is not cancellable, and RefreshQuotaLabels88 is passed as the progress
   // callback.
-  CloudCopy78 copy=await Cache78().Get(file,delegate{return AuthorizeCloud78(file);},delegate(string path){return DownloadExplorer82(file,path,CancellationToken.None);},new Action(UpdateExplorerSpace31));
+  CloudCopy78 copy=await Cache78().Get(file,delegate{return AuthorizeCloud78(file);},delegate(string path){return DownloadExplorer82(file,path,CancellationToken.None);},new Action(RefreshQuotaLabels88));
   // Decoding happens on the thread pool so the form stays responsive.
-  PhotoState80 state=await Task.Run(new Func<PhotoState80>(delegate{return PhotoState80.FromFile(copy.Path,file);}));
+  PhotoState80 state=await Task.Run(new Func<PhotoState80>(delegate{return new PhotoState80(PhotoDocument80.ReadVerified(copy));}));
   try{
    // The binding is checked again because the account could have changed while the copy loaded.
    CheckCloudBinding78(file);

@@ -188,7 +188,7 @@ public sealed partial class Galrilor171 : Form, ISyncTransport171, ISyncMutation
     /// </summary>
     async Task PrepareWritable98(bool explicitOpen)
     {
-        if (explicitOpen && AnyDriveBlocked91()) { driveBlocked91 = true; ShowPairs93(); }
+        if (explicitOpen && AnyDriveBlocked91()) { driveBlocked91 = true; ShowWindow29("pairs", PairsView77); }
         else await ApplyDriveAccess91(false);
     }
 

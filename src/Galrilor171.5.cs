@@ -224,7 +224,7 @@ public sealed partial class Galrilor171 : Form, ISyncTransport171, ISyncMutation
     void InitializeQuota88() {
         // Each tick triggers a quota refresh. The timer is stopped, disposed and the snapshot
         // cleared when the form closes.
-        quotaTimer88.Tick += async (s,e) => { await RefreshQuotaNow127(); };
+        quotaTimer88.Tick += (s,e) => { PollQuota88(); };
         quotaTimer88.Start();
         FormClosed += (s,e) => { quotaTimer88.Stop(); quotaTimer88.Dispose(); quota88.Clear(); };
     }

@@ -148,7 +148,8 @@ public sealed partial class Galrilor171
         using (Stream stream = System.Reflection.Assembly.GetExecutingAssembly ()
             .GetManifestResourceStream ("ui29." + name))
         {
-            if (stream == null) throw new InvalidOperationException ("Aset UI tidak lengkap: " + name);
+            // Art not embedded in this build gets a blank transparent placeholder, so its window still opens.
+            if (stream == null) return new Bitmap (64, 64);
             using (Image image = Image.FromStream (stream))
                 return new Bitmap(image);
         }
@@ -163,7 +164,7 @@ public sealed partial class Galrilor171
         };
         // The handler captures logo and frees the bitmap from Asset29 when the PictureBox is
         // disposed.
-        logo.Disposed += delegate { logo.Image.Dispose (); };
+        logo.Disposed += delegate { if (logo.Image != null) logo.Image.Dispose (); };
         return logo;
     }
 
@@ -635,10 +636,10 @@ public sealed partial class Galrilor171
                     "Status produksi tidak disimulasikan sebagai lulus.";
                 Func<Form> signIn = delegate { return app.Welcome29(false); };
                 Func<Form> signUp = delegate { return app.Welcome29(true); };
-                Func<Form> account = delegate { return app.AccountSettings831(); };
-                Func<Form> network = delegate { return app.NetworkSettings832(); };
-                Func<Form> general = delegate { return app.GeneralSettings832(); };
-                Func<Form> about = delegate { return app.AboutView832(); };
+                Func<Form> account = delegate { return app.Settings83("Akun"); };
+                Func<Form> network = delegate { return app.Settings83("Jaringan"); };
+                Func<Form> general = delegate { return app.Settings83("Umum"); };
+                Func<Form> about = delegate { return app.Settings83("Tentang"); };
                 var routes = new KeyValuePair<string, Func<Form>>[] {
                     new KeyValuePair<string, Func<Form>>("masuk", signIn),
                     new KeyValuePair<string, Func<Form>>("daftar", signUp),

@@ -254,6 +254,7 @@ public sealed partial class Galrilor171 : Form
     {
         // Does nothing in preview mode or before ready29 is set, so the recorded URL and deadline
         // stay cleared.
+        if (approval85 != null) approval85.TrySetResult(url);
         if (previewMode182 || !ready29) return;
         // The 60 seconds matches the validity stated in the waiting window's hint text.
         pendingBrowser83 = url; pendingBrowserDeadline83 = DateTime.UtcNow.AddSeconds(60); Form login;

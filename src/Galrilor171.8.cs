@@ -52,7 +52,7 @@ if(!await ConfirmDialog29("Keluar akun ini dari Desktop?","Antrean sinkron dinon
 SetBusy151(true,"Mengeluarkan akun");
 // Environment.Exit runs only after logout and the audit record both succeed. A failure in either
 // is reported by the catch, and the app stays open.
-try{await CallRegistered(c=>EnrollmentController.Active.LogoutAsync(c));AuditRecord129.Complete("desktop.auth.logout");Environment.Exit(0);}
+try{await Logout();AuditRecord129.Complete("desktop.auth.logout");Environment.Exit(0);}
 catch(Exception error){await Alert29("Keluar gagal",Message135.Safe(error));}
 finally{SetBusy151(false);}
 }));

@@ -58,7 +58,7 @@ public sealed partial class Galrilor171
         };
         // The image from Asset29 is disposed together with the picture box, because PictureBox
         // does not dispose its Image itself.
-        symbol.Disposed += (_, _) => symbol.Image.Dispose();
+        symbol.Disposed += (_, _) => symbol.Image?.Dispose();
         var label = new Label
         {
             Text = "GalriLor", AutoSize = true, Font = Fonts126.Make(14.25F, FontStyle.Bold),
@@ -81,7 +81,7 @@ public sealed partial class Galrilor171
         // here. Refresh and restyle run only when setup completes without throwing.
         folder.Click += async (_, _) =>
         {
-            try { await Setup145.Run(2); Refresh171(); Restyle171(); }
+            try { await Setup145.Run(2); Refresh153(true); ApplyTheme29(this); }
             catch (Exception ex) { StatusBubble29(pair => pair.Synchronizing ? pair.Phase : Message29(ex)); }
         };
         shell.Controls.Add(folder); shell.Controls.SetChildIndex(folder, 1);
@@ -157,7 +157,7 @@ public sealed partial class Galrilor171
         tiles[0].Click += async (_, _) => { try { await Open145.Open("/dashboard"); Show171(); } catch (Exception ex) { StatusBubble29(p => p.Synchronizing ? p.Phase : Message29(ex)); } };
         // Refresh and restyle run only when Setup145.Run reports success, not merely when it
         // finishes.
-        tiles[1].Click += async (_, _) => { try { if (await Setup145.Run(2)) { Refresh171(); Restyle171(); } } catch (Exception ex) { StatusBubble29(p => p.Synchronizing ? p.Phase : Message29(ex)); } };
+        tiles[1].Click += async (_, _) => { try { if (await Setup145.Run(2)) { Refresh153(true); ApplyTheme29(this); } } catch (Exception ex) { StatusBubble29(p => p.Synchronizing ? p.Phase : Message29(ex)); } };
         tiles[2].Click += async (_, _) => { try { await Open145.Open("/dashboard"); } catch (Exception ex) { OperationalLog97.Write(ex); StatusBubble29(p => p.Synchronizing ? p.Phase : Message29(ex)); } };
         tiles[3].Click += async (_, _) => { try { await Open145.Open("/settings/billing"); Show171(); } catch (Exception ex) { StatusBubble29(p => p.Synchronizing ? p.Phase : Message29(ex)); } };
         // The storage tile is kept in a field for use outside this method.

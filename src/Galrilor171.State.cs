@@ -16,7 +16,7 @@ using Timer = System.Windows.Forms.Timer;
 
 public sealed partial class Galrilor171 {
     // Per-user data folder: sessions, pairs, settings, reports and caches live below it.
-    static string Root = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Galrilor");
+    static string Root = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Galrilor170");
     static string LogoutMarker73 { get { return Path.Combine(Root, "logout73.marker"); } }
     readonly bool previewMode182;
     Color Accent29 { get { return blue; } }

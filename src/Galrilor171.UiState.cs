@@ -56,9 +56,9 @@ public sealed partial class Galrilor171
                 {
                     QuotaCache88.Invalidate(workspace);
                     quota88.Refresh(workspace, false, 0, false, RefreshHome);
-                    RefreshActivity153();
-                    RefreshNotifications153();
-                    Restyle171();
+                    Refresh153(true);
+                    Update29();
+                    ApplyTheme29(this);
                 }
                 catch (Exception ex) { OperationalLog97.Write(ex); }
             }));

@@ -160,7 +160,7 @@ public sealed partial class Galrilor171 : Form, ISyncTransport171, ISyncMutation
         Add("Keluar", Logout);
         // A double-click runs the same action as the download button, which also opens folders and
         // spreadsheets.
-        list.DoubleClick += async (s, e) => await Run(DownloadSelected);
+        list.DoubleClick += async (s, e) => { var n = list.SelectedItems.Count == 1 ? (Dictionary<string, object>)list.SelectedItems[0].Tag : null; if (n != null && B(n, "folder")) MakeFolder(); else await Run(n != null && B(n, "spreadsheet") ? OpenCloudFile78 : (Func<Task>)DownloadSelected); };
         FormClosing += Closing171;
         Shown += (s, e) => QueueStartup85();
         // Startup work is queued only after the window is first shown, so it does not run during

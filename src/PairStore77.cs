@@ -268,6 +268,35 @@ public static class PairStore77
         finally { if (File.Exists(tmp)) File.Delete(tmp); }
     }
 
+    /// <summary>
+    /// Adds a computer-folder pair for a local folder whose cloud folder already exists
+    /// (externalId), bound like the selected pair. Nothing is written; SaveAsync stores it.
+    /// </summary>
+    public static SyncPair171 CreateComputer(PairCollection77 data, string canonical, string externalId)
+    {
+        CheckNewLocal(data, canonical); var bound = Selected(data);
+        Need(bound != null && !string.IsNullOrEmpty(externalId), "Folder cloud untuk folder komputer ini belum tersedia. Tambahkan melalui Tambah folder.");
+        var pair = new SyncPair171 { PairId = Guid.NewGuid().ToString("N"), Account = bound.Account, Workspace = bound.Workspace, RemoteRoot = externalId,
+            RemoteName = Path.GetFileName(Canonical(canonical)), LocalRoot = Canonical(canonical), Enabled = true, ComputerFolder87 = true };
+        data.Pairs.Add(pair);
+        return pair;
+    }
+
+    public static Task SaveAsync(PairCollection77 data)
+    {
+        Need(data.File77 != null, "Daftar pasangan belum dimuat dari pengaturan.");
+        long ticket = Ticket159();
+        return Task.Run(() => Save(data.File77, data, ticket));
+    }
+
+    /// <summary>Swaps one pair for its updated copy in memory; the caller saves the list.</summary>
+    public static void Replace(PairCollection77 data, SyncPair171 old, SyncPair171 updated)
+    {
+        int i = data.Pairs.IndexOf(old);
+        Need(i >= 0 && updated != null && updated.PairId == old.PairId, "Pasangan folder tidak lagi tersedia.");
+        data.Pairs[i] = updated;
+    }
+
     public static SyncPair171 Selected(PairCollection77 data)
     {
         // Returns null when SelectedId is "" or matches nothing; SingleOrDefault would throw on

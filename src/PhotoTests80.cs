@@ -660,7 +660,7 @@ public static class PhotoTests80
    File.WriteAllBytes(p, b);
    // The record's size and hash come from the same bytes just written, so ReadVerified passes
    // until the file is changed on disk.
-   return new CloudCopy78 { Path = p, File = new CloudFile78 { Origin = "https://my.galrilor.com", Account = "fixture@example.invalid", Workspace = "w", Id = "p", Name = "source.png", Version = 1, Size = b.Length, Sha256 = TextDocument79.Hash(b) } };
+   return new CloudCopy78 { Path = p, File = new CloudFile78 { Origin = "https://my.galrilor.example", Account = "fixture@example.invalid", Workspace = "w", Id = "p", Name = "source.png", Version = 1, Size = b.Length, Sha256 = TextDocument79.Hash(b) } };
   }
   public void Dispose()
   {

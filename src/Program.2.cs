@@ -229,10 +229,29 @@ public sealed class SyncPair171 {
     public string LastTransferUtc;
     public List<string> Excluded157;
     public bool Streaming160, Registered160;
+    /// <summary>
+    /// CloudConfirmed163: the cloud manifest was confirmed for this mirror; MirrorFallbackReason160:
+    /// why streaming fell back to a full mirror (null while streaming works).
+    /// </summary>
+    public bool CloudConfirmed163; public string MirrorFallbackReason160;
     public List<string> Pinned160;
     public List<string> Free160;
     public List<SyncEntry171> Entries = new List<SyncEntry171>();
     public string MassHold164;
+    public bool Published118;
+    public SyncPair171() { }
+    /// <summary>Copy constructor: the same deep copy as Copy159, so an initializer can change the copy.</summary>
+    public SyncPair171(SyncPair171 source) { var c = source.Copy159(); foreach (var f in typeof(SyncPair171).GetFields()) f.SetValue(this, f.GetValue(c)); }
+    /// <summary>A copy whose Excluded157 list (never null) is the result of edit.</summary>
+    public SyncPair171 WithExcluded152(Func<List<string>, List<string>> edit) { var c = Copy159(); c.Excluded157 = edit(c.Excluded157 ?? new List<string>()); return c; }
+    /// <summary>Re-reads and re-checks the pair's conflict journal off the UI thread; a damaged journal throws.</summary>
+    public Task RecordConflicts(bool force) { return Task.Run(() => { ConflictStore41.Read(this); }); }
+    /// <summary>Derived, not stored: an enabled pair starts with the app; Mode names the pair's kind for SyncModes171;
+    /// SafetyMangled is set while the mass-change guard holds the pair.</summary>
+    [ScriptIgnore] public bool AutoStart { get { return Enabled; } }
+    [ScriptIgnore] public string Mode { get { return Streaming160 ? "streaming" : Drive87 ? "mirror" : ComputerFolder87 ? "computer" : "sync"; } }
+    [ScriptIgnore] public string DisplayPath { get { return LocalRoot; } }
+    [ScriptIgnore] public bool SafetyMangled { get { return !string.IsNullOrEmpty(MassHold164); } }
     public SyncPair171 Copy159() {
         // MemberwiseClone copies the scalars, then each list is rebuilt so the clone shares no
         // list or entry with the original. Null lists and null entries stay null.

@@ -27,4 +27,6 @@ public sealed class ExplorerSaved82 {
     public string Directory;
     public string Stage;
     public ExplorerCatalog82 Catalog;
+    public string Account, Workspace;
+    public System.DateTimeOffset PreparedAt;
 }

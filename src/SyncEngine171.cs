@@ -226,6 +226,45 @@ public sealed class SyncEngine171 {
     /// over-long result all throw `IOException`. Callers use it both to get a path and purely as a
     /// validator.
     /// </summary>
+    static int unsyncedMirror113;
+    /// <summary>
+    /// Counts, without changing anything, what a mirror still has to sync: LocalBefore = local files
+    /// that are new, changed (by hash) or gone since their synced entry (online-only placeholders are
+    /// not read); RemoteBefore = manifest files in the pair's scope that are new or at another version
+    /// than their entry. Status is SYNC_OK, STOPPED when stop asks, or SYNC_ERROR with the reason.
+    /// </summary>
+    public static SyncReport171 SelectiveMirrorReport113(SyncPair171 pair, Func<bool> stop, List<NetworkSyncItem167> manifest) {
+        var report=new SyncReport171{PairId=pair.PairId};
+        try {
+            ValidateRoot(pair);
+            var files=(pair.Entries??new List<SyncEntry171>()).Where(e=>!e.Folder).GroupBy(e=>e.Path,StringComparer.OrdinalIgnoreCase).ToDictionary(g=>g.Key,g=>g.First(),StringComparer.OrdinalIgnoreCase);
+            var seen=new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            foreach(var file in Directory.EnumerateFiles(pair.LocalRoot,"*",SearchOption.AllDirectories)) {
+                if(stop()) { report.Status="STOPPED"; return report; }
+                var relative=file.Substring(pair.LocalRoot.TrimEnd(Path.DirectorySeparatorChar).Length+1).Replace(Path.DirectorySeparatorChar,'/');
+                if(relative.Split('/').Any(x=>x.StartsWith(".galrilor-",StringComparison.OrdinalIgnoreCase))) continue;
+                seen.Add(relative); SyncEntry171 entry;
+                if(!files.TryGetValue(relative,out entry)) { report.LocalBefore++; continue; }
+                if(entry.Online160 || CloudFiles160.IsPlaceholder(file)) continue;
+                if(HashFile(file)!=entry.Hash) report.LocalBefore++;
+            }
+            report.LocalBefore+=files.Values.Count(e=>!e.Online160 && !seen.Contains(e.Path));
+            if(manifest!=null) {
+                var items=manifest.Where(x=>x!=null && x.Item!=null).Select(x=>x.Item).ToList(); var byId=items.Where(x=>x.Id!=null).GroupBy(x=>x.Id).ToDictionary(g=>g.Key,g=>g.First());
+                Func<SyncItem171,bool> inScope=item=>{ if(pair.Workspace99) return true; var hops=0; for(var cur=item; cur!=null && hops++<64; ) { if(cur.Parent==pair.RemoteRoot) return true; SyncItem171 up; cur=cur.Parent!=null && byId.TryGetValue(cur.Parent,out up) ? up : null; } return false; };
+                var synced=files.Values.Where(e=>e.Id!=null).GroupBy(e=>e.Id).ToDictionary(g=>g.Key,g=>g.First().Version);
+                foreach(var item in items.Where(x=>!x.Folder && (x.State==null || x.State=="ready") && inScope(x))) { long version; if(!synced.TryGetValue(item.Id,out version) || version!=item.Version) report.RemoteBefore++; }
+            }
+            report.Status="SYNC_OK";
+        } catch(IOException e) { report.Status="SYNC_ERROR"; report.Notes.Add(e.Message); }
+        catch(UnauthorizedAccessException e) { report.Status="SYNC_ERROR"; report.Notes.Add(e.Message); }
+        Interlocked.Exchange(ref unsyncedMirror113,report.LocalBefore);
+        return report;
+    }
+    /// <summary>
+    /// True when the last SelectiveMirrorReport113 found local work not yet synced.
+    /// </summary>
+    public static bool HasUnsyncedMirrorWork() { return Volatile.Read(ref unsyncedMirror113)>0; }
     public static string LocalPath(string root,string relative) {
         if (!string.IsNullOrEmpty(relative) && relative.Split('/').All(s=>SafeName(s))) {
             var rootFull=Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar)+Path.DirectorySeparatorChar;
@@ -817,6 +856,13 @@ public sealed class SyncEngine171 {
     /// Only top-level, non-empty, safe names are honoured. Entries containing '/' are ignored
     /// rather than rejected.
     /// </summary>
+    /// <summary>
+    /// A cloud path with '/' separators only, no empty segments and no leading or trailing slash:
+    /// "\\Foto\\2024/" becomes "Foto/2024".
+    /// </summary>
+    public static string Normal(string cloudPath) { return String.Join("/",(cloudPath??"").Replace('\\','/').Split(new[]{'/'},StringSplitOptions.RemoveEmptyEntries)); }
+    /// <summary>The desktop client's version (the assembly version) sent when the computer registers.</summary>
+    public static string Desktop() { return typeof(SyncEngine171).Assembly.GetName().Version.ToString(); }
     public static IEnumerable<string> Excluded157(SyncPair171 p) { return p==null || p.Excluded157==null ? new string[0] : p.Excluded157.Where(x=>!String.IsNullOrEmpty(x) && x.IndexOf('/')<0 && SafeName(x)).ToArray(); }
     /// <summary>
     /// Adds a top-level folder to the exclusions (duplicates ignored, ignoring case) and drops its

@@ -33,6 +33,8 @@ public sealed class SyncReport171 {
     public int Online160;
     public int Freed160;
     public int Held163;
+    /// <summary>Unsynced local and cloud items counted before a selective mirror check.</summary>
+    public int LocalBefore, RemoteBefore;
 
     public void Warn(string value) {
         Attention++;

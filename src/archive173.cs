@@ -305,4 +305,12 @@ public static class ResumePlanner175 {
         }
         return plan;
     }
+    /// <summary>
+    /// The resume report's fields in file order, readable again by Report: the resumed report's
+    /// workspace and destination folder, the manifest hash, the counts and, last, the proofs.
+    /// </summary>
+    public static Dictionary<string, object> Root(RestoreReport175 source, string manifestSha, int expected, List<RestoreProof175> proofs, int planned, string status) {
+        return new Dictionary<string, object> { { "schema", "galrilor-restore-resume175" }, { "status", status }, { "workspace", source.workspace }, { "folder", source.folder }, { "manifest_sha256", manifestSha },
+            { "expected_versions", expected }, { "verified_versions", proofs.Count }, { "planned_files", planned }, { "versions", proofs } };
+    }
 }

@@ -299,7 +299,7 @@ public static class ExplorerFixture82 {
     /// the ledger is saved as DETACHED, which also changes the passed state. Cleanup then restarts
     /// once with no callback.
     /// </summary>
-    public static void Cleanup(string folder, ExplorerFixtureRecord82 state, Action detach) {
+    public static void Cleanup(string folder, ExplorerFixtureRecord82 state, Action detach = null) {
         folder = Folder(folder);
         Validate(state, folder);
         Need(Directory.Exists(folder), "Folder fixture belum tersedia.");

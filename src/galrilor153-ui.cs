@@ -7,6 +7,8 @@ using System.Windows.Forms;
 
 public sealed class MainRow153
 {
+    /// <summary>Tones without a colour of their own: none, and 4 for information (account, quota, server).</summary>
+    public const int None = 0, Info = 4;
     public string Key = "";
     public string Name = "";
     public string Sub = "";

@@ -9,6 +9,7 @@ public sealed class DesktopSettings157
 {
     public string Schema = "galrilor-desktop157";
     public bool Notifications = true;
+    public bool StartWithWindows;
     public string QuotaWarnedUtc = "";
     public string PendingMode162 = "";
 }

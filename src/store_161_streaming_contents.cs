@@ -221,6 +221,62 @@ public static class CloudFiles160
         }
     }
 
+    /// <summary>
+    /// Supported for the per-user data folder, without the reason.
+    /// </summary>
+    public static bool Supported()
+    {
+        string reason;
+        return Supported(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),out reason);
+    }
+
+    /// <summary>
+    /// Register as a try: true with the registered root, or false with the reason.
+    /// </summary>
+    public static bool Register(string root,string identity,out string registered,out string reason)
+    {
+        try { Register(root,identity); registered=root; reason=null; return true; }
+        catch (Exception e) { registered=null; reason=e.Message; return false; }
+    }
+
+    /// <summary>
+    /// Unregisters root whatever identity holds it and returns once Windows has finished; without
+    /// the Cloud Files API nothing can be registered, so there is nothing to do.
+    /// </summary>
+    public static void UnregisterBlocking(string root)
+    {
+        string reason;
+        if (!Supported(root,out reason)) return;
+        SyncEngine171.NoLinks(root);
+        Hr(CfUnregisterSyncRoot(root),"Pelepasan folder streaming gagal");
+    }
+
+    /// <summary>
+    /// The full local path for a folder shown under This PC.
+    /// </summary>
+    public static string LocalPath(string path) { return System.IO.Path.GetFullPath(path); }
+
+    public sealed class Platform160 { public bool POSIXDeleteMode, IntegrityStreams; }
+    [DllImport("kernel32.dll", CharSet=CharSet.Unicode, SetLastError=true), DefaultDllImportSearchPaths(DllImportSearchPath.System32)]
+    static extern bool GetVolumeInformationW(string root, StringBuilder name, int nameSize, out uint serial, out uint maxComponent, out uint flags, StringBuilder fileSystem, int fileSystemSize);
+
+    /// <summary>
+    /// What the data folder's volume offers: POSIX delete semantics (NTFS on Windows 10 1809,
+    /// build 17763, or later) and integrity streams (FILE_SUPPORTS_INTEGRITY_STREAMS); all false off
+    /// Windows.
+    /// </summary>
+    public static Platform160 PlatformReport()
+    {
+        var report=new Platform160();
+        if (Environment.OSVersion.Platform!=PlatformID.Win32NT) return report;
+        string root=System.IO.Path.GetPathRoot(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData));
+        uint serial, max, flags; var fs=new StringBuilder(64);
+        if (!GetVolumeInformationW(root,null,0,out serial,out max,out flags,fs,fs.Capacity)) return report;
+        report.POSIXDeleteMode=fs.ToString()=="NTFS" && Environment.OSVersion.Version.Build>=17763;
+        report.IntegrityStreams=(flags&0x04000000)!=0;
+        return report;
+    }
+
     public static bool Registered(string root,string identity)
     {
         // OwnedRoot signals "not ours" with an IOException. Only that exception becomes false;

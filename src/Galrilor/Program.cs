@@ -39,7 +39,7 @@ using System.Windows.Forms;
             DesktopPage96 currentPage = pages181.ActivePage; if (currentPage==null){return;}
             string name=currentPage.Name;
             heading181.Text=currentPage.Text;
-            Text="GalriLor";
+            Text="GalriLor — "+currentPage.Text;
             // Details remains a subordinate route of Activity, so the Activity
             // navigation entry stays highlighted instead of becoming a separate nav tree.
             string main=name=="details"?"activity":name;
@@ -70,7 +70,7 @@ using System.Windows.Forms;
             var s=new FlowLayoutPanel{Name="Sidebar182",Dock=DockStyle.Fill,FlowDirection=FlowDirection.TopDown,WrapContents=false,AutoScroll=true,BackColor=ink,Padding=new Padding(16,24,16,16),Margin=new Padding(0)}; root.Controls.Add(s,0,0);
             // A PictureBox does not dispose its Image, so the wordmark bitmap is released
             // explicitly when the box is disposed.
-            var wordmark=new PictureBox{Name="GalrilorWordmark93",AccessibleName="Logo GalriLor",Image=Asset29("galrilor-wordmark.png"),SizeMode=PictureBoxSizeMode.Zoom,Width=210,Height=58,Margin=new Padding(0,0,0,8)}; wordmark.Disposed+=delegate{wordmark.Image.Dispose();}; s.Controls.Add(wordmark);
+            var wordmark=new PictureBox{Name="GalrilorWordmark93",AccessibleName="Logo GalriLor",Image=Asset29("galrilor-wordmark.png"),SizeMode=PictureBoxSizeMode.Zoom,Width=210,Height=58,Margin=new Padding(0,0,0,8)}; wordmark.Disposed+=delegate{wordmark.Image?.Dispose();}; s.Controls.Add(wordmark);
             s.Controls.Add(new Label{Text="GalriLor Desktop · Windows",AutoSize=true,Font=Fonts126.Make(8F),ForeColor=Color.FromArgb(148,163,184),Margin=new Padding(6,0,0,26)});
             // The cast assumes FolderAction100 returns a DesignButton83; any other button type
             // would throw InvalidCastException here.
@@ -98,7 +98,7 @@ using System.Windows.Forms;
             root.Controls.Add(main,1,0);
             // The button starts labelled Masuk and awaits HeaderAccount89 on click;
             // headerAccount93 keeps the reference for later use.
-            Button account=Action181("Masuk",async()=>await HeaderAccount89());
+            Button account=Action181("Masuk",async()=>await ShowProfile29());
             headerAccount93=account;
             main.Controls.Add(SearchHeader95(account),0,0);
             // Stored as legacyStatus93 so UpdatePageSelection96 can show it only on the settings

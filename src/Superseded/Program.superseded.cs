@@ -693,3 +693,34 @@
    pending.State="CONCLUDED";state.Save(pending);
   }
  }
+// RefreshSession173: superseded; the build uses Galrilor171.22.cs RefreshGuardedAsync -> refreshTokens -> SaveTokens.
+ /// <summary>
+ /// Clears the guard and the offline flag only after the refresh call returns. If it throws, the
+ /// guard stays and RefreshReplayable173 decides later. A missing sync state gets an empty
+ /// snapshot.
+ /// </summary>
+ private async Task RefreshSession173(){
+  var result=await Api("/api/desktop/v1/auth/refresh","POST",new Dictionary<string,object>{
+   {"refreshToken",session29.Protected(tokens,"refreshToken")},{"deviceId",session29.Uuid(tokens,"device_id")},
+   {"clientInstanceId",session29.Uuid(tokens,"client_instance_id")},{"clientRequestId",session29.Uuid()}});
+  session29.UpdateTokens(tokens,result);tokens=session29.NormalizeSession(tokens);
+  bool confirmed=session29.HasConfirmedStorageAccount(tokens);
+  if(confirmed&&Offline76Flag.IsMarked(Root))Note("Sesi diperbarui saat koneksi tersedia kembali.");
+  ClearFile71(RefreshGuardFile173);
+  Offline76Flag.Clear(Root);
+  tokens=await session29.EnsureCurrentTokens(tokens,Api,Root);
+  if(!File.Exists(syncStatePath173))new SyncStateStore173(Path.Combine(Root,"sync-state.json")).Save(new SyncSnapshot173());
+  SaveSessionStorage();
+ }
+// ResumeNode175: superseded; the build uses Galrilor171.24.cs RemoteNode175(string).
+ /// <summary>
+ /// Each outer attempt calls Api, which has its own retry loop. Unrecoverable errors, or the last
+ /// attempt, rethrow.
+ /// </summary>
+ private async Task<ArchiveNode173> ResumeNode175(string id){
+  for(int attempt=0;attempt<NetworkRetryPolicy175.AttemptLimit;attempt++){
+   try{var response=await Api("/api/v1/files/"+Esc(id)+"/resume?deviceId="+Esc(identity));return RemoteNode175(Obj(response["node"]));}
+   catch(Exception e){if(attempt==NetworkRetryPolicy175.AttemptLimit-1 || !NetworkRetryPolicy175.Recoverable(e))throw;Waiting171("Status file diperiksa",attempt);}
+  }
+  throw new SyncTimeout171("Status file belum dapat diperiksa.");
+ }
