@@ -151,6 +151,7 @@ public sealed partial class Galrilor171 : Form, ISyncTransport171, ISyncMutation
         Add("Buka file cloud", OpenCloudFile78);
         Add("Edit teks", OpenCloudTextEditor80);
         Add("Edit foto", EditSelectedPhoto80);
+        Add("Kelola salinan cloud", () => ShowTask29(delegate { ShowWindow29("salinan", CloudView78); }));
         Add("Backup isi workspace", Backup);
         Add("Pulihkan backup", Restore);
         Add("Backup semua versi", BackupAll173);

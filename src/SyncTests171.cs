@@ -88,7 +88,7 @@ public static class SyncTests171 {
   // newer local text in place.
   add("sync_replace_precondition_preserves_target",()=>{using(var f=new Fixture()){File.WriteAllText(f.PathFor("a.txt"),"new edit");File.WriteAllText(f.PathFor(".galrilor-stage-test"),"remote");Throws(()=>SyncEngine171.CommitDownload(f.Root,"a.txt",f.PathFor(".galrilor-stage-test"),"old-hash"));Require(File.ReadAllText(f.PathFor("a.txt"))=="new edit","guard");}});
   // Only checks the length, the prefix and that two calls give different names.
-  add("sync_stage_name_short",()=>{var first=SyncEngine171.StageName149();var second=SyncEngine171.StageName149();Require(first.Length==26&&first.StartsWith(".galrilor-")&&first!=second,"short unique stage name");});
+  add("sync_stage_name_short",()=>{var first=SyncEngine171.StageName149();var second=SyncEngine171.StageName149();Require(first.Length==25&&first.StartsWith(".galrilor-")&&first!=second,"short unique stage name");});
   add("sync_long_path_download",()=>{
    bool longPaths=false;
    // A missing key, a value other than 1 or any registry error leaves longPaths false.

@@ -421,6 +421,9 @@ public static class UiTests93 {
             // Recycle, is allowed.
             Need(!VolumeFiles88.SystemFolder155("Recycle"));
         });
+        // Needs the Windows user SID (WindowsIdentity.User), so it only runs on Windows NT; elsewhere a
+        // NOT_RUN entry is recorded without changing ok.
+        if (Environment.OSVersion.Platform == PlatformID.Win32NT)
         test("drive155_volume_descriptor_is_owner_and_system_only", delegate {
             System.Security.AccessControl.RawSecurityDescriptor d = DokanVolume88.OwnerOnly155();
             string sddl = d.GetSddlForm(System.Security.AccessControl.AccessControlSections.All);
@@ -433,6 +436,7 @@ public static class UiTests93 {
             // The binary descriptor must stay within 0x4000 bytes.
             Need(d.BinaryLength <= 0x4000);
         });
+        else tests.Add(new { name = "drive155_volume_descriptor_is_owner_and_system_only", status = "NOT_RUN_NON_WINDOWS" });
         test("notice157_quota_once_a_day_from_90_percent", delegate {
             DateTime now = new DateTime(2026, 11, 4, 12, 0, 0, DateTimeKind.Utc);
             // The arguments are used, total, the last time shown as an "o" round-trip string, and

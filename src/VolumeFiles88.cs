@@ -61,9 +61,9 @@ public sealed class VolumeFiles88 : IDokanOperations {
   /// Returns content only for the two names directly under the volume top, compared
   /// case-insensitively. When the account folder is the volume top, a real file of the same name
   /// takes precedence. The icon is read from the embedded resource once and cached in the static
-  /// field; a missing resource yields null, which makes the name behave like an ordinary path.
+  /// field; a missing resource falls back to Branding84's icon.
   /// </summary>
-  internal byte[] Virtual152(string name) { string v = (name ?? "").TrimStart('\\'); if (v.Contains("\\")) return null; bool autorun = string.Equals(v, Autorun152, StringComparison.OrdinalIgnoreCase), icon = string.Equals(v, Icon152, StringComparison.OrdinalIgnoreCase); if (!autorun && !icon) return null; if (!fileRoot110 && File.Exists(Path.Combine(root, v))) return null; if (autorun) return System.Text.Encoding.ASCII.GetBytes("[autorun]\r\nicon=galrilor-drive.ico\r\nlabel=GalriLor\r\n"); if (iconBytes152 == null) { using (var s = typeof(VolumeFiles88).Assembly.GetManifestResourceStream("galrilor.brand.ico")) { if (s == null) return null; var m = new MemoryStream(); s.CopyTo(m); iconBytes152 = m.ToArray(); } } return iconBytes152; }
+  internal byte[] Virtual152(string name) { string v = (name ?? "").TrimStart('\\'); if (v.Contains("\\")) return null; bool autorun = string.Equals(v, Autorun152, StringComparison.OrdinalIgnoreCase), icon = string.Equals(v, Icon152, StringComparison.OrdinalIgnoreCase); if (!autorun && !icon) return null; if (!fileRoot110 && File.Exists(Path.Combine(root, v))) return null; if (autorun) return System.Text.Encoding.ASCII.GetBytes("[autorun]\r\nicon=galrilor-drive.ico\r\nlabel=GalriLor\r\n"); if (iconBytes152 == null) { using (var s = typeof(VolumeFiles88).Assembly.GetManifestResourceStream("galrilor.brand.ico")) { var m = new MemoryStream(); if (s != null) s.CopyTo(m); else using (var i = Branding84.LoadIcon()) i.Save(m); iconBytes152 = m.ToArray(); } } return iconBytes152; }
   /// <summary>
   /// Virtual entries are reported read-only, hidden and system with a fixed timestamp, so Explorer
   /// sees stable metadata.

@@ -123,7 +123,7 @@ using System.Windows.Forms;
             bar.Controls.Clear(); bar.AutoSize=true; bar.AutoSizeMode=AutoSizeMode.GrowAndShrink; bar.Dock=DockStyle.Fill; bar.WrapContents=true; bar.AutoScroll=false; bar.Margin=new Padding(0,0,0,2); bar.Padding=new Padding(0);
             // Existing181 supplies each button by its label; only the upload button gets the
             // primary style.
-            foreach(string label in new[]{"Unggah file","Unduh pilihan","Buka file cloud","Edit teks","Edit foto","Folder induk","Muat ulang"}) { var b=Existing181(label); if(label=="Unggah file"){StyleButton181(b,true);} bar.Controls.Add(b); }
+            foreach(string label in new[]{"Unggah file","Unduh pilihan","Buka file cloud","Edit teks","Edit foto","Kelola salinan cloud","Folder induk","Muat ulang"}) { var b=Existing181(label); if(label=="Unggah file"){StyleButton181(b,true);} bar.Controls.Add(b); }
             stack.Controls.Add(bar,0,0);
             // The folder caption column flexes while the search column stays 270 pixels; the
             // search hint sits above the box in row 0.
