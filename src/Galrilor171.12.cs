@@ -274,7 +274,7 @@ public sealed partial class Galrilor171 : Form, ISyncTransport171, ISyncMutation
         shell.Controls.Add(detail, 0, 6);
 
         // Shows the detail area and makes the window large enough for it. For a 1920×1040 work
-        // area at 96 DPI this gives width 760, a minimum height of 392 and client height 680, then
+        // area at 96 DPI this gives width 760, a minimum height of 392 and client height 680 (more when the detail area needs it), then
         // centers the window with its top at least 8 pixels down.
         expand = delegate
         {
@@ -294,6 +294,10 @@ public sealed partial class Galrilor171 : Form, ISyncTransport171, ISyncMutation
             form.MinimumSize = new Size(width, minimumHeight);
             int height = Math.Min(maximumHeight, Math.Max(minimum, Math.Min(area.Height - Px29(32), Px29(680))));
             form.ClientSize = new Size(width, height);
+            // The six rows above keep their natural height, so 680 can leave the detail area less
+            // than its two fixed rows (132 + 54); the window then grows by what the detail lacks
+            // of 340 scaled pixels, never past maximumHeight.
+            shell.PerformLayout(); int lacking = Px29(340) - detail.Height; if (lacking > 0) form.ClientSize = new Size(width, Math.Min(maximumHeight, height + lacking));
             form.Location = new Point(area.Left + Math.Max(0, (area.Width - form.Width) / 2), area.Top + Math.Max(8, (area.Height - form.Height) / 2));
         };
         // Stored on the instance so the preview can open the detail area without a click.

@@ -32,7 +32,9 @@ public static class GalrilorEntry85
         { "PreferencesTests119", PreferencesTests119.Run }, { "PreviewFixTests41", PreviewFixTests41.Run }, { "QuotaTests88", QuotaTests88.Run },
         { "ReliabilityTests73", ReliabilityTests73.Run }, { "RepairTests107", RepairTests107.Run }, { "StreamTests161.Native", StreamTests161.Native },
         { "SyncTests99", SyncTests99.Run }, { "SyncTests98", SyncTests98.Run }, { "UiTests93", UiTests93.Run },
-        { "VaultTests164.Native", VaultTests164.Native }, { "WindowsNetwork76.Probe", WindowsNetwork76.Probe }
+        { "VaultTests164.Native", VaultTests164.Native }, { "WindowsNetwork76.Probe", WindowsNetwork76.Probe },
+        { "JobTests171", Galrilor171.JobTests171.Run },
+        { "JobTests172", Galrilor171.JobTests172.Run }
     };
 
     [STAThread]
@@ -70,7 +72,7 @@ public static class GalrilorEntry85
     }
 
     /// <summary>
-    /// Runs the form's self-tests and every suite into folder/&lt;name&gt;.json, prints one line per
+    /// Runs the form's self-tests, every suite and the previews into folder/&lt;name&gt;.json, prints one line per
     /// suite and ends with "N passed, N failed"; the exit code is 0 only when none failed.
     /// </summary>
     static int All(string folder)
@@ -79,6 +81,8 @@ public static class GalrilorEntry85
         var runs = new List<KeyValuePair<string, Func<string, int>>> { new KeyValuePair<string, Func<string, int>>("SelfTest", path => Galrilor171.Entry85("SelfTest", path)), new KeyValuePair<string, Func<string, int>>("CombinedSelfTest", path => Galrilor171.Entry85("CombinedSelfTest", path)) };
         // Recover is not a suite: it takes the report of a crashed native Explorer run as its input.
         foreach (var suite in Suites) if (suite.Key != "ExplorerTests82.Recover") runs.Add(suite);
+        // The previews render their windows into folder/<name> and check them; they pass like a suite.
+        foreach (string preview in new[] { "Preview171", "Preview29", "Preview41", "PreviewBackup32" }) { string name = preview; runs.Add(new KeyValuePair<string, Func<string, int>>(name, path => Galrilor171.Entry85(name, Path.ChangeExtension(path, null)))); }
         int passed = 0, failed = 0;
         foreach (var run in runs)
         {
