@@ -155,6 +155,8 @@ public sealed partial class Galrilor171 : Form, ISyncTransport171, ISyncMutation
     /// </summary>
     async Task PrepareExplorer82(){MirrorScope154.CancelFor98(CurrentMirrorPair(), "Daftar baca-saja {pair} dijalankan.", Note);CheckExplorerLocation82();
         var existingWork=explorer82;if(existingWork!=null && !explorer82.Closed)ExplorerNative82.Suspend(existingWork.Directory,false);
+        // With no list yet, the list is built from the manifest instead of refreshed.
+        if(explorer82==null){await PrepareExplorerCatalog82();return;}
         if(explorer82==null||explorerSaved82==null)throw new InvalidOperationException("Belum ada tampilan Explorer yang dapat disiapkan.");
         // Captures the connection so that, after each await, a different explorer82 shows that an
         // account change replaced it and the work must stop.

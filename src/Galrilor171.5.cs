@@ -318,9 +318,10 @@ public sealed partial class Galrilor171 : Form, ISyncTransport171, ISyncMutation
         // This path must stay in step with the expected root checked in TryResumeMirror87, or
         // every later resume fails.
         var local = System.IO.Path.Combine(Root, "mirror87", id, "Files");
+        SyncEngine171.NoLinks(local); System.IO.Directory.CreateDirectory(local);
         // For a mirror that is not whole-workspace, a fixed remote name is passed as
         // existingRemote, so ensure_folder and the single-mirror check are both skipped.
-        await RegisterComputer87(local, System.IO.Path.GetFileName(local), id, true, false, chosen.WholeWorkspace ? null : GalriLorMirrorDialog143.RemoteName, chosen.WholeWorkspace, chosen.Enabled);
+        await RegisterComputer87(local, System.IO.Path.GetFileName(local), id, true, false, chosen.WholeWorkspace ? "workspace:" + workspace : GalriLorMirrorDialog143.RemoteName, chosen.WholeWorkspace, chosen.Enabled);
     }
     Task OpenMirror87() {
         var pair = ConfiguredMirror87(); if (pair == null) throw new IOException("Aktifkan drive sinkron terlebih dahulu.");
