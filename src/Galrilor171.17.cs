@@ -46,8 +46,9 @@ public sealed partial class Galrilor171 : Form, ISyncTransport171, ISyncMutation
             // Sent without auth because no tokens exist yet.
             var session = await Api("/api/desktop/start/", "POST", new { code_challenge = challenge, code_challenge_method = "S256", state, redirect_uri = redirect }, false);
             var uri = new Uri(T(session, "url"));
-            // The returned address is accepted only with https, the one expected host, the default
-            // port and this exact path; anything else aborts before a browser opens.
+            // With the default Origin the returned address is accepted only with https, the one
+            // expected host, the default port and this exact path; with another Origin only the
+            // /auth/ page on that same address passes. Anything else aborts before a browser opens.
             if (Origin == DefaultOrigin85 ? (uri.Scheme != "https" || uri.Host != "auth.cloudfiles.example" || !uri.IsDefaultPort || uri.AbsolutePath != "/auth/") : !LocalApproval85(uri)) throw new Exception("Alamat persetujuan perangkat tidak valid.");
             // Only these three modes add a query, and the builder replaces any query the server
             // returned; other modes keep the address as given.
