@@ -130,6 +130,34 @@ public sealed partial class Galrilor171
 
         public string[] Browser() { string log = Path.Combine(Temp, "browser.log"); return System.IO.File.Exists(log) ? System.IO.File.ReadAllLines(log) : new string[0]; }
 
+        /// <summary>
+        /// Runs one suite's cases on a new fixture (signed in first when signIn is set), records each
+        /// named case as PASS or FAIL, and writes the report; returns 0, 1 or 3 like the other suites.
+        /// </summary>
+        public static int Suite(string path, string schema, string revision, bool signIn, Action<JobFixture171, Action<string, Action>> cases)
+        {
+            var tests = new List<object>();
+            bool pass = true;
+            JobFixture171 f = null;
+            Action<string, Action> test = (name, body) =>
+            {
+                try { if (f == null) throw new Exception("fixture tidak tersedia"); body(); tests.Add(new { name, status = "PASS" }); }
+                catch (Exception e) { pass = false; tests.Add(new { name, status = "FAIL", error = e.GetType().Name + ": " + e.Message }); }
+            };
+            string fixtureError = null;
+            try { f = new JobFixture171(); if (signIn) f.SignIn(); } catch (Exception e) { fixtureError = e.Message; pass = false; }
+            try { cases(f, test); }
+            finally { if (f != null) f.Dispose(); }
+            try
+            {
+                var report = new Dictionary<string, object> { { "schema", schema }, { "revision", revision }, { "status", pass ? "PASS" : "FAIL" }, { "server", Base }, { "tests", tests } };
+                if (fixtureError != null) report["fixture_error"] = fixtureError;
+                System.IO.File.WriteAllText(path, new JavaScriptSerializer().Serialize(report), new UTF8Encoding(false));
+            }
+            catch (Exception) { return 3; }
+            return pass ? 0 : 1;
+        }
+        public static Exception Fails(Action action) { try { action(); return null; } catch (Exception e) { return e; } }
         public void Dispose()
         {
             foreach (var form in forms)
@@ -161,17 +189,7 @@ public sealed partial class Galrilor171
 
         public static int Run(string path)
         {
-            var tests = new List<object>();
-            bool pass = true;
-            JobFixture171 f = null;
-            Action<string, Action> test = (name, body) =>
-            {
-                try { if (f == null) throw new Exception("fixture tidak tersedia"); body(); tests.Add(new { name, status = "PASS" }); }
-                catch (Exception e) { pass = false; tests.Add(new { name, status = "FAIL", error = e.GetType().Name + ": " + e.Message }); }
-            };
-            string fixtureError = null;
-            try { f = new JobFixture171(); } catch (Exception e) { fixtureError = e.Message; pass = false; }
-            try
+            return JobFixture171.Suite(path, "galrilor-jobs171-tests", "R171", false, (f, test) =>
             {
                 string fileId = null, folderId = null;
                 // A refused approval ends when the approval expires: the toolbar's Run turns it into a
@@ -244,10 +262,10 @@ public sealed partial class Galrilor171
                     Need(System.IO.File.ReadAllText(target) == "versi kedua, lebih panjang", "isi unduhan");
                     // A hash the server's bytes do not match is refused and leaves no file.
                     string wrong = Path.Combine(f.Temp, "salah.txt");
-                    Need(Fails(() => f.Wait(() => form.Download(item.Id, item.Version, wrong, new string('0', 64), item.Size))) != null && !System.IO.File.Exists(wrong) && !Directory.GetFiles(f.Temp, "salah.txt*").Any(), "hash salah diterima");
+                    Need(JobFixture171.Fails(() => f.Wait(() => form.Download(item.Id, item.Version, wrong, new string('0', 64), item.Size))) != null && !System.IO.File.Exists(wrong) && !Directory.GetFiles(f.Temp, "salah.txt*").Any(), "hash salah diterima");
                     var pending = f.Wait(() => form.Upload(f.File("laporan.unscanned.txt", "belum dipindai"), null, "laporan.unscanned.txt"));
                     var unscanned = Node171(f.Wait(() => form.Api("/api/v1/files/" + T(pending, "node") + "/")));
-                    var error = Fails(() => f.Wait(() => form.Download(unscanned.Id, unscanned.Version, Path.Combine(f.Temp, "x.txt"), unscanned.Hash, unscanned.Size)));
+                    var error = JobFixture171.Fails(() => f.Wait(() => form.Download(unscanned.Id, unscanned.Version, Path.Combine(f.Temp, "x.txt"), unscanned.Hash, unscanned.Size)));
                     Need(error != null && error.Message == "File belum dipindai; unduhan otomatis dibatasi.", "409: " + (error == null ? "tidak gagal" : error.Message));
                 });
                 // Each toolbar action that needs a row says so through Run when nothing is selected.
@@ -309,18 +327,8 @@ public sealed partial class Galrilor171
                     Need(form.tokens == null && form.workspace == "" && form.authState173 == "LOGGED_OUT" && form.LoadSession164(out _) == null, "sesi lokal tersisa");
                     Need(form.log.Text.Contains("Sesi perangkat dicabut"), "pesan keluar");
                 });
-            }
-            finally { if (f != null) f.Dispose(); }
-            try
-            {
-                var report = new Dictionary<string, object> { { "schema", "galrilor-jobs171-tests" }, { "revision", "R171" }, { "status", pass ? "PASS" : "FAIL" }, { "server", JobFixture171.Base }, { "tests", tests } };
-                if (fixtureError != null) report["fixture_error"] = fixtureError;
-                File.WriteAllText(path, new JavaScriptSerializer().Serialize(report), new UTF8Encoding(false));
-            }
-            catch (Exception) { return 3; }
-            return pass ? 0 : 1;
+            });
         }
 
-        static Exception Fails(Action action) { try { action(); return null; } catch (Exception e) { return e; } }
     }
 }

@@ -21,7 +21,6 @@ public sealed partial class Galrilor171
     internal static class JobTests172
     {
         static void Need(bool value, string message) { if (!value) throw new Exception(message); }
-        static Exception Fails(Action action) { try { action(); return null; } catch (Exception e) { return e; } }
         static Dictionary<string, object> Read(string file) { return Obj(new JavaScriptSerializer { MaxJsonLength = int.MaxValue }.DeserializeObject(File.ReadAllText(file))); }
         static Dictionary<string, object>[] Manifest(JobFixture171 f) { return Rows(f.Wait(() => f.Form.Api("/api/v1/manifest/"))["files"]).ToArray(); }
         static Dictionary<string, object>[] Children(Dictionary<string, object>[] all, string parent) { return all.Where(n => T(n, "parent") == (parent ?? "") && T(n, "state") != "trash").ToArray(); }
@@ -55,17 +54,7 @@ public sealed partial class Galrilor171
 
         public static int Run(string path)
         {
-            var tests = new List<object>();
-            bool pass = true;
-            JobFixture171 f = null;
-            Action<string, Action> test = (name, body) =>
-            {
-                try { if (f == null) throw new Exception("fixture tidak tersedia"); body(); tests.Add(new { name, status = "PASS" }); }
-                catch (Exception e) { pass = false; tests.Add(new { name, status = "FAIL", error = e.GetType().Name + ": " + e.Message }); }
-            };
-            string fixtureError = null;
-            try { f = new JobFixture171(); f.SignIn(); } catch (Exception e) { fixtureError = e.Message; pass = false; }
-            try
+            return JobFixture171.Suite(path, "galrilor-jobs172-tests", "R172", true, (f, test) =>
             {
                 // Workspace content: folder "Arsip" with laporan.txt (3 versions), and catatan.txt at the top.
                 string[] laporan = { "laporan v1", "laporan versi dua", "laporan versi tiga, final" };
@@ -123,7 +112,7 @@ public sealed partial class Galrilor171
                     {
                         int before = Manifest(f).Length;
                         Answer(manifest170);
-                        var error = Fails(() => f.Wait(form.Restore));
+                        var error = JobFixture171.Fails(() => f.Wait(form.Restore));
                         Need(error != null && error.Message == "Isi backup tidak lengkap atau checksum berbeda.", "pemulihan tidak berhenti: " + (error == null ? "tanpa galat" : error.Message));
                         Need(Manifest(f).Length == before, "ada unggahan sebelum pemeriksaan");
                     }
@@ -295,16 +284,7 @@ public sealed partial class Galrilor171
                     Need(form.log.Text.Contains("Drive lepas: Folder sinkronisasi tidak tersedia"), "tidak tampil di aktivitas");
                     Need(cloud().Any(n => T(n, "name") == "tetap.txt") && Manifest(f).Length == before + 1, "pasangan lain");
                 });
-            }
-            finally { if (f != null) f.Dispose(); }
-            try
-            {
-                var report = new Dictionary<string, object> { { "schema", "galrilor-jobs172-tests" }, { "revision", "R172" }, { "status", pass ? "PASS" : "FAIL" }, { "server", JobFixture171.Base }, { "tests", tests } };
-                if (fixtureError != null) report["fixture_error"] = fixtureError;
-                File.WriteAllText(path, new JavaScriptSerializer().Serialize(report), new UTF8Encoding(false));
-            }
-            catch (Exception) { return 3; }
-            return pass ? 0 : 1;
+            });
         }
     }
 }
