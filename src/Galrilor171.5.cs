@@ -319,9 +319,9 @@ public sealed partial class Galrilor171 : Form, ISyncTransport171, ISyncMutation
         // every later resume fails.
         var local = System.IO.Path.Combine(Root, "mirror87", id, "Files");
         SyncEngine171.NoLinks(local); System.IO.Directory.CreateDirectory(local);
-        // For a mirror that is not whole-workspace, a fixed remote name is passed as
-        // existingRemote, so ensure_folder and the single-mirror check are both skipped.
-        await RegisterComputer87(local, System.IO.Path.GetFileName(local), id, true, false, chosen.WholeWorkspace ? "workspace:" + workspace : GalriLorMirrorDialog143.RemoteName, chosen.WholeWorkspace, chosen.Enabled);
+        // For a mirror that is not whole-workspace, no existingRemote is passed, so a top-level
+        // cloud folder with the fixed remote name is created and its id becomes the remote root.
+        await RegisterComputer87(local, chosen.WholeWorkspace ? System.IO.Path.GetFileName(local) : GalriLorMirrorDialog143.RemoteName, id, true, false, chosen.WholeWorkspace ? "workspace:" + workspace : null, chosen.WholeWorkspace, chosen.Enabled);
     }
     Task OpenMirror87() {
         var pair = ConfiguredMirror87(); if (pair == null) throw new IOException("Aktifkan drive sinkron terlebih dahulu.");
