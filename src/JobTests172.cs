@@ -200,6 +200,8 @@ public sealed partial class Galrilor171
                     string id = T(cloud().Single(n => T(n, "name") == "draf.txt"), "id");
                     var item = Node171(f.Wait(() => form.Api("/api/v1/files/" + id + "/")));
                     f.Wait(() => form.RenameItem99(item, "draf-final.txt"));
+                    // A second rename from the same, now stale, item conflicts: the server refuses it and the name stays.
+                    Need(JobFixture171.Fails(() => f.Wait(() => form.RenameItem99(item, "draf-lain.txt"))) != null && T(cloud().Single(n => T(n, "id") == id), "name") == "draf-final.txt", "ganti nama bertabrakan diterima");
                     f.Wait(form.SyncNow171);
                     Need(File.Exists(Path.Combine(laptop, "draf-final.txt")) && !File.Exists(Path.Combine(laptop, "draf.txt")) && pair.TotalDownloaded == 0, "nama cloud tidak sampai sebagai ganti nama (unduh " + pair.TotalDownloaded + ")");
                     File.Move(Path.Combine(laptop, "draf-final.txt"), Path.Combine(laptop, "draf-lokal.txt"));
