@@ -142,9 +142,8 @@ public sealed partial class Galrilor171 : Form, ISyncTransport171, ISyncMutation
 public sealed class NetworkSyncItem167 { public SyncItem171 Item; }
 
 /// <summary>
-/// Cancels a running mirror cycle of a pair when another job takes the mirror's folder over:
-/// CancelFor98 records the request and notes it ("{pair}" is the pair's cloud name); the cycle's
-/// stop check reads Stop(pair), which consumes the request.
+/// Marks a pair's mirror cycle as cancelled when another job takes the mirror's folder over:
+/// CancelFor98 records the request and notes it ("{pair}" is the pair's cloud name).
 /// </summary>
 public static class MirrorScope154 {
     static readonly HashSet<string> cancelled = new HashSet<string>(StringComparer.Ordinal);
@@ -153,5 +152,4 @@ public static class MirrorScope154 {
         lock (cancelled) cancelled.Add(pair.PairId);
         note(messageTemplate.Replace("{pair}", pair.RemoteName ?? pair.PairId));
     }
-    public static bool Stop(SyncPair171 pair) { lock (cancelled) return pair != null && cancelled.Remove(pair.PairId); }
 }

@@ -1,7 +1,7 @@
 /*
  * Scheduling for transfers the user opens (Explorer placeholders). BackgroundTransferQueue901 counts
- * the opened transfers that are waiting or running, so background work can hold back while any
- * exists. TransferControl901 hands out at most two open slots at a time: BeginNormal returns a slot
+ * the opened transfers that are waiting or running, and those deferred by a changed preference.
+ * TransferControl901 hands out at most two open slots at a time: BeginNormal returns a slot
  * whose WaitAsync waits for a free one (Cancelled tells that the caller's token ended the wait), and
  * EndOpen gives it back. PreferenceChanged reports that the transfer-speed settings file changed
  * since the last slot was requested, in which case the caller defers instead of cancelling.
@@ -13,7 +13,6 @@ using System.Threading.Tasks;
 
 public static class BackgroundTransferQueue901 {
     static int normal, deferred;
-    public static bool Holding { get { return Volatile.Read(ref normal) > 0; } }
     public static void Normal() { Interlocked.Increment(ref normal); }
     /// <summary>
     /// Ends one opened transfer; deferred counts the ones that gave way to a changed preference.
