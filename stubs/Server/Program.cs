@@ -127,20 +127,18 @@ public static class Program
 
     static int Send(HttpListenerContext c, int status, JsonNode body)
     {
-        var b = Encoding.UTF8.GetBytes(body.ToJsonString(Wire));
-        c.Response.StatusCode = status;
-        c.Response.ContentType = "application/json; charset=utf-8";
-        c.Response.AddHeader("Cache-Control", "no-store");
-        c.Response.ContentLength64 = b.Length;
-        c.Response.OutputStream.Write(b);
-        return status;
+        return Write(c, status, "application/json; charset=utf-8", Encoding.UTF8.GetBytes(body.ToJsonString(Wire)));
     }
 
     static int Html(HttpListenerContext c, int status, string title, string inner)
     {
-        var b = Encoding.UTF8.GetBytes("<!doctype html><html lang=\"id\"><head><meta charset=\"utf-8\"><title>" + H(title) + "</title></head><body><h1>" + H(title) + "</h1>" + inner + "</body></html>");
+        return Write(c, status, "text/html; charset=utf-8", Encoding.UTF8.GetBytes("<!doctype html><html lang=\"id\"><head><meta charset=\"utf-8\"><title>" + H(title) + "</title></head><body><h1>" + H(title) + "</h1>" + inner + "</body></html>"));
+    }
+
+    static int Write(HttpListenerContext c, int status, string contentType, byte[] b)
+    {
         c.Response.StatusCode = status;
-        c.Response.ContentType = "text/html; charset=utf-8";
+        c.Response.ContentType = contentType;
         c.Response.AddHeader("Cache-Control", "no-store");
         c.Response.ContentLength64 = b.Length;
         c.Response.OutputStream.Write(b);
