@@ -1,6 +1,6 @@
 /*
- * Uploads new images from a chosen local folder into the currently open cloud folder, and shows a
- * dialog for managing synchronised local folder pairs. Photo setup saves the source folder,
+ * Uploads new images from a chosen local folder into the currently open cloud folder, and builds the
+ * window for managing synchronised local folder pairs (PairsView77). Photo setup saves the source folder,
  * destination, workspace and account, then runs one cycle at once. The tick reruns cycles only
  * when idle, signed in, enabled and the network is not held. A cycle skips files still being
  * written or already recorded by a size-and-time signature, and records a file only if it stayed
@@ -51,9 +51,9 @@ await Upload(path,photos182.Destination,Path.GetFileName(path),null,true);info.R
 // that progress survives a later failure.
 if(sig==info.Length+":"+info.LastWriteTimeUtc.Ticks){photos182.Seen[path]=sig;SavePhotos182();changed++;}}
 if(changed>0)Note("Foto otomatis: "+changed+" foto terverifikasi tersimpan.");UpdatePhotos182();}}
-void Preferences(){
+Form Preferences(){
 ImageList spacing=new ImageList();
-ListView list=new ListView();Label selected=new Label();Button add=new Button(),open=new Button(),pause=new Button(),common=new Button(),repair=new Button(),automatic=new Button(),cancel=new Button();
+ListView list=new ListView();Label selected=new Label();Button add=new Button(),open=new Button(),pause=new Button(),common=new Button(),repair=new Button(),automatic=new Button(),cancel=new Button(),remove=new Button();
 add.Text="Tambah pasangan";add.Location=new Point(Px29(20),Px29(216));add.Size=new Size(Px29(124),Px29(30));
 open.Text="Buka folder lokal";open.Location=new Point(Px29(156),Px29(216));open.Size=new Size(Px29(124),Px29(30));
 pause.Text="Jeda/aktifkan pasangan";pause.Location=new Point(Px29(292),Px29(216));pause.Size=new Size(Px29(124),Px29(30));
@@ -61,23 +61,24 @@ common.Text="Folder bawaan";common.Location=new Point(Px29(428),Px29(216));commo
 repair.Text="Perbaiki";repair.Location=new Point(Px29(564),Px29(216));repair.Size=new Size(Px29(124),Px29(30));
 automatic.Text="Foto && kamera";automatic.Location=new Point(Px29(700),Px29(216));automatic.Size=new Size(Px29(104),Px29(30));
 cancel.Text="Tutup";cancel.Location=new Point(Px29(810),Px29(216));cancel.Size=new Size(Px29(104),Px29(30));
-using(Form f=new FormWithTopBar168(this,"Pilihan folder yang disinkronkan"){AutoScaleDimensions=new SizeF(96f,96f),AutoScaleMode=AutoScaleMode.Dpi})
+remove.Text="Lepaskan pasangan";remove.Location=new Point(Px29(700),Px29(252));remove.Size=new Size(Px29(214),Px29(30));
+Form f=new FormWithTopBar168(this,"Pilihan folder yang disinkronkan"){AutoScaleDimensions=new SizeF(96f,96f),AutoScaleMode=AutoScaleMode.Dpi};
 {f.HelpButton=false;f.ClientSize=new Size(Px29(930),Px29(290));f.MinimumSize=f.Size;f.Font=new Font("Segoe UI",9.5f);f.AcceptButton=pause;f.CancelButton=cancel;
 list.View=View.Details;list.FullRowSelect=true;list.HideSelection=false;list.MultiSelect=false;list.BorderStyle=BorderStyle.None;list.BackColor=palette177.Surface;list.ForeColor=palette177.PrimaryText;
 list.Location=new Point(Px29(6),Px29(10));list.Size=new Size(Px29(815),Px29(198));list.Anchor=AnchorStyles.Top|AnchorStyles.Left|AnchorStyles.Right|AnchorStyles.Bottom;
 // The image list holds no images; only its 16-pixel size is used, for row spacing.
 spacing.ImageSize=new Size(Px29(16),Px29(16));spacing.ColorDepth=ColorDepth.Depth32Bit;
 list.SmallImageList=spacing;ColumnHeader folderHeader=new ColumnHeader();folderHeader.Text="Folder lokal";list.Columns.Add(folderHeader);ColumnHeader storageHeader=new ColumnHeader();storageHeader.Text="Galrilor";list.Columns.Add(storageHeader);ColumnHeader modeHeader=new ColumnHeader();modeHeader.Text="Mode";list.Columns.Add(modeHeader);
-Action refresh=delegate{list.Items.Clear();
+Action refresh=delegate{var kept=list.SelectedItems.Cast<ListViewItem>().Select(x=>x.Tag).ToArray();list.Items.Clear();
 // A paused pair needing repair shows "Dijeda - Perlu perbaikan". Tag keeps the pair for the
-// handlers.
-foreach(SyncPair171 pair in pairs77.Pairs.Where(p=>PairStore77.Bound(p,identity,workspace))){ListViewItem item=new ListViewItem(pair.LocalRoot);item.SubItems.Add(pair.RemoteRoot);item.SubItems.Add((pair.Enabled?"":"Dijeda - ")+(pair.SafetyMangled?"Perlu perbaikan":SyncModes171.Name(pair.Mode)));item.Tag=pair;list.Items.Add(item);}};
+// handlers, and a selected pair stays selected.
+foreach(SyncPair171 pair in pairs77.Pairs.Where(p=>PairStore77.Bound(p,identity,workspace))){ListViewItem item=new ListViewItem(pair.LocalRoot);item.SubItems.Add(pair.RemoteRoot);item.SubItems.Add((pair.Enabled?"":"Dijeda - ")+(pair.SafetyMangled?"Perlu perbaikan":SyncModes171.Name(pair.Mode)));item.Tag=pair;item.Selected=kept.Contains(pair);list.Items.Add(item);}};
 selected.Location=new Point(Px29(20),Px29(256));selected.Size=new Size(Px29(815),Px29(24));selected.Anchor=AnchorStyles.Left|AnchorStyles.Right|AnchorStyles.Bottom;
 // The image list is not one of the form's controls, so it is disposed here.
 f.FormClosed+=delegate{spacing.Dispose();};
-// Widths split the usable width 42/33/25 with integer division. For example, a space of 980 gives
+// Widths split the usable width 42/33/25 with integer division, at once and on each resize. For example, a space of 980 gives
 // 411, 323 and 245.
-f.Resize+=delegate{int space=Math.Max(Px29(240),list.ClientSize.Width-Px29(20));list.Columns[0].Width=space*42/100;list.Columns[1].Width=space*33/100;list.Columns[2].Width=space*25/100;};
+EventHandler fit=delegate{int space=Math.Max(Px29(240),list.ClientSize.Width-Px29(20));list.Columns[0].Width=space*42/100;list.Columns[1].Width=space*33/100;list.Columns[2].Width=space*25/100;};f.Resize+=fit;fit(f,EventArgs.Empty);
 list.SelectedIndexChanged+=delegate{if(list.SelectedItems.Count>0){SyncPair171 item=(SyncPair171)list.SelectedItems[0].Tag;SyncReport171 current=PreferenceReport119(item);selected.Text=item.LocalRoot+(current!=null&&current.Notes.Count>0?"\n"+current.Notes[0]:"");}};
 // The pair needs exactly one selection and must still be bound to the current account and
 // workspace.
@@ -96,7 +97,10 @@ add.Click+=async delegate{try{await AddComputerFolder87();await PublishComputer1
 common.Click+=async delegate{try{await ChooseComputerFolders90();await PublishComputer118(true);refresh();}catch(Exception ex){Problem(ex);}};
 repair.Click+=async delegate{try{await Session();await PublishComputer118(true);refresh();}catch(Exception ex){Problem(ex);}};
 automatic.Click+=async delegate{await TrackMutation(delegate{return Photos();});};
-f.Controls.AddRange(new Control[]{list,selected,add,open,pause,common,repair,automatic,cancel});
-refresh();
-f.ShowDialog(this);}}
+// RemovePair77 releases the selected pair; the window is not modal, so Tutup closes it.
+remove.Click+=async delegate{try{syncPair=chosen();await RemovePair77();refresh();}catch(Exception ex){Problem(ex);}};cancel.Click+=delegate{f.Close();};
+f.Controls.AddRange(new Control[]{remove,list,selected,add,open,pause,common,repair,automatic,cancel});
+// Tag hands refresh to RefreshPairsView77, which Update29 runs while the window is open.
+refresh();f.Tag=refresh;
+return f;}}
 }

@@ -78,10 +78,8 @@ public sealed partial class Galrilor171:Form,ISyncTransport171,ISyncMutations99,
    // and in full copy it shows that the folder is not excluded.
    bool saved=streamOn161?mirror.Pinned160!=null&&mirror.Pinned160.Contains(folder,StringComparer.OrdinalIgnoreCase):!excluded.Contains(folder,StringComparer.OrdinalIgnoreCase);
    var toggle=new CheckBox{Checked=saved,Enabled=mirror!=null&&mirror.Workspace99,AutoSize=true,AccessibleName=folder+" disimpan di komputer ini",Anchor=AnchorStyles.Left,Margin=Pad29(2,0,0,0)};
-   // If the mirror is not a SyncPair171 or the pair replace returns false, the box is flipped
-   // back. The reverting flag stops that flip from running this handler again, and refresh runs
-   // only after a successful change.
-   bool reverting=false;toggle.CheckedChanged+=delegate(object sender,EventArgs e){if(reverting)return;var active=mirror as SyncPair171;if(active==null||!pairs77.Replace(active,active.WithExcluded152(exclude=>{bool has=exclude.Contains(folder,StringComparer.OrdinalIgnoreCase);if(toggle.Checked==streamOn161){if(has)exclude.Remove(folder);}else if(!has)exclude.Add(folder);return exclude;}))){reverting=true;toggle.Checked=!toggle.Checked;reverting=false;return;}refresh();};
+   // FolderBox.ChangeBox161 pins or frees the folder in streaming, and includes it or removes its local copy in full copy.
+   toggle.CheckedChanged+=new FolderBox{page=new SettingsPage{form=this,later=later,mirror=mirror,streamOn161=streamOn161,host=host},folderName=folder,box=toggle}.ChangeBox161;
    var mark=new Mark152{Glyph152="folder",Ink152=()=>Muted29,Width=Px29(18),Height=Px29(18),Anchor=AnchorStyles.Left,Margin=Pad29(0)};var name=Label29(folder,11F,false);name.AutoEllipsis=true;name.AutoSize=false;name.Dock=DockStyle.Fill;name.TextAlign=ContentAlignment.MiddleLeft;name.Margin=Pad29(0);
    var sizeLabel=Hint83("…");sizeLabel.AutoSize=false;sizeLabel.Dock=DockStyle.Fill;sizeLabel.TextAlign=ContentAlignment.MiddleRight;sizeLabel.Margin=Pad29(0);
    row.Controls.Add(toggle,0,0);row.Controls.Add(mark,1,0);row.Controls.Add(name,2,0);row.Controls.Add(sizeLabel,3,0);
@@ -143,13 +141,14 @@ new KeyValuePair<string,string>("Video",Environment.GetFolderPath(Environment.Sp
  /// </summary>
  string ComputerId118(){var path=Path.Combine(Root,"computer118-identity.json");SyncEngine171.NoLinks(path);if(!File.Exists(path)){byte[] content=Encoding.UTF8.GetBytes(json.Serialize(new{schema="galrilor-computer118-identity",device=Guid.NewGuid().ToString("D")}));try{using(var file=new FileStream(path,FileMode.CreateNew,FileAccess.Write,FileShare.None)){file.Write(content,0,content.Length);file.Flush(true);}}catch(IOException){if(!File.Exists(path))throw;}}if(new FileInfo(path).Length>4096)throw new IOException("Identitas komputer terlalu besar.");return ComputerIdentity118.Parse(json.Deserialize<Dictionary<string,object>>(File.ReadAllText(path,Encoding.UTF8)));}
  /// <summary>
- /// Skipped unless ComputerIdentity118.ShouldPublish allows it, no sync is running and the network
+ /// The computer's folder pairs are registered first (RegisterComputerIfNeeded118, forced with force).
+ /// Then skipped unless ComputerIdentity118.ShouldPublish allows it, no sync is running and the network
  /// gate allows traffic. Any path starting with two backslashes (UNC) marks the drive as network.
  /// The version is Major.Minor.Build when cloud files are supported, otherwise the full version
  /// string. The pair is marked published and saved only after registration returns without
  /// throwing.
  /// </summary>
- async Task PublishComputer118(bool force=false){var pair=ConfiguredMirror87();if(!ComputerIdentity118.ShouldPublish(pair,force)||syncExecuting||NetworkHeld76())return;var report=CloudFiles160.PlatformReport();var windows=Environment.OSVersion.Version;string version=CloudFiles160.Supported()?windows.Major+"."+windows.Minor+"."+windows.Build:windows.ToString();var body=ComputerIdentity118.RegisterBody(SyncStore171.MachineId(),SyncStore171.MachineName(),Paths171().FirstOrDefault(x=>x.StartsWith("\\\\",StringComparison.Ordinal))==null?"local_drive":"network_drive",CloudFiles160.Supported()?"native_cloud_files":"sync_client",SyncEngine171.Desktop(),Environment.GetEnvironmentVariable("OS")+" "+version+(report.POSIXDeleteMode?" · POSIX delete mode":"")+(report.IntegrityStreams?" · integrity stream":""),true,CloudFiles160.Supported(),id: ComputerId118());await RegisterComputerMetadata118(body,default(CancellationToken)).ConfigureAwait(false);PairStore77.Replace(pairs77,pair,ComputerIdentity118.Published(pair));SavePairs77();}
+ async Task PublishComputer118(bool force=false){await RegisterComputerIfNeeded118(force);var pair=ConfiguredMirror87();if(!ComputerIdentity118.ShouldPublish(pair,force)||syncExecuting||NetworkHeld76())return;var report=CloudFiles160.PlatformReport();var windows=Environment.OSVersion.Version;string version=CloudFiles160.Supported()?windows.Major+"."+windows.Minor+"."+windows.Build:windows.ToString();var body=ComputerIdentity118.RegisterBody(SyncStore171.MachineId(),SyncStore171.MachineName(),Paths171().FirstOrDefault(x=>x.StartsWith("\\\\",StringComparison.Ordinal))==null?"local_drive":"network_drive",CloudFiles160.Supported()?"native_cloud_files":"sync_client",SyncEngine171.Desktop(),Environment.GetEnvironmentVariable("OS")+" "+version+(report.POSIXDeleteMode?" · POSIX delete mode":"")+(report.IntegrityStreams?" · integrity stream":""),true,CloudFiles160.Supported(),id: ComputerId118());await RegisterComputerMetadata118(body,default(CancellationToken)).ConfigureAwait(false);PairStore77.Replace(pairs77,pair,ComputerIdentity118.Published(pair));SavePairs77();}
 
  /// <summary>
  /// A null Parent or Hash is sent as an empty string. new_parent and new_name stay null for a trash

@@ -58,7 +58,11 @@ public sealed partial class Galrilor171 {
         BeginInvoke(new Action(StartupSequence85));
     }
     /// <summary>Showing the window on request ends the hidden background mode for this run.</summary>
-    void PresentHome85() { GalrilorEntry85.Background95 = false; PresentMain93(); }
+    void PresentHome85() {
+        GalrilorEntry85.Background95 = false; PresentMain93();
+        // Signed in on a computer whose sync mode is not chosen yet: the folder setup opens over home.
+        if (!previewMode182 && !string.IsNullOrEmpty(workspace) && save86["sync-mode"] == null) ShowWindow29("setup", Setup83);
+    }
     void BringForward85(Form form) {
         if (form.WindowState == FormWindowState.Minimized) form.WindowState = FormWindowState.Normal;
         form.Show(); form.BringToFront(); form.Activate();
@@ -87,7 +91,8 @@ public sealed partial class Galrilor171 {
         await Task.Yield();
         action();
     }
-    Task StartSync(bool manual) { return Run(SyncNow171); }
+    /// <summary>The setup window's start: a mirror is activated when none is configured yet, then SetupCompletion finishes the setup.</summary>
+    async Task StartSync(bool manual) { if (ConfiguredMirror87() == null) await ActivateMirror87(); await new SetupCompletion { form = windows29["setup"], owner = this }.Finish(); }
     Task Alert29(string title, string message) { MessageBox.Show(ActiveForm ?? this, message, title, MessageBoxButtons.OK, MessageBoxIcon.Warning); return Task.FromResult(0); }
     Task<bool> ConfirmDialog29(string title, string message) { return Task.FromResult(MessageBox.Show(ActiveForm ?? this, message, title, MessageBoxButtons.OKCancel, MessageBoxIcon.Question) == DialogResult.OK); }
     /// <summary>The text goes through Note, so Update29 shows it as the busy status.</summary>
@@ -125,10 +130,12 @@ public sealed class SavedChoices86 {
     readonly string path;
     readonly Dictionary<string, string> changed = new Dictionary<string, string>(StringComparer.Ordinal);
     public SavedChoices86(string path) { this.path = path; }
-    public string this[string key] { set { changed[key] = value; } }
+    /// <summary>A saved or changed choice; null when there is none.</summary>
+    public string this[string key] { get { string value; return changed.TryGetValue(key, out value) || Saved().TryGetValue(key, out value) ? value : null; } set { changed[key] = value; } }
+    Dictionary<string, string> Saved() { return File.Exists(path) ? new JavaScriptSerializer().Deserialize<Dictionary<string, string>>(File.ReadAllText(path)) : new Dictionary<string, string>(StringComparer.Ordinal); }
     public void Save() {
         var json = new JavaScriptSerializer();
-        var all = File.Exists(path) ? json.Deserialize<Dictionary<string, string>>(File.ReadAllText(path)) : new Dictionary<string, string>(StringComparer.Ordinal);
+        var all = Saved();
         foreach (var pair in changed) all[pair.Key] = pair.Value;
         Directory.CreateDirectory(Path.GetDirectoryName(path));
         Galrilor171.Atomic(path, Encoding.UTF8.GetBytes(json.Serialize(all)));

@@ -1,8 +1,8 @@
 /*
  * Part of the main form for folder sync: the rename capability of the transport (RenameItem99),
  * the stop test and report predicates SyncNow171 hands to PairStore77.Run, the engine's save
- * callback, the folder-pairs window "Kelola folder backup" (list of pairs77 with add, pause or
- * resume, open and remove, refreshed by Update29 and checked by the preview), the computer-folder
+ * callback, the folder-pairs window "Kelola folder backup" (the Preferences window, refreshed by
+ * Update29 and checked by the preview), the computer-folder
  * menu actions, and the small helpers the conflict window uses (its records, the certainty of a
  * record, leaf names, the radio/apply state, sizing and centring, and SetWindowPos, which runs
  * only on Windows).
@@ -36,17 +36,11 @@ public sealed partial class Galrilor171 : Form, ISyncTransport171, ISyncMutation
  IEnumerable<string> Paths171(){return pairs77.Pairs.Where(p=>PairStore77.Bound(p,identity,workspace)).Select(p=>p.LocalRoot);}
 
  // PAIRS77 window.
- Form PairsView77(){var window=Frame29("Kelola folder backup",new Size(760,560),null);var root=Body29(false);window.Controls.Add(root);root.Controls.Add(Label29("Folder yang disinkronkan",20,true));root.Controls.Add(Hint83("Setiap folder di laptop tersinkron dua arah dengan folder GalriLor. Menjeda atau melepas folder tidak menghapus file."));
-  var list=new ListView{View=View.Details,FullRowSelect=true,MultiSelect=false,HideSelection=false,Name="pairs77-list",Width=Px29(680),Height=Px29(220),AccessibleName="Pasangan folder",BackColor=Panel29,ForeColor=Text29};list.Columns.Add("Folder lokal",Px29(330));list.Columns.Add("Folder GalriLor",Px29(200));list.Columns.Add("Status",Px29(130));list.SelectedIndexChanged+=delegate{if(list.SelectedItems.Count==1)syncPair=(SyncPair171)list.SelectedItems[0].Tag;};root.Controls.Add(list);
-  Func<Task> chosen=delegate{if(list.SelectedItems.Count!=1)throw new IOException("Pilih satu pasangan terlebih dahulu.");syncPair=(SyncPair171)list.SelectedItems[0].Tag;return Task.FromResult(0);};
-  root.Controls.Add(Button29("Tambah pasangan",AddComputerFolder87,true));
-  root.Controls.Add(Button29("Jeda / aktifkan pasangan",async delegate{await chosen();ToggleSelected77();}));
-  root.Controls.Add(Button29("Buka folder lokal",async delegate{await chosen();await OpenLocalFolder(false);},false,false));
-  root.Controls.Add(Button29("Lepaskan pasangan",async delegate{await chosen();await RemovePair77();}));
-  RefreshPairsView77(window);return window;}
- void RefreshPairsView77(Form form){var list=Desc41(form).OfType<ListView>().FirstOrDefault(x=>x.Name=="pairs77-list");if(list==null||list.IsDisposed)return;list.BeginUpdate();list.Items.Clear();foreach(var pair in pairs77.Pairs){var item=new ListViewItem(pair.LocalRoot);item.SubItems.Add(pair.RemoteName);item.SubItems.Add(syncExecuting&&runningPair77==pair?"Menyinkronkan":ComputerIdentity118.Status(pair.Enabled,PreferenceReport119(pair)));item.Tag=pair;item.Selected=pair==syncPair;list.Items.Add(item);}list.EndUpdate();}
- /// <summary>Preview self-check: the list and the four action buttons are visible and not clipped; returns 2.</summary>
- static int ValidatePairsView77(Form form){var list=Desc41(form).OfType<ListView>().SingleOrDefault(x=>x.Name=="pairs77-list");if(list==null||!list.Visible||list.Columns.Count!=3)throw new Exception("PAIRS_LIST_LAYOUT");var buttons=Desc41(form).OfType<Button>().Where(x=>x.Visible&&x.Parent==list.Parent).ToArray();if(buttons.Length!=4||buttons.Any(b=>TextRenderer.MeasureText(b.Text,b.Font).Width+8>b.Width))throw new Exception("PAIRS_BUTTON_CLIP");return 2;}
+ Form PairsView77(){return Preferences();}
+ /// <summary>Rebuilds the pairs window's list through the refresh that Preferences keeps in its Tag.</summary>
+ void RefreshPairsView77(Form form){var refresh=form.Tag as Action;if(refresh!=null&&!form.IsDisposed)refresh();}
+ /// <summary>Preview self-check: the list and the eight buttons are visible and not clipped; returns 2.</summary>
+ static int ValidatePairsView77(Form form){var list=Desc41(form).OfType<ListView>().SingleOrDefault();if(list==null||!list.Visible||list.Columns.Count!=3)throw new Exception("PAIRS_LIST_LAYOUT");var buttons=Desc41(form).OfType<Button>().Where(x=>x.Visible&&x.Parent==list.Parent).ToArray();if(buttons.Length!=8||buttons.Any(b=>TextRenderer.MeasureText(b.Text,b.Font).Width+8>b.Width))throw new Exception("PAIRS_BUTTON_CLIP");return 2;}
 
  // CONFLICT window helpers.
  List<ConflictRecord41> Records41(SyncPair171 pair){return ConflictStore41.Read(pair).Records.Where(r=>r.Status=="OPEN").ToList();}

@@ -1,9 +1,9 @@
 /*
  * Runs an administrative setup step inside a locked-down profile folder in the workspace, then
  * posts a refresh of the pages to the form's thread. It also opens the conflict view for one sync
- * pair. RunSetup153 rebuilds the folder's access list before the supplied action runs, and applies
- * it again afterwards so files the step wrote get the same rules. It returns the setup result, or
- * false if any step throws.
+ * pair. RunSetup153 rebuilds the folder's access list (on Windows) before the supplied action runs,
+ * and applies it again afterwards so files the step wrote get the same rules. It returns the setup
+ * result, or false if any step throws; the failure is shown through Note.
  */
 using System;
 using System.IO;
@@ -28,25 +28,30 @@ public sealed partial class Galrilor171
         {
             var directory = Path.GetDirectoryName(file)!;
             Directory.CreateDirectory(directory);
-            // A fresh descriptor with inheritance turned off and inherited rules dropped, so only
-            // the two fixed SIDs and the current user added below can reach the folder.
-            var security = new DirectorySecurity();
-            security.SetOwner(new NTAccount(WindowsIdentity.GetCurrent().Name));
-            security.SetAccessRuleProtection(true, false);
-            var owner = new FileSystemAccessRule(WindowsIdentity.GetCurrent().User!,
-                FileSystemRights.FullControl, AccessControlType.Allow);
-            foreach (var sid in new[] { "S-1-5-32-544", "S-1-5-18" })
-                security.AddAccessRule(new FileSystemAccessRule(new SecurityIdentifier(sid),
-                    FileSystemRights.FullControl, AccessControlType.Allow));
-            security.AddAccessRule(owner);
             var directoryInfo = new DirectoryInfo(directory);
-            directoryInfo.SetAccessControl(security);
-            // Applied twice: first to files already in the folder, then again to whatever the
-            // action and SetupInstalled wrote.
-            EncryptedAppSetup149.FixExistingFiles(directoryInfo, security);
+            DirectorySecurity security = null;
+            // The access list is a Windows facility; elsewhere the step runs without it.
+            if (Environment.OSVersion.Platform == PlatformID.Win32NT)
+            {
+                // A fresh descriptor with inheritance turned off and inherited rules dropped, so only
+                // the two fixed SIDs and the current user added below can reach the folder.
+                security = new DirectorySecurity();
+                security.SetOwner(new NTAccount(WindowsIdentity.GetCurrent().Name));
+                security.SetAccessRuleProtection(true, false);
+                var owner = new FileSystemAccessRule(WindowsIdentity.GetCurrent().User!,
+                    FileSystemRights.FullControl, AccessControlType.Allow);
+                foreach (var sid in new[] { "S-1-5-32-544", "S-1-5-18" })
+                    security.AddAccessRule(new FileSystemAccessRule(new SecurityIdentifier(sid),
+                        FileSystemRights.FullControl, AccessControlType.Allow));
+                security.AddAccessRule(owner);
+                directoryInfo.SetAccessControl(security);
+                // Applied twice: first to files already in the folder, then again to whatever the
+                // action and SetupInstalled wrote.
+                EncryptedAppSetup149.FixExistingFiles(directoryInfo, security);
+            }
             await action().ConfigureAwait(false);
             var installed = core97.SetupInstalled(file, workspace);
-            EncryptedAppSetup149.FixExistingFiles(directoryInfo, security);
+            if (security != null) EncryptedAppSetup149.FixExistingFiles(directoryInfo, security);
             // The refresh is posted with BeginInvoke because ConfigureAwait(false) may resume this
             // method off the UI thread. Failures inside it are only logged and do not change the
             // value returned.
@@ -64,7 +69,7 @@ public sealed partial class Galrilor171
             }));
             return installed;
         }
-        catch (Exception ex) { OperationalLog97.Write(ex); return false; }
+        catch (Exception ex) { OperationalLog97.Write(ex); Note(ex.Message); return false; }
     }
 
     void OpenConflict153(SyncPair171 pair)

@@ -242,8 +242,6 @@ public sealed class SyncPair171 {
     public SyncPair171() { }
     /// <summary>Copy constructor: the same deep copy as Copy159, so an initializer can change the copy.</summary>
     public SyncPair171(SyncPair171 source) { var c = source.Copy159(); foreach (var f in typeof(SyncPair171).GetFields()) f.SetValue(this, f.GetValue(c)); }
-    /// <summary>A copy whose Excluded157 list (never null) is the result of edit.</summary>
-    public SyncPair171 WithExcluded152(Func<List<string>, List<string>> edit) { var c = Copy159(); c.Excluded157 = edit(c.Excluded157 ?? new List<string>()); return c; }
     /// <summary>Re-reads and re-checks the pair's conflict journal off the UI thread; a damaged journal throws.</summary>
     public Task RecordConflicts(bool force) { return Task.Run(() => { ConflictStore41.Read(this); }); }
     /// <summary>Derived, not stored: an enabled pair starts with the app; Mode names the pair's kind for SyncModes171;
