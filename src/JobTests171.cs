@@ -158,6 +158,18 @@ public sealed partial class Galrilor171
             return pass ? 0 : 1;
         }
         public static Exception Fails(Action action) { try { action(); return null; } catch (Exception e) { return e; } }
+        /// <summary>Clicks the button with this caption in the next modal window (a dialog or message box) that shows one.</summary>
+        public static void Press(string caption)
+        {
+            var timer = new System.Windows.Forms.Timer { Interval = 50 };
+            timer.Tick += delegate
+            {
+                var button = Application.OpenForms.Cast<Form>().Where(w => w.Visible && w.Modal).SelectMany(w => Desc41(w).OfType<Button>()).FirstOrDefault(b => b.Visible && b.Text == caption);
+                if (button == null) return;
+                timer.Stop(); timer.Dispose(); button.PerformClick();
+            };
+            timer.Start();
+        }
         public void Dispose()
         {
             foreach (var form in forms)
@@ -316,6 +328,95 @@ public sealed partial class Galrilor171
                     Need(System.IO.File.Exists(pulled) && System.IO.File.ReadAllText(pulled) == "dari cloud" && pair.TotalDownloaded == 1, "unduh sinkron " + pair.TotalDownloaded);
                     var last = Obj(form.json.DeserializeObject(System.IO.File.ReadAllText(Path.Combine(Root, "sync77-last-" + pairId + ".json"))));
                     Need(T(last, "Status") == "SYNC_OK", "laporan " + T(last, "Status"));
+                });
+                // The home tile runs the folder step inside RunSetup153, and adding the folder registers the computer.
+                test("home_tile_adds_laptop_folder_and_registers_it", () =>
+                {
+                    var form = f.Form;
+                    string folder = Path.GetDirectoryName(f.File("Proyek171/a.txt", "satu"));
+                    f.File("Proyek171/b.txt", "dua"); f.File("Proyek171/sub/c.txt", "tiga");
+                    JobTests172.Answer(folder); JobFixture171.Press("Mulai backup otomatis");
+                    Need(f.Wait(() => form.RunSetup153(form.AddComputerFolder)), "langkah folder gagal: " + form.log.Text);
+                    var pair = form.pairs77.Pairs.Single(p => p.LocalRoot == PairStore77.Canonical(folder));
+                    f.Wait(form.SyncNow171);
+                    var files = Rows(f.Wait(() => form.Api("/api/v1/manifest/"))["files"]).ToArray();
+                    Func<string, string, Dictionary<string, object>> child = (parent, name) => files.FirstOrDefault(n => T(n, "parent") == parent && T(n, "name") == name);
+                    var sub = child(pair.RemoteRoot, "sub");
+                    Need(pair.RemoteName.StartsWith("Laptop - Proyek171 - ") && child(pair.RemoteRoot, "a.txt") != null && child(pair.RemoteRoot, "b.txt") != null && sub != null && child(T(sub, "id"), "c.txt") != null, "isi cloud");
+                    Func<Dictionary<string, object>> computer = () => Rows(f.Wait(() => form.Api("/api/v1/desktop/computers118/"))["computers"]).SingleOrDefault(c => Rows(c["roots"]).Any(r => T(r, "pair") == pair.PairId));
+                    var registered = computer();
+                    Need(registered != null, "komputer tidak terdaftar");
+                    f.Wait(form.SyncNow171);
+                    Need(T(computer(), "updated") == T(registered, "updated"), "didaftarkan lagi dalam lima menit");
+                });
+                // "Kelola folder backup" opens the Preferences window: pause, repair and remove act on the selected pair.
+                test("pairs_window_pauses_repairs_and_removes", () =>
+                {
+                    var form = f.Form;
+                    form.ShowWindow29("pairs", form.PairsView77);
+                    var window = form.windows29["pairs"];
+                    var list = Desc41(window).OfType<ListView>().Single();
+                    Func<string, Button> button = text => Desc41(window).OfType<Button>().Single(b => b.Text == text);
+                    var pair = form.pairs77.Pairs.First(p => p.LocalRoot.EndsWith("Proyek171"));
+                    Need(window.Text == "Pilihan folder yang disinkronkan" && list.Items.Count == form.pairs77.Pairs.Count, "jendela pasangan");
+                    list.Items.Cast<ListViewItem>().Single(i => i.Tag == pair).Selected = true;
+                    button("Jeda/aktifkan pasangan").PerformClick();
+                    Need(!pair.Enabled, "tidak dijeda");
+                    button("Jeda/aktifkan pasangan").PerformClick();
+                    Need(pair.Enabled, "tidak dilanjutkan");
+                    form.computerRegistered118.Clear();
+                    button("Perbaiki").PerformClick();
+                    f.Until(() => form.computerRegistered118.ContainsKey(pair.PairId));
+                    JobFixture171.Press("OK");
+                    button("Lepaskan pasangan").PerformClick();
+                    f.Until(() => !form.pairs77.Pairs.Contains(pair));
+                    Need(list.Items.Cast<ListViewItem>().All(i => i.Tag != pair), "daftar tidak diperbarui");
+                    button("Tutup").PerformClick();
+                    Need(!form.windows29.ContainsKey("pairs"), "jendela tidak tertutup");
+                });
+                // The sign-in opened "Siapkan folder GalriLor"; its start activates the mirror and finishes the setup.
+                test("first_sign_in_setup_starts_mirror", () =>
+                {
+                    var form = f.Form;
+                    var setup = form.windows29["setup"];
+                    Need(setup.Visible, "jendela siapkan tidak terbuka");
+                    JobFixture171.Press("Aktifkan");
+                    Desc41(setup).OfType<Button>().Single(b => b.Name == "setup-start152").PerformClick();
+                    f.Until(() => form.ConfiguredMirror87() != null);
+                    var mirror = form.ConfiguredMirror87();
+                    Need(form.save86["sync-mode"] == "mirror" && mirror != null && Directory.Exists(mirror.LocalRoot), "cerminan tidak aktif");
+                    f.Wait(() => form.Upload(f.File("ke-cermin.txt", "sampai di PC"), null, "ke-cermin.txt"));
+                    f.Wait(form.SyncNow171);
+                    Need(!setup.Visible && System.IO.File.ReadAllText(Path.Combine(mirror.LocalRoot, "ke-cermin.txt")) == "sampai di PC", "unggahan tidak sampai");
+                    f.SignIn();
+                    Need(!setup.Visible, "jendela siapkan terbuka lagi");
+                });
+                // In mirror mode the "<folder> disimpan di komputer ini" box frees the local copy and brings it back.
+                test("mirror_folder_kept_on_this_computer_or_not", () =>
+                {
+                    var form = f.Form;
+                    var mirror = form.ConfiguredMirror87();
+                    foreach (var name in new[] { "Satu", "Dua" })
+                    {
+                        var folder = f.Wait(() => ((ISyncTransport171)form).MakeFolder(null, name));
+                        f.Wait(() => form.Upload(f.File(name + ".txt", "isi " + name), folder.Id, name + ".txt"));
+                    }
+                    f.Wait(form.SyncNow171);
+                    string local = Path.Combine(mirror.LocalRoot, "Satu");
+                    Need(System.IO.File.Exists(Path.Combine(local, "Satu.txt")), "belum tersinkron");
+                    form.ShowWindow29("settings", form.SettingsView29);
+                    Func<CheckBox> box = () => Desc41(form.windows29["settings"]).OfType<CheckBox>().Single(c => c.AccessibleName == "Satu disimpan di komputer ini");
+                    JobFixture171.Press("OK");
+                    box().Checked = false;
+                    f.Until(() => !Directory.Exists(local) && !form.busy);
+                    Need(SyncEngine171.Excluded157(form.ConfiguredMirror87()).Contains("Satu") && System.IO.File.ReadAllText(Path.Combine(Root, "sync77-pairs.json")).Contains("\"Satu\""), "daftar kecuali tidak tersimpan");
+                    f.Wait(form.SyncNow171);
+                    Need(!Directory.Exists(local) && Rows(f.Wait(() => form.Api("/api/v1/manifest/"))["files"]).Any(n => T(n, "name") == "Satu.txt" && T(n, "state") != "trash"), "cloud tidak menyimpan");
+                    f.Until(() => !box().Checked);
+                    box().Checked = true;
+                    f.Wait(form.SyncNow171);
+                    Need(System.IO.File.ReadAllText(Path.Combine(local, "Satu.txt")) == "isi Satu", "file tidak kembali");
+                    form.windows29["settings"].Close();
                 });
                 test("sign_out_revokes_session", () =>
                 {

@@ -31,7 +31,7 @@ public sealed partial class Galrilor171
         /// whose owner is the dialog. A folder dialog gets the path as its selection and OK; a file
         /// dialog gets the path typed into its name box and its Open button clicked.
         /// </summary>
-        static void Answer(string path)
+        internal static void Answer(string path)
         {
             var flags = BindingFlags.Instance | BindingFlags.NonPublic;
             var dialogForm = typeof(CommonDialog).GetNestedType("DialogForm", BindingFlags.NonPublic);
