@@ -336,7 +336,7 @@ public sealed partial class Galrilor171
                     string folder = Path.GetDirectoryName(f.File("Proyek171/a.txt", "satu"));
                     f.File("Proyek171/b.txt", "dua"); f.File("Proyek171/sub/c.txt", "tiga");
                     JobTests172.Answer(folder); JobFixture171.Press("Mulai backup otomatis");
-                    Need(f.Wait(() => form.RunSetup153(form.AddComputerFolder)), "langkah folder gagal: " + form.log.Text);
+                    Need(f.Wait(() => form.RunSetup153(form.AddComputerFolder)), "langkah folder gagal");
                     var pair = form.pairs77.Pairs.Single(p => p.LocalRoot == PairStore77.Canonical(folder));
                     f.Wait(form.SyncNow171);
                     var files = Rows(f.Wait(() => form.Api("/api/v1/manifest/"))["files"]).ToArray();
