@@ -480,8 +480,8 @@ public sealed partial class Galrilor171 : Form, ISyncTransport171, ISyncMutation
                         }
                         if (!LiteralCaptionsValid182(page)) throw new Exception("BACKUP_CAPTION_MNEMONIC");
                         string file = "backup32-" + (dark ? "dark" : "light") + "-" + (narrow ? "narrow" : "normal") + ".png";
-                        using (Bitmap bitmap = new Bitmap(app.Width, app.Height)) { app.DrawToBitmap(bitmap, new Rectangle(0, 0, bitmap.Width, bitmap.Height)); bitmap.Save(Path.Combine(destination, file)); }
-                        captures.Add(new { status = "PASS", file, theme = dark ? "dark" : "light", size = narrow ? "narrow" : "normal", button_captions_fit = true, horizontal_text_fits = true });
+                        FrameEvidence81 frame = NativePreview81.Capture(app, Path.Combine(destination, file));
+                        captures.Add(new { status = "PASS", file, frame_checks = frame, theme = dark ? "dark" : "light", size = narrow ? "narrow" : "normal", button_captions_fit = true, horizontal_text_fits = true });
                         done = true;
                     } catch (Exception exception) { error = exception; } finally { app.Close(); } }; Application.Run(app);
                     if (error != null) throw error; if (!done) throw new Exception("BACKUP_PREVIEW_INTERRUPTED");

@@ -143,8 +143,9 @@ public sealed partial class Galrilor171 : Form, ISyncTransport171, ISyncMutation
         ListView rows = null;
         Action refresh = null, expand = null;
         // The selected list item's Tag carries its ConflictRecord41; with no list or no selection
-        // this returns null, which turns open and apply into no-ops.
-        Func<ConflictRecord41> current = delegate { return rows != null && rows.SelectedItems.Count > 0 ? rows.SelectedItems[0].Tag as ConflictRecord41 : null; };
+        // this returns null, which turns open and apply into no-ops. The items are asked one by one
+        // because Mono's SelectedItems stays empty while the detail area hides the list.
+        Func<ConflictRecord41> current = delegate { ListViewItem chosen = rows == null ? null : rows.Items.Cast<ListViewItem>().FirstOrDefault(delegate (ListViewItem item) { return item.Selected; }); return chosen == null ? null : chosen.Tag as ConflictRecord41; };
         TableLayoutPanel head = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 2, RowCount = 2, AutoSize = true, Margin = Pad29(0, 0, 0, 14) };
         head.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, Px29(64))); head.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
         head.RowStyles.Add(new RowStyle(SizeType.AutoSize)); head.RowStyles.Add(new RowStyle(SizeType.AutoSize));
@@ -197,7 +198,8 @@ public sealed partial class Galrilor171 : Form, ISyncTransport171, ISyncMutation
             card.Click += delegate { radios[selected].Checked = true; };
             notes[i].Click += delegate { radios[selected].Checked = true; };
         }
-        foreach (RadioButton r in radios) r.CheckedChanged += delegate { RefreshFamilyState126(); };
+        // Each radio sits in its own card, so checking one clears the other two here.
+        foreach (RadioButton r in radios) r.CheckedChanged += delegate { if (r.Checked) foreach (RadioButton other in radios) if (other != r) other.Checked = false; RefreshFamilyState126(); };
         shell.Controls.Add(choices, 0, 3);
         Label notice = Label29("", 9.5f, false); notice.Margin = Pad29(0, 0, 0, 6); shell.Controls.Add(notice, 0, 4);
         TableLayoutPanel actions = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 4, RowCount = 1, AutoSize = true, Margin = Pad29(0, 4, 0, 8) };

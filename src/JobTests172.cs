@@ -236,12 +236,21 @@ public sealed partial class Galrilor171
                     f.Wait(form.SyncNow171);
                     Need(pair.TotalConflicts == conflicts + 3, "konflik " + (pair.TotalConflicts - conflicts));
                     var records = ConflictStore41.Read(pair).Records.Where(r => r.Status == "OPEN").ToList();
-                    foreach (var choice in choices)
+                    // As a user: the conflict window shows the first open conflict (Detail stays closed); its
+                    // choice is checked (the radios stand in the order of ConflictChoice141) and Terapkan pressed.
+                    foreach (var record in records)
                     {
-                        var record = records.Single(r => r.Original == choice + ".txt");
+                        var choice = choices.Single(c => record.Original == c + ".txt");
                         Need(File.ReadAllText(Path.Combine(laptop, record.Original)) == "cloud " + choice && File.ReadAllText(Path.Combine(laptop, record.Copy)) == "lokal " + choice, "salinan konflik " + choice);
-                        var result = ConflictFamilyApply141.Apply(pair, record.KeyId, choice, false);
-                        Need(result.Failed == 0, choice + ": " + result.Message);
+                        form.OpenConflict153(pair);
+                        var window = form.windows29["conflicts"];
+                        f.Until(() => Desc41(window).OfType<ListView>().Single().Items.Count > 0);
+                        Desc41(window).OfType<RadioButton>().ElementAt((int)choice).PerformClick();
+                        var apply = Desc41(window).OfType<Button>().Single(b => b.Text == "Terapkan");
+                        Need(apply.Enabled && Desc41(window).OfType<RadioButton>().Count(r => r.Checked) == 1, "pilihan " + choice + " tidak siap diterapkan");
+                        apply.PerformClick();
+                        f.Until(() => window.IsDisposed);
+                        Need(ConflictStore41.Read(pair).Records.Single(r => r.Id == record.Id).Status != "OPEN", "jendela tidak menerapkan " + record.Original);
                     }
                     f.Wait(form.SyncNow171);
                     var after = cloud();
