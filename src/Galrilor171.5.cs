@@ -184,7 +184,7 @@ public sealed partial class Galrilor171 : Form, ISyncTransport171, ISyncMutation
         if (connected && ConfiguredMirror87() != null && !syncExecuting) homeFolders93.Text += "\nFile saya tersedia melalui Buka folder GalriLor.";
         // Shows pause while any pair is active and play otherwise. While busy, the button stays
         // enabled only if the busy state comes from a running sync.
-        if (headerPause95 != null) { headerPause95.Text = ""; ((DesignButton83)(object)headerPause95).Glyph83 = active > 0 ? "pause" : "play"; headerPause95.AccessibleName = active > 0 ? "Jeda sinkronisasi" : "Lanjutkan sinkronisasi"; headerPause95.Enabled = connected && own.Length > 0 && (!busy || syncExecuting); }
+        if (headerPause95 != null) { headerPause95.Text = ""; ((DesignButton83)(object)headerPause95).Glyph83 = active > 0 ? "pause" : "play"; headerPause95.Invalidate(); headerPause95.AccessibleName = active > 0 ? "Jeda sinkronisasi" : "Lanjutkan sinkronisasi"; headerPause95.Enabled = connected && own.Length > 0 && (!busy || syncExecuting); }
     }
     string QuotaText88() {
         var quota = quota88.Get(DriveBinding84);

@@ -51,8 +51,9 @@ stack.Controls.Add(Row126("Keluar","logout",async()=>{
 if(!await ConfirmDialog29("Keluar akun ini dari Desktop?","Antrean sinkron dinonaktifkan. Berkas lokal tetap tersimpan."))return;
 SetBusy151(true,"Mengeluarkan akun");
 // Environment.Exit runs only after logout and the audit record both succeed. A failure in either
-// is reported by the catch, and the app stays open.
-try{await Logout();AuditRecord129.Complete("desktop.auth.logout");Environment.Exit(0);}
+// is reported by the catch, and the app stays open. The tray icon is disposed here first: left to
+// its finalizer during Exit under Mono, it waits for this UI thread and the process never ends.
+try{await Logout();AuditRecord129.Complete("desktop.auth.logout");tray.Dispose();Environment.Exit(0);}
 catch(Exception error){await Alert29("Keluar gagal",Message135.Safe(error));}
 finally{SetBusy151(false);}
 }));

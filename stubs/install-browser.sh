@@ -16,10 +16,11 @@
 # Usage: stubs/install-browser.sh [--bin DIR] [--uninstall] BASE...
 #   BASE   the client's base address (Origin), e.g. http://127.0.0.1:8123 — one per stand-in server port
 #   --bin  PATH directory to install into (default /usr/local/bin; it must be on the client's PATH)
-# Installs, for each BASE: BASE/auth/?device and BASE/auth/?mode={google,email,register-email}; plus the portal
-# pages the client opens that end in a file-like segment (https://my.cloudvault.example/?page=billing|profile|
-# shared|trash, https://my.galrilor.example/?page=computers), which the browser only logs; and an xdg-open link
-# when the system has none (for callers other than Mono). --uninstall removes all of it.
+# Installs, for each BASE: BASE/auth/?device and BASE/auth/?mode={google,email,register-email}, and the web app
+# pages the home tiles open, BASE/dashboard and BASE/settings/billing; plus the portal pages the client opens that
+# end in a file-like segment (https://my.cloudvault.example/?page=billing|profile|shared|trash,
+# https://my.galrilor.example/?page=computers), which the browser only logs; and an xdg-open link when the system
+# has none (for callers other than Mono). --uninstall removes all of it.
 set -euo pipefail
 here=$(cd "$(dirname "${BASH_SOURCE[0]}")" && pwd)
 browser="$here/browser"
@@ -55,6 +56,7 @@ echo "installing the stand-in browser as URL opener in $bin:"
 for base in "${bases[@]}"; do
   [[ "$base" =~ ^https?://[^/?#]+$ ]] || { echo "not a base address (scheme://host:port): $base" >&2; exit 2; }
   for q in '?device' '?mode=google' '?mode=email' '?mode=register-email'; do link "$base/auth/$q"; done
+  for page in dashboard settings/billing; do link "$base/$page"; done
 done
 for page in billing profile shared trash; do link "https://my.cloudvault.example/?page=$page"; done
 link "https://my.galrilor.example/?page=computers"
