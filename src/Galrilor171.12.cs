@@ -322,15 +322,15 @@ public sealed partial class Galrilor171 : Form, ISyncTransport171, ISyncMutation
         // only on side 0 when the record is certain and keep-both or this-computer is checked.
         // Each open button is enabled only when the record's Side equals the column mapped to that
         // card. The second radio's label asks for a check first when the record is not certain.
-        Action selection = delegate { ConflictRecord41 r = current(); bool certain = r != null && IsCertain141(r); Label[][] columns = { when, facts }; for (int side = 0; side < 2; side++) { int column = side == 0 ? 1 : 0; FileInfo info = Info137(pair, r == null ? "" : side == 0 ? r.Original : r.Copy); columns[0][side].Text = info == null ? "Tidak ditemukan" : When137(info.LastWriteTime); columns[1][side].Text = info == null ? "Salinan atau versi ini sudah tidak tersedia." : Size137(info.Length) + (certain && side == 0 && (radios[0].Checked || radios[1].Checked) ? " · ini diperiksa jika dilanjutkan" : ""); open[side].Enabled = pair != null && r != null && r.Side == column && !previewMode182; } radios[1].Text = certain ? "Pakai versi komputer ini" : "Pakai versi komputer ini setelah diperiksa"; };
+        Action selection = delegate { ConflictRecord41 r = current(); bool certain = r != null && IsCertain141(pair, r); Label[][] columns = { when, facts }; for (int side = 0; side < 2; side++) { int column = side == 0 ? 1 : 0; FileInfo info = Info137(pair, r == null ? "" : side == 0 ? r.Original : r.Copy); columns[0][side].Text = info == null ? "Tidak ditemukan" : When137(info.LastWriteTime); columns[1][side].Text = info == null ? "Salinan atau versi ini sudah tidak tersedia." : Size137(info.Length) + (certain && side == 0 && (radios[0].Checked || radios[1].Checked) ? " · ini diperiksa jika dilanjutkan" : ""); open[side].Enabled = pair != null && r != null && r.Side == column && !previewMode182; } radios[1].Text = certain ? "Pakai versi komputer ini" : "Pakai versi komputer ini setelah diperiksa"; };
         refresh = delegate
         {
             // Preview mode shows the detail area with one sample row and returns before any real
             // records are read.
             if (previewMode182) { detail.Visible = true; title.Text = "“report.pdf” → “report — salinan.pdf” — tunggu satu hasil"; rows.Items.Clear(); ListViewItem p = new ListViewItem("Laporan/report.pdf"); p.SubItems.Add("14 Jul 2025, 09.14"); p.SubItems.Add("6,5 MB"); p.SubItems.Add("Safe Demo DA PC A"); rows.Items.Add(p); return; }
-            if (syncPair == null) return;
+            if (pair == null) return;
             title.Text = "Konflik file";
-            List<ConflictRecord41> records = Records41(syncPair); rows.BeginUpdate(); rows.Items.Clear();
+            List<ConflictRecord41> records = Records41(pair); rows.BeginUpdate(); rows.Items.Clear();
             foreach (ConflictRecord41 r in records) { ListViewItem item = new ListViewItem(LeafName83(r.Original)); item.SubItems.Add(When137(r.DetectedUtc.ToLocalTime())); item.SubItems.Add(r.Side == 0 ? "Komputer ini" : "GalriLor"); item.Tag = r; rows.Items.Add(item); }
             // With an empty list the dialog shrinks to a small centered form, hides Detail, and
             // still runs selection so both cards show "not found".

@@ -120,6 +120,8 @@ public sealed partial class Galrilor171 : Form, ISyncTransport171, ISyncMutation
     }
 
     async Task Tick171() {
+        // An action held while a sync transferred runs once no sync executes any more (Pump99).
+        if (!syncExecuting) await Pump99();
         // Each guard returns quietly, so the tick is a no-op unless there is an eligible pair, no
         // work is running, tokens exist, the scheduled time has come and the network is not held.
         if (!AnyEligible77() || busy || tokens == null || DateTime.UtcNow < nextSync || NetworkHeld76()) return;

@@ -233,7 +233,7 @@ public sealed partial class Galrilor171
                     var again = f.NewForm();
                     f.Wait(again.RestoreSession85);
                     Need(again.tokens != null && again.workspace == f.Form.workspace && again.identity == f.Form.identity && again.authState173 == "SESSION_ACTIVE", "sesi " + again.authState173);
-                    Need(f.Browser().Count(l => l.Contains("membuka")) == opened, "browser dibuka lagi");
+                    Need(f.Browser().Count(l => l.Contains("membuka")) == opened && !again.windows29.ContainsKey("login"), "browser atau layar Masuk dibuka lagi");
                 });
                 test("browse_open_up_and_search", () =>
                 {
@@ -427,6 +427,18 @@ public sealed partial class Galrilor171
                     Need(f.Status("/api/v1/desktop/session/", token) == 401, "server tidak mencabut");
                     Need(form.tokens == null && form.workspace == "" && form.authState173 == "LOGGED_OUT" && form.LoadSession164(out _) == null, "sesi lokal tersisa");
                     Need(form.log.Text.Contains("Sesi perangkat dicabut"), "pesan keluar");
+                });
+                // A start with no session opens the sign-in screen; "Lanjut dengan Google" signs in from it.
+                test("start_signed_out_shows_sign_in_screen", () =>
+                {
+                    var again = f.NewForm();
+                    f.Wait(again.RestoreSession85);
+                    var login = again.windows29["login"];
+                    Need(login.Visible && login.Text == "GalriLor Desktop", "layar Masuk tidak terbuka");
+                    Environment.SetEnvironmentVariable("GALRILOR_BROWSER", "approve");
+                    Desc41(login).OfType<Button>().Single(b => b.Name == "auth-signin95").PerformClick();
+                    f.Until(() => again.authState173 == "SESSION_ACTIVE", 90);
+                    Need(f.Browser().Any(l => l.Contains("mode=google")) && again.tokens != null && !login.Visible, "masuk dengan Google");
                 });
             });
         }

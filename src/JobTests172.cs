@@ -242,6 +242,7 @@ public sealed partial class Galrilor171
                     {
                         var choice = choices.Single(c => record.Original == c + ".txt");
                         Need(File.ReadAllText(Path.Combine(laptop, record.Original)) == "cloud " + choice && File.ReadAllText(Path.Combine(laptop, record.Copy)) == "lokal " + choice, "salinan konflik " + choice);
+                        form.syncPair = null; // the row's pair, not the selected one
                         form.OpenConflict153(pair);
                         var window = form.windows29["conflicts"];
                         f.Until(() => Desc41(window).OfType<ListView>().Single().Items.Count > 0);
@@ -274,6 +275,21 @@ public sealed partial class Galrilor171
                     f.Wait(form.Tick171);
                     f.Until(() => !form.busy);
                     Need(cloud().Any(n => T(n, "name") == "saat-jeda.txt"), "sinkron tidak berjalan setelah dilanjutkan");
+                });
+                // A click held while a round transfers (Queue157) runs on the next tick, and automatic sync goes on.
+                test("held_click_runs_after_the_round_yields", () =>
+                {
+                    var form = f.Form;
+                    bool ran = false;
+                    File.WriteAllText(Path.Combine(laptop, "besar.txt"), new string('x', 1 << 20));
+                    var round = form.SyncNow171();
+                    f.Until(() => form.syncExecuting);
+                    form.Queue157(() => { ran = true; return System.Threading.Tasks.Task.FromResult(0); });
+                    f.Wait(() => round);
+                    Need(!ran && form.log.Text.Contains("Dijalankan setelah transfer saat ini selesai"), "tindakan tidak ditahan");
+                    File.WriteAllText(Path.Combine(laptop, "sesudah.txt"), "sesudah");
+                    f.Wait(form.Tick171);
+                    Need(ran && cloud().Any(n => T(n, "name") == "sesudah.txt"), "tindakan tertahan tidak berjalan atau sinkron berhenti");
                 });
                 test("pair_with_missing_local_folder_reported_not_synced", () =>
                 {

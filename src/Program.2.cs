@@ -197,8 +197,8 @@ public sealed partial class Galrilor171 : Form, ISyncTransport171, ISyncMutation
         } finally {
             if (!IsDisposed) {
                 // Foreground starts show the home window on every path, including early returns
-                // and failures, unless the form is disposed.
-                if (!GalrilorEntry85.Background95) PresentHome85();
+                // and failures, unless the form is disposed; with no session the sign-in screen opens over it.
+                if (!GalrilorEntry85.Background95) { PresentHome85(); if (tokens == null) ShowWindow29("login", () => Welcome83(false)); }
                 StartupTrace85.Write("session_restore_finished");
             }
         }
