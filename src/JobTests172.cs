@@ -281,15 +281,22 @@ public sealed partial class Galrilor171
                 {
                     var form = f.Form;
                     bool ran = false;
+                    // At 512 KiB/s the 1 MiB upload takes two seconds, so its "Mengunggah" phase cannot pass
+                    // unseen inside one DoEvents, as a short round could on a busy machine.
+                    form.ApplyBandwidth75(new BandwidthSettings75(512, 0));
                     File.WriteAllText(Path.Combine(laptop, "besar.txt"), new string('x', 1 << 20));
                     var round = form.SyncNow171();
-                    f.Until(() => form.syncExecuting);
+                    Func<string> seen = () => (round.IsFaulted ? round.Exception.GetBaseException().Message : form.cycleIssue100) + " | " + form.log.Text.Substring(Math.Max(0, form.log.TextLength - 400));
+                    var stalled = JobFixture171.Fails(() => f.Until(() => (form.progress100 != null && form.progress100.Phase == "Mengunggah") || round.IsCompleted));
+                    Need(stalled == null && !round.IsCompleted, "putaran tidak terlihat mengunggah: " + seen());
                     form.Queue157(() => { ran = true; return System.Threading.Tasks.Task.FromResult(0); });
                     f.Wait(() => round);
-                    Need(!ran && form.log.Text.Contains("Dijalankan setelah transfer saat ini selesai"), "tindakan tidak ditahan");
+                    form.ApplyBandwidth75(new BandwidthSettings75(0, 0));
+                    Need(!ran && form.log.Text.Contains("Dijalankan setelah transfer saat ini selesai"), "tindakan tidak ditahan: " + seen());
                     File.WriteAllText(Path.Combine(laptop, "sesudah.txt"), "sesudah");
                     f.Wait(form.Tick171);
-                    Need(ran && cloud().Any(n => T(n, "name") == "sesudah.txt"), "tindakan tertahan tidak berjalan atau sinkron berhenti");
+                    Need(ran, "tindakan tertahan tidak berjalan: " + seen());
+                    Need(new[] { "besar.txt", "sesudah.txt" }.All(name => cloud().Any(n => T(n, "name") == name)), "sinkron berhenti: " + seen());
                 });
                 test("pair_with_missing_local_folder_reported_not_synced", () =>
                 {
