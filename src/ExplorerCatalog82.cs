@@ -84,9 +84,9 @@ public sealed class ExplorerCatalog82
         // up to 8192, so the result is {4096, 4096}.
         long start = offset / 4096 * 4096, end = Math.Min(size, offset + length);
         // An end that reaches the file size is not padded past it. An offset equal to the size
-        // leaves end equal to start and fails below.
+        // leaves end equal to offset and fails below.
         if (end < size) end = Math.Min(size, checked((end + 4095) / 4096 * 4096));
-        Need(end > start, "Rentang baca Explorer kosong.");
+        Need(end > offset, "Rentang baca Explorer kosong.");
         return new[] { start, end - start };
     }
 public static ExplorerCatalog82 Build(IEnumerable<SyncItem171> source, string account, string workspace, string root) {

@@ -104,6 +104,7 @@ public static class ExplorerTests82 {
   // rejected.
   t("range_integer_overflow_rejected", () => Reject(() => ExplorerCatalog82.AlignedRange(9000, 1, long.MaxValue)));
   t("range_beyond_eof_rejected", () => Reject(() => ExplorerCatalog82.AlignedRange(9000, 9001, 1)));
+  t("range_at_eof_rejected", () => Reject(() => ExplorerCatalog82.AlignedRange(9000, 9000, 1)));
   t("zero_length_request_rejected", () => Reject(() => ExplorerCatalog82.AlignedRange(9000, 0, 0)));
 
   // UTF8Encoding(false) writes no byte-order mark, so the file holds exactly the three bytes of
