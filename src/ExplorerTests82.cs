@@ -151,9 +151,9 @@ public static class ExplorerTests82 {
   // so the later check fails. fixture.json must already say DETACHED, and the retry with the saved
   // record must not detach again.
   t("cleanup_records_detach_before_post_detach_failure", () => { var fixture = Path.Combine(Path.GetTempPath(), "Galrilor-explorer82-fixture-" + Guid.NewGuid().ToString("N")); var state = PlanFixture(fixture, "REGISTERED"); Directory.CreateDirectory(state.Directory); SaveFixture(fixture, state); var good = Path.Combine(state.Directory, "good.txt"); var extra = Path.Combine(state.Directory, "unknown.txt"); File.WriteAllBytes(good, ExplorerFixture82.Payload(false)); var calls = 0; Reject(() => ExplorerFixture82.Cleanup(fixture, state, () => { calls++; File.WriteAllText(extra, "Created during synthetic detach"); })); var saved = ExplorerFixture82.Read<ExplorerFixtureRecord82>(Path.Combine(fixture, "fixture.json")); Need(calls == 1 && saved.Stage == "DETACHED" && File.Exists(good) && File.Exists(extra)); File.Delete(extra); ExplorerFixture82.Cleanup(fixture, saved); Need(!Directory.Exists(fixture)); });
-  // Directory.Delete is not recursive, so it succeeds only if every test removed its own files
-  // from the folder.
-  File.Delete(source); Directory.Delete(folder);
+  // Directory.Delete is recursive, so files left behind by a failing test are removed with the
+  // folder.
+  File.Delete(source); Directory.Delete(folder, true);
   // tests keeps run order; the exit code mirrors status.
   File.WriteAllText(target, new JavaScriptSerializer().Serialize(new { schema = "galrilor-explorer82-tests", revision = "R82", status = failed == 0 ? "PASS" : "FAIL", fixture_mode = true, network_enabled = false, native_render_tested = false, tests }), Encoding.UTF8); return failed == 0 ? 0 : 1;
  }
