@@ -112,12 +112,16 @@ public sealed partial class Galrilor171 : Form, ISyncTransport171, ISyncMutation
     {
         // Preview mode, a missing pair or a missing record completes without opening anything.
         if (previewMode182 || pair == null || r == null) return Task.FromResult(0);
+        try
+        {
         string relative = local ? r.Copy : r.Original;
         string path = SyncEngine171.LocalPath(pair.LocalRoot, relative);
         SyncEngine171.NoLinks(path);
-        // A missing file throws synchronously, before any process is started.
+        // A missing file throws before any process is started; the message box shows it.
         if (!File.Exists(path)) throw new IOException("Versi ini tidak ditemukan di folder.");
         Process.Start(new ProcessStartInfo(path) { UseShellExecute = true });
+        }
+        catch (Exception ex) { MessageBox.Show(this, ex.Message); }
         return Task.FromResult(0);
     }
 
