@@ -164,7 +164,7 @@ foreach(string child in Directory.EnumerateDirectories(current))if((File.GetAttr
 /// in-memory store before rethrowing, so the store matches what was last saved. The pair is applied
 /// only when it falls in the same nest as the current group path.
 /// </summary>
-private async Task AddKnownComputer152(string folder){List<ComputerScan87.Candidate> candidates=await ComputerScan87.DiscoverAsync(client,pairs77,paths87());if(!candidates.Any(candidate=>SamePath152(candidate.Canonical,folder)))throw new IOException("Folder ini bukan akun atau folder GalriLor yang bisa digunakan.");var pair=PairStore77.CreateComputer(pairs77,folder,identity);try{await PairStore77.SaveAsync(pairs77);}catch(Exception){pairs77.Remove(pair);computerIssue118=null;throw;}if(PairCollection77.SameNest(GroupPath96(),pair.DisplayPath))SafeApplyPair(pair);}
+private async Task AddKnownComputer152(string folder){List<ComputerScan87.Candidate> candidates=await ComputerScan87.DiscoverAsync(client,pairs77,paths87());if(!candidates.Any(candidate=>SamePath152(candidate.Canonical,folder)))throw new IOException("Folder ini bukan akun atau folder GalriLor yang bisa digunakan.");var pair=PairStore77.CreateComputer(pairs77,folder,candidates.First(candidate=>SamePath152(candidate.Canonical,folder)).ExternalId);try{await PairStore77.SaveAsync(pairs77);}catch(Exception){pairs77.Remove(pair);computerIssue118=null;throw;}if(PairCollection77.SameNest(GroupPath96(),pair.DisplayPath))SafeApplyPair(pair);}
 /// <summary>
 /// A null pair gets a generic label. When the volume reports the pair as current on the drive path,
 /// the drive path is shown, with the default folder name appended for workspace pairs. Otherwise
