@@ -698,8 +698,8 @@ public sealed partial class Galrilor171 : Form, ISyncTransport171, ISyncMutation
     }
 
     /// <summary>
-    /// The list is registered in customerLists93 and starts with a placeholder. The first
-    /// AppendCustomerActivity93 call replaces that placeholder.
+    /// The list is registered in customerLists93 and starts with the stored entries, or with a
+    /// placeholder when there are none. The first AppendCustomerActivity93 call replaces that placeholder.
     /// </summary>
     ListBox CustomerList93()
     {
@@ -712,7 +712,8 @@ public sealed partial class Galrilor171 : Form, ISyncTransport171, ISyncMutation
             AccessibleName = "Aktivitas GalriLor"
         };
         customerLists93.Add(list);
-        list.Items.Add("Belum ada transfer file pada sesi ini.");
+        if (customerActivity93.Count == 0) list.Items.Add("Belum ada transfer file pada sesi ini.");
+        else list.Items.AddRange(customerActivity93.ToArray());
         return list;
     }
 
