@@ -55,7 +55,7 @@ public sealed partial class Galrilor171
             // The refresh is posted with BeginInvoke because ConfigureAwait(false) may resume this
             // method off the UI thread. Failures inside it are only logged and do not change the
             // value returned.
-            BeginInvoke(new Action(() =>
+            try { BeginInvoke(new Action(() =>
             {
                 try
                 {
@@ -66,7 +66,7 @@ public sealed partial class Galrilor171
                     ApplyTheme29(this);
                 }
                 catch (Exception ex) { OperationalLog97.Write(ex); }
-            }));
+            })); } catch (InvalidOperationException ex) { OperationalLog97.Write(ex); }
             return installed;
         }
         catch (Exception ex) { OperationalLog97.Write(ex); Note(ex.Message); return false; }
