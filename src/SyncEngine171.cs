@@ -54,6 +54,7 @@ public sealed class SyncEngine171 {
     /// sets it to null so the next `Remember` or `MarkOnline160` rebuilds it.
     /// </summary>
     private Dictionary<string, SyncEntry171> journalIndex87;
+    private readonly object journalGate87 = new object();
     private readonly Func<bool> paused;
     private readonly Action<string> note;
     public Action<string,long,bool> Transferred98;
@@ -370,6 +371,7 @@ public sealed class SyncEngine171 {
     /// the save is triggered.
     /// </summary>
     void Remember(string path, SyncItem171 item) {
+        lock (journalGate87) {
         if (journalIndex87 == null) {
             journalIndex87 = pair.Entries.ToDictionary(e => e.Path, e => e, StringComparer.OrdinalIgnoreCase);
         }
@@ -387,6 +389,7 @@ public sealed class SyncEngine171 {
         pair.Entries.Add(entry);
         journalIndex87[path]=entry;
         if (SaveSoon157 != null) SaveSoon157(); else save();
+        }
     }
     /// <summary>
     /// Called before and after each await that touches disk or server, so a pause or a root change
@@ -976,7 +979,7 @@ public sealed class SyncEngine171 {
                 // "B/A/x.txt" and gets its identity reread at the new location.
                 foreach(var child in pair.Entries.Where(e=>e.Path==old || e.Path.StartsWith(old+"/",StringComparison.OrdinalIgnoreCase))) {
                     child.Path=destination+child.Path.Substring(old.Length);
-                    child.LocalIdentity182=Identity182(child.Path);
+                    child.LocalIdentity182=RememberIdentity182(child.Path,null);
                 }
                 journalIndex87=null; save();
                 moved.Add(destination); report.Renamed182++;
@@ -1182,7 +1185,7 @@ public sealed class SyncEngine171 {
     /// Updates the online flag only when the path is journaled and the value actually changes,
     /// saving only in that case.
     /// </summary>
-    void MarkOnline160(string path,bool value) { if(journalIndex87==null) journalIndex87=pair.Entries.ToDictionary(e=>e.Path,e=>e,StringComparer.OrdinalIgnoreCase); SyncEntry171 e; if(!journalIndex87.TryGetValue(path,out e)||e.Online160==value)return; e.Online160=value; if(SaveSoon157!=null)SaveSoon157(); else save(); }
+    void MarkOnline160(string path,bool value) { lock(journalGate87) { if(journalIndex87==null) journalIndex87=pair.Entries.ToDictionary(e=>e.Path,e=>e,StringComparer.OrdinalIgnoreCase); SyncEntry171 e; if(!journalIndex87.TryGetValue(path,out e)||e.Online160==value)return; e.Online160=value; if(SaveSoon157!=null)SaveSoon157(); else save(); } }
     /// <summary>
     /// For an online-only file: it is released if the cloud copy is gone. If not pinned, its
     /// placeholder is refreshed when the hash differs. If pinned, it becomes a deferred download. A
