@@ -40,6 +40,7 @@ public sealed class VirtualDrive88
     /// Volatile because Stop and a failed Mount set it, while Guard may read it from other threads.
     /// </summary>
     volatile bool stopped;
+    readonly object gate = new object();
 
     public VirtualDrive88(string directory, IDriveHost84 native)
     {
@@ -101,20 +102,23 @@ public sealed class VirtualDrive88
     /// </summary>
     public void Recover()
     {
-        DriveMount84.NoLinks(records);
-        if (!Directory.Exists(records)) return;
-        foreach (var path in Directory.GetFiles(records, "*.json"))
+        lock (gate)
         {
-            DriveMount84.NoLinks(path);
-            // Caps each receipt at 16 KiB before it is parsed.
-            if (new FileInfo(path).Length > 16 * 1024) throw new IOException("Catatan volume terlalu besar.");
-            var r = json.Deserialize<VirtualReceipt88>(File.ReadAllText(path, System.Text.Encoding.UTF8));
-            Validate(r);
-            // Nama file harus terprediksi agar dua orang tidak berebut
-            // huruf yang sama melalui catatan yang tersalin manual.
-            if (!string.Equals(path, Record(r), StringComparison.OrdinalIgnoreCase))
-                throw new IOException("Nama catatan volume berubah.");
-            if (host.Targets(r.Brand.Letter).Length == 0 && host.Available(r.Brand.Letter)) Clean(r);
+            DriveMount84.NoLinks(records);
+            if (!Directory.Exists(records)) return;
+            foreach (var path in Directory.GetFiles(records, "*.json"))
+            {
+                DriveMount84.NoLinks(path);
+                // Caps each receipt at 16 KiB before it is parsed.
+                if (new FileInfo(path).Length > 16 * 1024) throw new IOException("Catatan volume terlalu besar.");
+                var r = json.Deserialize<VirtualReceipt88>(File.ReadAllText(path, System.Text.Encoding.UTF8));
+                Validate(r);
+                // Nama file harus terprediksi agar dua orang tidak berebut
+                // huruf yang sama melalui catatan yang tersalin manual.
+                if (!string.Equals(path, Record(r), StringComparison.OrdinalIgnoreCase))
+                    throw new IOException("Nama catatan volume berubah.");
+                if (host.Targets(r.Brand.Letter).Length == 0 && host.Available(r.Brand.Letter)) Clean(r);
+            }
         }
     }
 
@@ -124,15 +128,18 @@ public sealed class VirtualDrive88
     void Clean(VirtualReceipt88 r)
     {
         if (r == null) return;
-        Validate(r);
-        // Jangan lenyapkan penanda bila huruf sudah kembali dipakai.
-        if (host.Targets(r.Brand.Letter).Length != 0 || !host.Available(r.Brand.Letter)) return;
-        // Unbranding comes before deletion, so if Unbrand throws, the receipt stays for a later
-        // Recover.
-        host.Unbrand(r.Brand);
-        var path = Record(r);
-        DriveMount84.NoLinks(path);
-        if (File.Exists(path)) File.Delete(path);
+        lock (gate)
+        {
+            Validate(r);
+            // Jangan lenyapkan penanda bila huruf sudah kembali dipakai.
+            if (host.Targets(r.Brand.Letter).Length != 0 || !host.Available(r.Brand.Letter)) return;
+            // Unbranding comes before deletion, so if Unbrand throws, the receipt stays for a later
+            // Recover.
+            host.Unbrand(r.Brand);
+            var path = Record(r);
+            DriveMount84.NoLinks(path);
+            if (File.Exists(path)) File.Delete(path);
+        }
     }
 
     /// <summary>
@@ -217,9 +224,10 @@ public sealed class VirtualDrive88
     {
         stopped = true;
         var current = volume; volume = null;
+        var old = receipt;
         return Task.Run(() =>
         {
-            try { if (current != null) current.Dispose(); Clean(receipt); }
+            try { if (current != null) current.Dispose(); Clean(old); }
             catch (Exception ex) { log("Pelepasan volume belum selesai: " + ex.Message); }
         });
     }
