@@ -253,6 +253,17 @@ public static class QuotaTests88
             ops.CloseFile("\\doc.txt", info);
             Need(f.Read("doc.txt") == "xbc" && f.History().Contains("abc"));
         });
+        // An open-or-create that only reads an existing file is a plain open: it reports the
+        // collision and copies nothing to history.
+        test("open_or_create_read_keeps_history_empty", delegate(Fixture f)
+        {
+            f.Write("doc.txt", "keep");
+            VolumeFiles88 ops = f.Ops(false, null, false);
+            Info info = new Info();
+            Need(ops.CreateFile("\\doc.txt", DokanNet.FileAccess.GenericRead, FileShare.Read, FileMode.OpenOrCreate, FileOptions.None, FileAttributes.Normal, info) == NtStatus.ObjectNameCollision);
+            ops.CloseFile("\\doc.txt", info);
+            Need(f.Read("doc.txt") == "keep" && f.History().Length == 0);
+        });
         // The file holds 1 byte. Writing 800 bytes at offset 1 would grow it by 800, more than the
         // 700 free, so the write must return DiskFull, report 0 written and leave the file
         // unchanged.

@@ -149,7 +149,7 @@ public sealed class VolumeFiles88 : IDokanOperations {
         // These flags decide the FileStream access. Write bits without read bits give Write, and
         // both give ReadWrite. An open with neither, such as an attribute query, falls back to
         // Read.
-        bool fileWriting = (access & (FileAccess.WriteData | FileAccess.AppendData | FileAccess.GenericAll | FileAccess.GenericWrite)) != 0 || mode != FileMode.Open, reading = (access & (FileAccess.ReadData | FileAccess.Execute | FileAccess.GenericAll | FileAccess.GenericExecute | FileAccess.GenericRead)) != 0;
+        bool fileWriting = (access & (FileAccess.WriteData | FileAccess.AppendData | FileAccess.GenericAll | FileAccess.GenericWrite)) != 0 || (mode != FileMode.Open && !(mode == FileMode.OpenOrCreate && exists)), reading = (access & (FileAccess.ReadData | FileAccess.Execute | FileAccess.GenericAll | FileAccess.GenericExecute | FileAccess.GenericRead)) != 0;
         System.IO.FileAccess nativeAccess = fileWriting ? (reading ? System.IO.FileAccess.ReadWrite : System.IO.FileAccess.Write) : System.IO.FileAccess.Read;
         if ((options & FileOptions.DeleteOnClose) != 0) WriteGuard();
         // DeleteOnClose is stripped so the stream never deletes the file itself; deletion is left
@@ -305,7 +305,10 @@ public sealed class VolumeFiles88 : IDokanOperations {
       var handle = Context(info); if (handle != null && handle.Stream != null) { handle.Stream.Dispose(); handle.Stream = null; }
       // A directory is never moved over an existing item, even when replace is set. Replacing a
       // file keeps the old target as a history copy through File.Replace's backup argument.
-      if (Directory.Exists(source)) { if (File.Exists(target) || Directory.Exists(target)) throw new IOException("Tujuan sudah ada."); Directory.Move(source, target); } else if (File.Exists(target)) { if (!replace) throw new IOException("Tujuan sudah ada."); File.Replace(source, target, Retained(target)); } else File.Move(source, target);
+      // A folder renamed only in letter case goes through a temporary name, since the framework's
+      // Directory.Move refuses two paths that differ only in case.
+      var sameItem = string.Equals(source, target, StringComparison.OrdinalIgnoreCase);
+      if (Directory.Exists(source)) { if (sameItem) { var step = source + "." + Guid.NewGuid().ToString("N"); Directory.Move(source, step); source = step; } else if (File.Exists(target) || Directory.Exists(target)) throw new IOException("Tujuan sudah ada."); Directory.Move(source, target); } else if (!sameItem && File.Exists(target)) { if (!replace) throw new IOException("Tujuan sudah ada."); File.Replace(source, target, Retained(target)); } else File.Move(source, target);
       // The handle follows the file to its new path.
       if (handle != null) handle.Path = target;
     });
