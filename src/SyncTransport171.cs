@@ -1,6 +1,7 @@
 /*
  * The remote side of a sync pass as SyncEngine171 sees it: the form implements all three against
- * the server (Galrilor171.22.cs, .28.cs, .30.cs), and the test suites implement them in memory.
+ * the server (Galrilor171.PageCaptureAndTransport.cs, Galrilor171.RegistrationAndMutations.cs,
+ * Galrilor171.RenameActionsAndPreview.cs), and the test suites implement them in memory.
  * ISyncMutations99 and IRenameTransport182 carry the conditional server operations, which succeed
  * only while the item still has the version and hash the client expects.
  */

@@ -2,7 +2,7 @@
  * Superseded copies from Galrilor171.cs, kept unchanged and left out of the build (GalriLor.csproj);
  * the README lists each with its built twin.
  */
-// Access: superseded; the build uses Galrilor171.17.cs Access.
+// Access: superseded; the build uses Galrilor171.LoginAndRequests.cs Access.
     /// <summary>
     /// Returns the cached token while it is valid. Otherwise one caller refreshes it and the
     /// callers waiting on the semaphore reuse the new token.
@@ -31,7 +31,7 @@
         }
         finally { tokenLock.Release(); }
     }
-// Request: superseded; the build uses Galrilor171.17.cs Request (was Api).
+// Request: superseded; the build uses Galrilor171.LoginAndRequests.cs Request (was Api).
     /// <summary>
     /// Sends one API call with at most three attempts. A JSON body takes precedence over raw bytes,
     /// and when auth is set the bearer token is fetched fresh from Access on every attempt.
@@ -71,7 +71,7 @@
         }
         throw new IOException("Permintaan gagal berulang.");
     }
-// Login: superseded; the build uses Galrilor171.17.cs Login.
+// Login: superseded; the build uses Galrilor171.LoginAndRequests.cs Login.
     /// <summary>
     /// Shows the login window. Only the mode strings "signup" and "add_computer" are recognized,
     /// and anything else falls back to a normal login.
@@ -142,7 +142,7 @@
             return new SettingsPage29 { Margin = new Padding(0, 0, 0, 34), Controls = { form() } };
         });
     }
-// Session: superseded; the build uses Galrilor171.18.cs Session (was SessionReady).
+// Session: superseded; the build uses Galrilor171.SessionAndBrowsing.cs Session (was SessionReady).
     /// <summary>
     /// Confirms the session against the /me endpoint before the home view is shown and the current
     /// folder is loaded. A null reply only logs a note.
@@ -152,7 +152,7 @@
         if (await Say29(delegate { return Json("/api/desktop/me", Get("/api/desktop/me")); }) == null) { Note("Sesi masih perlu diperbarui. Masuk kembali bila diminta."); return; }
         ShowHome29(); SetSync148(true, "Sesi tersambung. Menyiapkan folder…", false); await RefreshFiles().ConfigureAwait(false);
     }
-// RefreshFiles: superseded; the build uses Galrilor171.18.cs RefreshFiles (was Refresh).
+// RefreshFiles: superseded; the build uses Galrilor171.SessionAndBrowsing.cs RefreshFiles (was Refresh).
     /// <summary>
     /// Loads the current folder's listing. nodes181 is replaced with a new list and filled while
     /// freshLock is held, and Fill181 draws it inside the same lock.
@@ -171,7 +171,7 @@
         }
         finally { freshLock.Release(); }
     }
-// Up: superseded; the build uses Galrilor171.18.cs Up.
+// Up: superseded; the build uses Galrilor171.SessionAndBrowsing.cs Up.
     /// <summary>
     /// Asks the server for the parent of the current folder, makes that the current folder and
     /// reloads the listing.
@@ -180,12 +180,12 @@
     {
         var r = await Say(() => Json("/api/desktop/tree-parent?id=" + folder, Get("/api/desktop/tree-parent?id=" + Uri.EscapeDataString(folder)))); folder = T(Obj(r), "id"); await RefreshFiles().ConfigureAwait(false);
     }
-// OpenWeb: superseded; the build uses Galrilor171.18.cs OpenWeb (was OpenWebsite).
+// OpenWeb: superseded; the build uses Galrilor171.SessionAndBrowsing.cs OpenWeb (was OpenWebsite).
     async Task OpenWeb()
     {
         await Say(() => Json("/api/desktop/exchange", Post("/api/desktop/exchange", new { destination = "web" }))); Note("Web terbuka");
     }
-// Logout: superseded; the build uses Galrilor171.18.cs Logout (was LogoutCurrent).
+// Logout: superseded; the build uses Galrilor171.SessionAndBrowsing.cs Logout (was LogoutCurrent).
     /// <summary>
     /// The server logout is attempted and its errors are ignored. After that the local tokens and
     /// expiry are always cleared and the sign-in view is shown.
@@ -203,7 +203,7 @@
         }
         expires = DateTime.MinValue; ShowAuth29(); Note("Keluar");
     }
-// Upload: superseded; the build uses Galrilor171.19.cs Upload.
+// Upload: superseded; the build uses Galrilor171.Upload.cs Upload.
     /// <summary>
     /// Uploads a file as sequential PATCH chunks into one upload session and then completes it. The
     /// session id from the first chunk must come back on every later chunk.
@@ -253,7 +253,7 @@
             return body;
         }
     }
-// UploadSelected: superseded; the build uses Galrilor171.19.cs UploadSelected (was UploadSelection).
+// UploadSelected: superseded; the build uses Galrilor171.Upload.cs UploadSelected (was UploadSelection).
     /// <summary>
     /// With no selection, pending conversions are started through upload179 and their failures are
     /// ignored. With a selection, a saved path is used: a file is uploaded with a progress dialog,
@@ -279,7 +279,7 @@
         Func<Task> startFolder = async delegate { await UploadFolder(path, folder); await RefreshFiles().ConfigureAwait(false); };
         using (var progress = new UploadProgressForm121(startFolder)) progress.ShowDialog(this);
     }
-// DownloadSelected: superseded; the build uses Galrilor171.20.cs DownloadSelected (was DownloadHighest).
+// DownloadSelected: superseded; the build uses Galrilor171.BackupAndDownload.cs DownloadSelected (was DownloadHighest).
     /// <summary>
     /// The selected row is matched to current.Nodes through the id in its Tag. When no node
     /// matches, the selection is refreshed and nothing is downloaded.
@@ -300,7 +300,7 @@
         try { await RepeatSafe(() => DownloadOnce175(id.ToString(), version, path, T(i, "sha256"), N(i, "size"))); Note("Diunduh " + system85.DisplayNameSafe(path)); }
         catch (Exception e) { Note((e is TimeoutException || (e.Message ?? "").IndexOf("authority_unknown", StringComparison.OrdinalIgnoreCase) >= 0) ? "ReconcileRequired: sinkronisasi ditunda" : "Unduh gagal"); }
     }
-// Backup: superseded; the build uses Galrilor171.20.cs Backup (was Offsite).
+// Backup: superseded; the build uses Galrilor171.BackupAndDownload.cs Backup (was Offsite).
     /// <summary>
     /// Copies the workspace's mirror paths into a fresh local backup folder, but only after access
     /// control distribution has been confirmed complete. Any failure in that check skips the
@@ -336,7 +336,7 @@
         // 100000 and stops the loop, which makes BackupHasEvidence fail.
         var list = await Say(() => Json("/api/desktop/mirror-paths", Get("/api/desktop/mirror-paths"))); var ws = T(tokens, "workspace_slug"); string root = Path.Combine(Root, "backup-" + ws); if (Directory.Exists(root)) Directory.Move(root, root + "-retirada-" + DateTime.Now.ToString("yyyyMMddHHmmss")); int count = 0, skipped = 0; bool snapshotFailedClosed = false; foreach (var it in Rows(list)) { string p = T(it, "path"); if (!B(it, "folder")) { int status; string target = Path.Combine(root, p); if (!IsUnderFolder(root, target)) { Note("Dilewati, jalur di luar folder backup: " + p); skipped++; continue; } if (!currentBackupSnapshotStillTrusted225083(root, ws, T(tokens, "workspace_id"))) { OutcomeProof225019.RecordAndWaitSync163(p, "E8backup", "ReconcileRequired: snapshot changed before copy"); skipped++; snapshotFailedClosed = true; break; } status = await CopyFile(it, target, skipOlderLocalFile225020: true); if (status == 0) count++; else if (status == 1) skipped++; else { skipped = 100000; snapshotFailedClosed = true; break; } } } if (BackupHasEvidence(count, skipped)) Note("Backup lokal selesai: " + count + " file; " + skipped + " dilewati."); else Note("Backup tidak lulus: minimal satu file harus disalin tanpa error; " + (snapshotFailedClosed ? "snapshot berubah atau gagal diproses" : skipped + " dilewati") + ".");
     }
-// Restore: superseded; the build uses Galrilor171.21.cs Restore (was RestoreBackupToNewFolder).
+// Restore: superseded; the build uses Galrilor171.RestoreAndSyncActions.cs Restore (was RestoreBackupToNewFolder).
     /// <summary>
     /// Restores files from a chosen local folder into the current cloud folder, and ends with
     /// RestoreHasEvidence comparing the verified uploads against the planned ones.

@@ -1,8 +1,8 @@
 /*
- * Superseded copies from Galrilor171.11.cs, kept unchanged and left out of the build (GalriLor.csproj);
+ * Superseded copies from Galrilor171.StreamingAndBackupPage.cs, kept unchanged and left out of the build (GalriLor.csproj);
  * the README lists each with its built twin.
  */
-// RefreshBackup32: superseded; the build uses Galrilor171.32.cs RefreshBackup32.
+// RefreshBackup32: superseded; the build uses Galrilor171.BackupPage.cs RefreshBackup32.
     /// <summary>
     /// "status" reads the state and any other action is sent to Perform; both run on the thread
     /// pool. backupState32 is replaced only on success, and an error leaves the old state with the
@@ -18,7 +18,7 @@
         } catch (Exception error) { backupNotice32.Text = error.Message; Note(error.Message); }
         finally { backupBusy32 = false; SetBackupButtons32(); }
     }
-// RefreshPhysical41: superseded; the build uses Galrilor171.32.cs RefreshPhysical41.
+// RefreshPhysical41: superseded; the build uses Galrilor171.BackupPage.cs RefreshPhysical41.
     /// <summary>
     /// Shares backupBusy32 with RefreshBackup32, so the two never run at once; a call made while
     /// either is busy returns at once. State is read on the thread pool, with a full hash check

@@ -1,8 +1,8 @@
 /*
- * Superseded copies from Galrilor171.14.cs, kept unchanged and left out of the build (GalriLor.csproj);
+ * Superseded copies from Galrilor171.PhotoEditorAndExplorer.cs, kept unchanged and left out of the build (GalriLor.csproj);
  * the README lists each with its built twin.
  */
-// DownloadExplorer82: superseded; the build uses Program.2.cs DownloadExplorer82 (was DownloadExplorerFile82).
+// DownloadExplorer82: superseded; the build uses Galrilor171.StartupAndExplorer.cs DownloadExplorer82 (was DownloadExplorerFile82).
     /// <summary>
     /// Works like SupplyExplorer82, but always copies the local copy, cached or new, into
     /// destination instead of returning its path.
@@ -19,7 +19,7 @@
         await StreamFile84(downloaded,destination,stop).ConfigureAwait(false);
         }finally{if(released)BackgroundTransferQueue901.Release(false);if(markedOpening)TransferControl901.EndOpen(stop);}
     }
-// PrepareExplorerCatalog82: superseded; the build uses Program.2.cs PrepareExplorerCatalog82.
+// PrepareExplorerCatalog82: superseded; the build uses Galrilor171.StartupAndExplorer.cs PrepareExplorerCatalog82.
     /// <summary>
     /// Same refresh as PrepareExplorer82 but without the drive-letter check or the mirror
     /// conversion. It suspends the connection only when the catalog differs, and it does not resume
@@ -28,7 +28,7 @@
     async Task PrepareExplorerCatalog82(){MirrorScope154.CancelFor98(CurrentMirrorPair(), "Daftar baca-saja {pair} dijalankan.", Note);CheckExplorerLocation82();if(explorer82==null||explorerSaved82==null)throw new InvalidOperationException("Belum ada tampilan Explorer yang dapat disiapkan.");var work=explorer82;if(explorer82!=work)throw new InvalidOperationException("Tindakan disusul perubahan akun.");ExplorerCatalog82 catalog=await ApiJson(HttpMethod.Get,"cloud/files?q=",null,45000);if(explorer82!=work)throw new InvalidOperationException("Tindakan disusul perubahan akun.");bool unchanged=explorerSaved82.Catalog.Equals(catalog);if(!unchanged){ExplorerNative82.Suspend(work.Directory,false);CheckExplorerLocation82();ExplorerSaved82 staged=new ExplorerSaved82{Schema="galrilor-explorer82-saved",Account=identity,Workspace=workspace,Directory=work.Directory,Catalog=catalog,Stage="PREPARING",PreparedAt=DateTimeOffset.UtcNow};explorerSaved82=staged;SaveExplorer82();ExplorerNative82.Replace(work,catalog,SupplyExplorer82,Note);}
         if(explorer82!=work)throw new InvalidOperationException("Tindakan disusul perubahan akun.");if(!unchanged){CheckExplorerLocation82();ExplorerSaved82 updated=new ExplorerSaved82{Schema="galrilor-explorer82-saved",Account=identity,Workspace=workspace,Directory=work.Directory,Catalog=catalog,Stage="READY",PreparedAt=DateTimeOffset.UtcNow};explorerSaved82=updated;SaveExplorer82();}
         explorerMessage82=(unchanged?"Daftar tidak berubah · ":"Disiapkan · ")+work.Files.Count+" file siap dibuka · metadata lokal.";ShowForm("explorer");UiRefresh();WarmFolderDeck88();LogOperation(unchanged?"Daftar Explorer tetap terbaru":"Explorer cloud read-only disiapkan",work.Files.Count+" file");}
-// AutoPrepareDrive84: superseded; the build uses Program.2.cs AutoPrepareDrive84.
+// AutoPrepareDrive84: superseded; the build uses Galrilor171.StartupAndExplorer.cs AutoPrepareDrive84.
     /// <summary>
     /// Skipped in preview mode. A workspace mirror is resumed instead when configured; otherwise
     /// the blocked status is refreshed and the drive status text is set.

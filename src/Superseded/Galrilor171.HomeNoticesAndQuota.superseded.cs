@@ -1,8 +1,8 @@
 /*
- * Superseded copies from Galrilor171.5.cs, kept unchanged and left out of the build (GalriLor.csproj);
+ * Superseded copies from Galrilor171.HomeNoticesAndQuota.cs, kept unchanged and left out of the build (GalriLor.csproj);
  * the README lists each with its built twin.
  */
-// ConfigureBackgroundTask95: superseded; the build uses Galrilor171.29.cs ConfigureBackgroundTask95.
+// ConfigureBackgroundTask95: superseded; the build uses Galrilor171.DriveBackupTaskAndSearch.cs ConfigureBackgroundTask95.
     async Task ConfigureBackgroundTask95() {
         backgroundTaskTimer95.Stop();
         // When the background task is not wanted, its stored state and any earlier issue flag are
@@ -16,7 +16,7 @@
         // returned message and leaves backgroundTaskIssue95 set for the notice list.
         if (ok) QueueAutomaticSave77("restore_support"); else Note(message.Text);
     }
-// SearchWorkspace95: superseded; the build uses Galrilor171.29.cs SearchWorkspace95.
+// SearchWorkspace95: superseded; the build uses Galrilor171.DriveBackupTaskAndSearch.cs SearchWorkspace95.
     async Task SearchWorkspace95() {
         var text = globalSearch95 == null ? "" : globalSearch95.Text.Trim();
         // A single character is rejected. Empty text is allowed and means "leave search".
@@ -36,7 +36,7 @@
         if (explorer82 != null) { var table = explorer82.Controls.Find("filesTable141", true).FirstOrDefault() as TaskTable127; if (table != null) table.Rows = search.Entries.Select(x => new TaskRow127(System.IO.Path.GetFileName(x.Display), x.Cloud ? "GalriLor" : "PC", x.Display, true)).ToArray(); }
         Note(search.Entries.Count + " hasil ada " + (search.Truncated ? " ditampilkan (batas tercapai)." : "."));
     }
-// RegisterComputer87: superseded; the build uses GalriLorWinForms/Galrilor171.cs RegisterComputer87.
+// RegisterComputer87: superseded; the build uses Galrilor171.ComputerFolders.cs RegisterComputer87.
     /// <summary>
     /// Registers a local folder as a sync pair. The steps are scan, ensure the cloud folder,
     /// confirm, check overlaps, replace the pair, save, then run a first sync. Every failure resets
@@ -136,7 +136,7 @@
         // starts hidden through SetVisibleCore.
         if (startup) SetStartup(true, "--background");
     }
-// BackupCommonFolders90: superseded; the build uses GalriLorWinForms/Galrilor171.cs ChooseComputerFolders90.
+// BackupCommonFolders90: superseded; the build uses Galrilor171.ComputerFolders.cs ChooseComputerFolders90.
     /// <summary>
     /// Registers the common personal folders under one fixed pair id. The flow follows
     /// RegisterComputer87, but the pair always uploads only and uses a built-in confirmation
@@ -198,7 +198,7 @@
         // Start with Windows is registered here without the "--background" argument.
         Busy(false); Note("Backup umum PC mendukung sinkronisasi dua arah. " + report.Summary()); if (startup) SetStartup(true);
     }
-// AddComputerFolder87: superseded; the build uses GalriLorWinForms/Galrilor171.cs AddComputerFolder87.
+// AddComputerFolder87: superseded; the build uses Galrilor171.ComputerFolders.cs AddComputerFolder87.
     /// <summary>
     /// Lets the user pick a folder. A cancelled picker returns null and nothing happens. The pair
     /// id comes from the identity and the chosen path.

@@ -1,8 +1,8 @@
 /*
- * Superseded copies from Program.2.cs, kept unchanged and left out of the build (GalriLor.csproj);
+ * Superseded copies from Galrilor171.StartupAndExplorer.cs, kept unchanged and left out of the build (GalriLor.csproj);
  * the README lists each with its built twin.
  */
-// OpenExplorer82: superseded; the build uses Galrilor171.14.cs OpenExplorer82.
+// OpenExplorer82: superseded; the build uses Galrilor171.PhotoEditorAndExplorer.cs OpenExplorer82.
     /// <summary>
     /// Reuses an existing connection and only attaches the drive when no path is set; otherwise
     /// builds a new catalog.

@@ -1,8 +1,8 @@
 /*
- * Superseded copies from Program.cs, kept unchanged and left out of the build (GalriLor.csproj);
+ * Superseded copies from Galrilor171.SyncStatusAndPreview.cs, kept unchanged and left out of the build (GalriLor.csproj);
  * the README lists each with its built twin.
  */
-// Setup171, OpenLocal171, Export171, Cycle171 (Gen C sync driver): superseded; the build uses OpenPairs77, OpenLocalFolder, ExportSyncReport and SyncNow171 (Galrilor171.21.cs, Galrilor171.33.cs).
+// Setup171, OpenLocal171, Export171, Cycle171 (Gen C sync driver): superseded; the build uses OpenPairs77, OpenLocalFolder, ExportSyncReport and SyncNow171 (Galrilor171.RestoreAndSyncActions.cs, Galrilor171.NetworkAndSyncRounds.cs).
  /// <summary>
  /// Repeats device authentication until the tokens belong to a confirmed storage account or the
  /// user quits. A null from Authenticate ends the loop. After the loop, the account folder, pairs
@@ -467,7 +467,7 @@
   // away gives 1000, and one 90 s away gives 90000.
   if(syncArmed&&nextSync!=DateTime.MaxValue)timer.Interval=(int)Math.Max(1000,Math.Min(int.MaxValue,(nextSync-DateTime.UtcNow).TotalMilliseconds));
  }
-// ISyncTransport171 Fetch/MakeFolder/Push/Pull: superseded; the build uses Galrilor171.22.cs Fetch/MakeFolder/Push/Pull.
+// ISyncTransport171 Fetch/MakeFolder/Push/Pull: superseded; the build uses Galrilor171.PageCaptureAndTransport.cs Fetch/MakeFolder/Push/Pull.
  /// <summary>
  /// Reads every page of 200 items under parent until nextPageToken is empty. Each folder's path is
  /// built by walking its parents until reaching parent or an unknown id. Example: folder A under
@@ -522,7 +522,7 @@
   expected=N(version,"size");hash=T(version,"sha256");if(hash.Length!=64)throw new InvalidDataException("Metadata unduhan tidak lengkap.");
   await Download(item.Id,item.Version,destination,hash,expected);
  }
-// BackupAll173: superseded; the build uses Galrilor171.23.cs BackupAll173 (was BackupAllVersions).
+// BackupAll173: superseded; the build uses Galrilor171.AllVersions.cs BackupAll173 (was BackupAllVersions).
  /// <summary>
  /// Marks the profile epochs and records every queued transfer id as committed under a direction:id
  /// key. It saves the pairs and marks the journal of each bound, enabled pair as committed. Finally
@@ -549,7 +549,7 @@
   Atomic(Path.Combine(Root,"reconcile-verified.json"),Encoding.UTF8.GetBytes(json.Serialize(payload)));
   await Api("/api/v1/integrity/verify","POST",new Dictionary<string,object>{{"workspaceId",workspace},{"deviceId",identity},{"result","verified"}});
  }
-// RestoreAll173: superseded; the build uses Galrilor171.23.cs RestoreAll173 (was RestoreAllVersions).
+// RestoreAll173: superseded; the build uses Galrilor171.AllVersions.cs RestoreAll173 (was RestoreAllVersions).
  private async Task RestoreAll173(){
   // The backup directory comes from Verify. Required files are copied unconditionally, and
   // File.Copy throws FileNotFoundException when one is missing. Optional files are copied only
@@ -580,7 +580,7 @@
   // The server is told the restore is ready only after sealing and the runtime graph assertion.
   await Api("/api/v1/integrity/verify","POST",new Dictionary<string,object>{{"workspaceId",workspace},{"deviceId",identity},{"result","restore_ready"}});
  }
-// Api(4): superseded; the build uses Galrilor171.24.cs Api.
+// Api(4): superseded; the build uses Galrilor171.Api.cs Api.
  /// <summary>
  /// Every failure is logged first. Auth failures are rethrown. Non-GET upload errors on the first
  /// attempt are not retried. A 403, or an upload 401, becomes AuthenticationRequired76. A 401
@@ -618,7 +618,7 @@
   // Reached when the last attempt ends with a refresh followed by continue.
   throw new SyncTimeout171("Koneksi belum berhasil.");
  }
-// Download: superseded; the build uses Galrilor171.20.cs Download.
+// Download: superseded; the build uses Galrilor171.BackupAndDownload.cs Download.
  /// <summary>
  /// Downloads into final plus ".galrilor-part", with a ".meta" checkpoint beside it, inside
  /// DownloadBinding182.Bound. The server metadata is checked against sha and size, and the server
@@ -671,7 +671,7 @@
    bool moved=false;return new DownloadRedirect26().Complete(partial,metadata,final,expected,()=>moved=true);
   });
  }
-// ResumeAll175: superseded; the build uses Galrilor171.25.cs ResumeAll175 (was DoResume175).
+// ResumeAll175: superseded; the build uses Galrilor171.ResumeRestore.cs ResumeAll175 (was DoResume175).
  /// <summary>
  /// Finishes pending local-archive entries for the current user and workspace. Each node is checked
  /// against its name and version, and its remote revision is recorded. If the source file exists,
@@ -693,7 +693,7 @@
    pending.State="CONCLUDED";state.Save(pending);
   }
  }
-// RefreshSession173: superseded; the build uses Galrilor171.22.cs RefreshGuardedAsync -> refreshTokens -> SaveTokens.
+// RefreshSession173: superseded; the build uses Galrilor171.PageCaptureAndTransport.cs RefreshGuardedAsync -> refreshTokens -> SaveTokens.
  /// <summary>
  /// Clears the guard and the offline flag only after the refresh call returns. If it throws, the
  /// guard stays and RefreshReplayable173 decides later. A missing sync state gets an empty
@@ -712,7 +712,7 @@
   if(!File.Exists(syncStatePath173))new SyncStateStore173(Path.Combine(Root,"sync-state.json")).Save(new SyncSnapshot173());
   SaveSessionStorage();
  }
-// ResumeNode175: superseded; the build uses Galrilor171.24.cs RemoteNode175(string).
+// ResumeNode175: superseded; the build uses Galrilor171.Api.cs RemoteNode175(string).
  /// <summary>
  /// Each outer attempt calls Api, which has its own retry loop. Unrecoverable errors, or the last
  /// attempt, rethrow.

@@ -1,8 +1,8 @@
 /*
- * Superseded copies from Galrilor171.2.cs, kept unchanged and left out of the build (GalriLor.csproj);
+ * Superseded copies from Galrilor171.FileListAndPhotoSettings.cs, kept unchanged and left out of the build (GalriLor.csproj);
  * the README lists each with its built twin.
  */
-// CyclePhotos182: superseded; the build uses Galrilor171.26.cs CyclePhotos182.
+// CyclePhotos182: superseded; the build uses Galrilor171.PhotoUploadAndPairs.cs CyclePhotos182.
 /// <summary>
 /// Passes RunAsync a message mapper that swaps in the network message while the network is held, a
 /// predicate that stays true only while backup may continue, and a progress callback marshalled to
