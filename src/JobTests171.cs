@@ -1,5 +1,5 @@
 /*
- * Job tests (issue 11): one short case per user job, driving the form's own members as the program
+ * Job tests: one short case per user job, driving the form's own members as the program
  * joins them (the form is the API client and the sync transport) against the stand-in server of
  * stubs/Server, started on 127.0.0.1:8123 with a temp data folder; Run writes a JSON report and
  * returns 0 (pass), 1 (fail) or 3 (report not written).

@@ -1,5 +1,5 @@
 /*
- * Job tests (issue 11), second part: backup and restore of workspace content (newest versions and all
+ * Job tests, second part: backup and restore of workspace content (newest versions and all
  * versions, with the resume of an interrupted all-versions restore), photo backup, and the sync rules
  * of a folder pair (renames on either side, a conflict and its three choices, pause and resume, a pair
  * whose local folder is gone). Each case drives the form's own members against the stand-in server

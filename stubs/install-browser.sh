@@ -1,6 +1,6 @@
 #!/usr/bin/env bash
 # STAND-IN setup: installs stubs/browser (the stand-in browser) as this machine's URL opener for Mono, in place
-# of a desktop's registered web browser (project issue 5). The client's C# code stays unchanged.
+# of a desktop's registered web browser. The client's C# code stays unchanged.
 #
 # Why it looks like this: Mono 6.8's Process.Start(url) with UseShellExecute=true (ShellExecuteEx_internal in
 # mono/metadata/w32process-unix.c) first runs the URL itself as a program: it looks for an executable regular

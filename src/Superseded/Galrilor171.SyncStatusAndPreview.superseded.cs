@@ -2,7 +2,7 @@
  * Superseded copies from Galrilor171.SyncStatusAndPreview.cs, kept unchanged and left out of the build (GalriLor.csproj);
  * the README lists each with its built twin.
  */
-// Setup171, OpenLocal171, Export171, Cycle171 (Gen C sync driver): superseded; the build uses OpenPairs77, OpenLocalFolder, ExportSyncReport and SyncNow171 (Galrilor171.RestoreAndSyncActions.cs, Galrilor171.NetworkAndSyncRounds.cs).
+// Setup171, OpenLocal171, Export171, Cycle171 (the older sync driver): superseded; the build uses OpenPairs77, OpenLocalFolder, ExportSyncReport and SyncNow171 (Galrilor171.RestoreAndSyncActions.cs, Galrilor171.NetworkAndSyncRounds.cs).
  /// <summary>
  /// Repeats device authentication until the tokens belong to a confirmed storage account or the
  /// user quits. A null from Authenticate ends the loop. After the loop, the account folder, pairs

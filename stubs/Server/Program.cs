@@ -1,7 +1,8 @@
 /*
- * STAND-IN for the hosted GalriLor cloud API server and its device-approval web page (project issue 5).
- * It replaces the service the desktop client talks to, for local runs and tests, and implements the Gen B
- * contract of gaps/api.md §B for real: every answer is computed from the state kept under --data.
+ * STAND-IN for the hosted GalriLor cloud API server and its device-approval web page.
+ * It replaces the service the desktop client talks to, for local runs and tests, and implements the
+ * /api/v1 and /api/desktop contract the client calls for real: every answer is computed from the state kept
+ * under --data.
  *
  *   galrilor-stub-server --port N --data DIR [--email E] [--workspace-name NAME] [--quota BYTES]
  *                        [--upload-max BYTES] [--approve manual|auto] [--token-ttl SECONDS] [--sync99 on|off]
