@@ -119,7 +119,7 @@ public static class PairStore77
             // pair for the same account and workspace is always caught.
             Need(!pair.Drive87 || !seen.Any(p => p.Drive87 && p.Account == pair.Account &&
                  p.Workspace == pair.Workspace), "Satu drive sinkron untuk setiap akun dan workspace.");
-            Need(pair.Entries != null && pair.Entries.Count <= 100000,
+            Need(pair.Entries != null && pair.Entries.Count <= SyncEngine171.MaxEntries,
                  "Jurnal pasangan tidak valid.");
             // Entry paths must be unique ignoring case, so "a/b" and "A/B" conflict; each segment
             // between slashes goes through SafeName.

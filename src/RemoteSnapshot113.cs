@@ -55,7 +55,7 @@ public sealed class RemoteSnapshot113 {
             // Example: anchor A, folder Docs under A and file a.txt under Docs give parts [a.txt,
             // Docs], reversed to "Docs/a.txt". The 100,000 limit counts only items that reached
             // the anchor.
-            if(inside){if(parts.Any(n=>!SyncEngine171.SafeName(n)))throw new IOException("Nama di folder server belum cocok untuk Windows: "+node.Name);parts.Reverse();node.Path=string.Join("/",parts);Paths.Add(node.Id,node.Path);Items.Add(node);if(hidden)Hidden.Add(node.Id);if(Items.Count>100000)throw new IOException("Pasangan melewati batas 100.000 entri. Pilih folder yang lebih kecil.");}
+            if(inside){if(parts.Any(n=>!SyncEngine171.SafeName(n)))throw new IOException("Nama di folder server belum cocok untuk Windows: "+node.Name);parts.Reverse();node.Path=string.Join("/",parts);Paths.Add(node.Id,node.Path);Items.Add(node);if(hidden)Hidden.Add(node.Id);if(Items.Count>SyncEngine171.MaxEntries)throw new IOException("Pasangan melewati batas 100.000 entri. Pilih folder yang lebih kecil.");}
         }
     }
     public IEnumerable<IGrouping<string,SyncItem171>> SiblingCollisions(){
