@@ -163,7 +163,7 @@ using System.Windows.Forms;
             // calls SetStartup171; preview mode always starts unchecked. A failure is shown
             // through Note and the box returns to its previous state.
             bool revertingStartup=false;
-            startupToggle=new CheckBox{Text="Jalankan di latar belakang saat masuk Windows",AutoSize=true,Checked=!previewMode182 && File.Exists(StartupFile),Margin=new Padding(0,12,0,20)}; startupToggle.CheckedChanged+=delegate{if(revertingStartup){return;}try{SetStartup171(startupToggle.Checked);}catch(Exception error){Note(error.Message);revertingStartup=true;try{startupToggle.Checked=!startupToggle.Checked;}finally{revertingStartup=false;}}}; settings.Controls.Add(startupToggle);
+            startupToggle=new CheckBox{Text="Jalankan di latar belakang saat masuk Windows",AutoSize=true,Checked=!previewMode182 && File.Exists(StartupFile),Margin=new Padding(0,12,0,20)}; startupToggle.CheckedChanged+=delegate{if(revertingStartup){return;}try{SetStartup171(startupToggle.Checked);}catch(Exception error){revertingStartup=true;startupToggle.Checked=!startupToggle.Checked;revertingStartup=false;Note(error.Message);}}; settings.Controls.Add(startupToggle);
             // The backup page has no sidebar entry and is reached from here.
             settings.Controls.Add(Action181("Backup arsip & pemulihan",delegate(){return ShowTask29(delegate(){SelectPage181("backup");});}));
             settings.Controls.Add(Action181("Tampilan dan tema",delegate(){return ShowTask29(delegate(){ShowWindow29("settings",SettingsView29);});}));
