@@ -2,7 +2,8 @@
  * Removes a workspace folder's local copy only after confirming nothing in it is unsynced, and
  * excludes the folder from sync so the cloud files remain. The folder is first renamed to a parked
  * directory. Then the exclusion is saved, and only after that is the parked copy deleted. If
- * excluding or saving fails, the parked folder is moved back.
+ * excluding or saving fails, the exclusion and journal entries are put back and the parked folder
+ * is moved back.
  */
 using System;
 using System.Collections.Generic;
@@ -41,6 +42,7 @@ public sealed partial class Galrilor171 : Form, ISyncTransport171, ISyncMutation
             parked = Path.Combine(pair.LocalRoot, ".galrilor-lepas157-" + Guid.NewGuid().ToString("N").Substring(0, 8));
             Directory.Move(local, parked);
         }
+        SyncPair171 before = pair.Copy159();
         try
         {
             SyncEngine171.Exclude157(pair, name);
@@ -48,6 +50,7 @@ public sealed partial class Galrilor171 : Form, ISyncTransport171, ISyncMutation
         }
         catch
         {
+            pair.Excluded157 = before.Excluded157; pair.Entries.Clear(); pair.Entries.AddRange(before.Entries);
             // Moves back only if nothing has appeared at the original path, so the restore cannot
             // collide.
             if (parked != null && !Directory.Exists(local)) Directory.Move(parked, local);

@@ -404,6 +404,11 @@ public sealed partial class Galrilor171
                     f.Wait(form.SyncNow171);
                     string local = Path.Combine(mirror.LocalRoot, "Satu");
                     Need(System.IO.File.Exists(Path.Combine(local, "Satu.txt")), "belum tersinkron");
+                    // A failed save puts the exclusion back, so the folder keeps syncing.
+                    form.pairsFault77 = true;
+                    Need(JobFixture171.Fails(() => f.Wait(() => form.RemoveLocalCopy157(mirror, "Dua"))) != null, "simpan gagal tidak dilaporkan");
+                    form.pairsFault77 = false;
+                    Need(!SyncEngine171.Excluded157(mirror).Contains("Dua") && mirror.Entries.Any(e => e.Path == "Dua/Dua.txt") && System.IO.File.Exists(Path.Combine(mirror.LocalRoot, "Dua", "Dua.txt")), "kecuali tertinggal setelah simpan gagal");
                     form.ShowWindow29("settings", form.SettingsView29);
                     Func<CheckBox> box = () => Desc41(form.windows29["settings"]).OfType<CheckBox>().Single(c => c.AccessibleName == "Satu disimpan di komputer ini");
                     JobFixture171.Press("OK");
